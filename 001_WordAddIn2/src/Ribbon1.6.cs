@@ -1,0 +1,374 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using Microsoft.Office.Interop.Word;
+using Microsoft.Office.Tools.Ribbon;
+using PdfiumViewer;
+using System.Security.Cryptography;
+
+namespace WordAddIn2
+{
+    public partial class Ribbon1
+    {
+        // --- HÀM MÃ HÓA MD5 ---
+        private string GetMd5Hash(string input)
+        {
+            using (System.Security.Cryptography.MD5 md5Hash = System.Security.Cryptography.MD5.Create())
+            {
+                // Characters outside ASCII become '?' before hashing. Null input throws here.
+                byte[] data = Encoding.ASCII.GetBytes(input);
+                byte[] hashBytes = md5Hash.ComputeHash(data);
+                StringBuilder sb = new StringBuilder();
+                for (int i = 0; i < hashBytes.Length; i++)
+                {
+                    // X2 gives upper-case hex. 16 hash bytes make 32 characters, of which the
+                    // first 20 are returned.
+                    sb.Append(hashBytes[i].ToString("X2"));
+                }
+                // Vẫn lấy 20 ký tự đầu
+                return sb.ToString().Substring(0, 20);
+            }
+        }
+        // ==============================================================
+        // CHỨC NĂNG MỚI 5: Chuyển về dạng dọc trộn sát lề
+        // ==============================================================
+        private void btnXuongDong_Click(object sender, RibbonControlEventArgs e)
+        {
+            // Returns before ScreenUpdating is touched, so there is nothing to restore.
+            if (!IsLicenseValid())
+            {
+                MessageBox.Show("Tính năng này đang bị khóa.\nVui lòng vào 'Đăng ký sử dụng' để kích hoạt!", "Thông báo bản quyền", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            Microsoft.Office.Interop.Word.Application wordApp = Globals.ThisAddIn.Application;
+            // Turned back on in the finally block, so an exception never leaves the screen frozen.
+            wordApp.ScreenUpdating = false;
+            try
+            {
+                // With nothing selected, the whole document is processed.
+                Range rng = (wordApp.Selection.Type == WdSelectionType.wdSelectionIP)
+                    ? wordApp.ActiveDocument.Content : wordApp.Selection.Range;
+
+                // BƯỚC 1: Phá bảng trước
+                PhaBoBangDapAn(rng);
+
+                // BƯỚC 2: Tách dòng nhưng tuyệt đối KHÔNG XÓA MẤT KÝ TỰ
+                TachDongDapAnAnToan(rng);
+
+                // BƯỚC 3: Xóa lùi dòng trống THẬT SẠCH SẼ
+                XuLyHauKySatLe(rng);
+
+                MessageBox.Show("Đã chuyển về dạng dọc và căn sát lề thành công!");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Lỗi: " + ex.Message);
+            }
+            finally
+            {
+                wordApp.ScreenUpdating = true;
+            }
+        }
+
+        // --- HÀM XÓA HẲN SỐ THỨ TỰ MỒ CÔI BẰNG ENGINE CỦA WORD ---
+        private void XuLyHauKySatLe(Microsoft.Office.Interop.Word.Range rng)
+        {
+            // 1. DỌN DẸP TRIỆT ĐỂ SỐ THỨ TỰ (Danh sách đa cấp, Outline)
+            Microsoft.Office.Interop.Word.ListFormat listFmt = rng.ListFormat;
+            object noType = Microsoft.Office.Interop.Word.WdNumberType.wdNumberParagraph;
+            // Runs after the split steps, so the numbering is also removed from paragraphs they
+            // created.
+            listFmt.RemoveNumbers(ref noType);
+
+            // 2. Ép canh lề và hiển thị thụt đầu dòng = 0
+            rng.ParagraphFormat.LeftIndent = 0f;
+            rng.ParagraphFormat.FirstLineIndent = 0f;
+            rng.ParagraphFormat.RightIndent = 0f;
+            rng.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphJustify;
+
+            // 3. Xóa dòng trống Hậu kỳ
+            Microsoft.Office.Interop.Word.Find find = rng.Find;
+            find.ClearFormatting();
+            find.Replacement.ClearFormatting();
+            find.MatchWildcards = true;
+
+            // Drops spaces and tabs that follow a paragraph mark and keeps the mark through \1.
+            // Text at the very start of rng has no mark before it and is not touched.
+            find.Text = "(^13)([ ^t]{1,})";
+            find.Replacement.Text = @"\1";
+
+            object _miss = System.Type.Missing;
+            object repAll = Microsoft.Office.Interop.Word.WdReplace.wdReplaceAll;
+            find.Execute(
+                ref _miss, ref _miss, ref _miss, ref _miss, ref _miss, ref _miss,
+                ref _miss, ref _miss, ref _miss, ref _miss, ref repAll,
+                ref _miss, ref _miss, ref _miss, ref _miss
+            );
+        }
+
+        private void PhaBoBangDapAn(Microsoft.Office.Interop.Word.Range rng)
+        {
+            // Goes from last to first because ConvertToText takes the table out of rng.Tables,
+            // which would shift the indices still to come.
+            for (int i = rng.Tables.Count; i >= 1; i--)
+            {
+                try
+                {
+                    Microsoft.Office.Interop.Word.Table t = rng.Tables[i];
+                    // Only tables holding an upper-case A–D followed by "." or ")" are flattened.
+                    // Each cell becomes its own paragraph.
+                    if (Regex.IsMatch(t.Range.Text, @"[ABCD][\.\)]"))
+                        t.ConvertToText(Microsoft.Office.Interop.Word.WdTableFieldSeparator.wdSeparateByParagraphs, Type.Missing);
+                }
+                catch { }
+            }
+        }
+
+        // =========================================================
+        // HÀM TÁCH DÒNG ĐÁP ÁN AN TOÀN: Giữ lại ký tự chữ cái, không quét chữ A mồ côi
+        // =========================================================
+        private void TachDongDapAnAnToan(Microsoft.Office.Interop.Word.Range rng)
+        {
+            // Goes backwards because splitting adds paragraphs after p. Earlier indices stay valid
+            // that way.
+            for (int i = rng.Paragraphs.Count; i >= 1; i--)
+            {
+                Microsoft.Office.Interop.Word.Paragraph p = rng.Paragraphs[i];
+                string text = p.Range.Text;
+                if (string.IsNullOrEmpty(text)) continue;
+
+                // 1. Bỏ qua câu mệnh đề Đúng/Sai
+                if (Regex.IsMatch(text, @"(?i)\b[a-d][\.\)]\s*(,|và|hoặc|hay)\s*[a-d][\.\)]")) continue;
+
+                Microsoft.Office.Interop.Word.Find f = p.Range.Find;
+                f.ClearFormatting();
+                f.Replacement.ClearFormatting();
+                f.MatchWildcards = true;
+                // wdFindStop keeps each replace-all inside p.Range instead of continuing into the
+                // rest of the document.
+                f.Wrap = Microsoft.Office.Interop.Word.WdFindWrap.wdFindStop;
+
+                // Tách riêng từng nhóm d, c, b
+                f.Text = @"([ ^t])([Dd][\.\)])";
+                f.Replacement.Text = @"^p\2";
+                object _m = Type.Missing, ra = Microsoft.Office.Interop.Word.WdReplace.wdReplaceAll;
+                f.Execute(ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref ra, ref _m, ref _m, ref _m, ref _m);
+
+                f.Text = @"([ ^t])([Cc][\.\)])";
+                f.Replacement.Text = @"^p\2";
+                f.Execute(ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref ra, ref _m, ref _m, ref _m, ref _m);
+
+                f.Text = @"([ ^t])([Bb][\.\)])";
+                f.Replacement.Text = @"^p\2";
+                f.Execute(ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref ra, ref _m, ref _m, ref _m, ref _m);
+                // Needs a character other than a paragraph mark before the space. An "A." already
+                // at the start of a line is left alone, so no empty paragraph appears. \1 puts
+                // that character back.
+                f.Text = @"([!^13])([ ])([Aa][\.\)])";
+                f.Replacement.Text = @"\1^p\3";
+                f.Execute(ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref _m, ref ra, ref _m, ref _m, ref _m, ref _m);
+            }
+
+            // Gộp các dòng trống liên tiếp
+            Microsoft.Office.Interop.Word.Find fAll = rng.Find;
+            fAll.ClearFormatting();
+            fAll.Replacement.ClearFormatting();
+            fAll.MatchWildcards = false;
+            fAll.Wrap = Microsoft.Office.Interop.Word.WdFindWrap.wdFindStop;
+            // Merges the paragraph pairs that the splitting can leave empty. It runs once over the
+            // whole range after every paragraph is done.
+            fAll.Text = "^p^p";
+            fAll.Replacement.Text = "^p";
+            object _m2 = Type.Missing, ra2 = Microsoft.Office.Interop.Word.WdReplace.wdReplaceAll;
+            fAll.Execute(ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref ra2, ref _m2, ref _m2, ref _m2, ref _m2);
+        }
+        private void btnMathTypeToEq_Click(object sender, RibbonControlEventArgs e)
+        {
+            if (!IsLicenseValid())
+            {
+                MessageBox.Show("Tính năng này đang bị khóa.\nVui lòng vào 'Đăng ký sử dụng' để kích hoạt!", "Thông báo bản quyền", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            Microsoft.Office.Interop.Word.Application wordApp = Globals.ThisAddIn.Application;
+            wordApp.ScreenUpdating = false;
+            try
+            {
+                Document doc = wordApp.ActiveDocument;
+
+                // --- PHẦN 1: GIỮ LẠI TÍNH NĂNG MATHTYPE CŨ ---
+                Range rng;
+                if (wordApp.Selection.Type == WdSelectionType.wdSelectionIP) rng = doc.Content;
+                else rng = wordApp.Selection.Range;
+
+                if (rng.InlineShapes.Count > 0)
+                {
+                    // The range is selected because the LaTeX step later reads its range back from
+                    // the selection.
+                    rng.Select(); // Bắt buộc phải chọn đối tượng
+                    try
+                    {
+                        // Sử dụng hàm RunMathTypeSafe mới
+                        RunMathTypeSafe(wordApp);
+                        // Lets pending window messages run before the selection is read again.
+                        System.Windows.Forms.Application.DoEvents();
+                    }
+                    catch
+                    {
+                        // Nếu lỗi thì bỏ qua, chuyển sang làm LaTeX để đảm bảo làm được ít nhất 1 cái
+                    }
+                }
+
+                // --- PHẦN 2: THỰC HIỆN CHUYỂN LATEX ---
+
+                // Lấy lại vùng chọn (đề phòng MathType xử lý xong thì focus bị nhảy)
+                Range finalRange = wordApp.Selection.Range;
+
+                // Chuyển đổi LaTeX thành Equation
+                int count = ChuyenDoiLatexSangEquation(finalRange);
+
+                System.Windows.Forms.MessageBox.Show(String.Format("Hoàn tất!\nĐã xử lý {0} công thức.", count));
+            }
+            catch (Exception ex)
+            {
+                System.Windows.Forms.MessageBox.Show("Lỗi: " + ex.Message);
+            }
+            finally
+            {
+                wordApp.ScreenUpdating = true;
+            }
+        }
+        // ==============================================================
+        // HÀM MỚI: Chuyển đổi LaTeX (\[...\] và $...$) thành Microsoft Equation
+        // ==============================================================
+        private int ChuyenDoiLatexSangEquation(Range rngInput)
+        {
+            // Counts only formulas that converted without an exception.
+            int count = 0;
+
+            // Sử dụng Find để tìm các cụm LaTeX
+            // Biểu thức chính quy: Tìm nội dung nằm giữa $ ... $ hoặc \[ ... \]
+            // Lưu ý: Word Regex hơi phức tạp, ta dùng cú pháp đơn giản:
+            // Tìm các cặp $ ... $ (nội tuyến) và \[ ... \] (khối)
+            // -> Chia ra xử lý từng cái cho chắc ăn.
+
+            // 1. XỬ LÝ DẠNG INLINE: $...$
+            Range tempRange = rngInput.Duplicate;
+            Find f = tempRange.Find;
+            f.ClearFormatting();
+            f.MatchWildcards = true; // Bật wildcard để tìm ký tự lạ
+
+            // Tìm: $ các ký tự không phải $ $
+            f.Text = @"\$[!\$]@\$";
+
+            // Lưu ý: Tìm và thay thế trực tiếp bằng Range.OMaths.Add(Range) rất khó qua Find Execute.
+            // Cách ổn định nhất là dùng Find để chọn, sau đó xử lý từng Range tìm thấy.
+
+            // Vòng lặp tìm và xử lý
+            while (f.Execute())
+            {
+                if (XuLyTungCongThuc(tempRange, "$"))
+                {
+                    count++;
+                }
+            }
+
+            // 2. XỬ LÝ DẠNG BLOCK: \[...\]
+            tempRange = rngInput.Duplicate;
+            f = tempRange.Find;
+            f.ClearFormatting();
+            f.MatchWildcards = true;
+
+            // Tìm: \[ ký tự bất kỳ \]
+            // Trong Wildcard, dấu ngoặc vuông là ký tự đặc biệt, cần escape bằng \
+            f.Text = @"\\[*\\]";
+
+            while (f.Execute())
+            {
+                if (XuLyTungCongThuc(tempRange, "\\["))
+                {
+                    count++;
+                }
+            }
+
+            return count;
+        }
+
+        // Hàm phụ: Xử lý chuyển đổi 1 công thức từ Range sang Equation
+        private bool XuLyTungCongThuc(Range rng, string type)
+        {
+            try
+            {
+                // Only this string is trimmed. Assigning rng.Text below still replaces the whole
+                // match, delimiters included.
+                string txt = rng.Text.Trim();
+                string content = "";
+
+                // Gỡ bỏ ký tự ngoặc để lấy code LaTeX
+                if (type == "$")
+                {
+                    // Removes every leading and trailing $. Then one pair of outer braces is
+                    // dropped, so "{a+b}" becomes "a+b".
+                    content = txt.Trim('$');
+                    // Xử lý trường hợp $ ... $
+                    content = content.Trim();
+                    if (content.StartsWith("{") && content.EndsWith("}"))
+                    {
+                        // Nếu có {} bao ngoài thì bỏ đi
+                        content = content.Substring(1, content.Length - 2);
+                    }
+                }
+                else if (type == "\\[") // \[ ... \]
+                {
+                    // "\[" and "\]" take two characters each. "\[x\]" has length 5 and yields "x".
+                    // A length of 4 or less has no body.
+                    if (txt.Length > 4)
+                        content = txt.Substring(2, txt.Length - 4);
+                    else
+                        return false;
+                }
+                else
+                {
+                    return false;
+                }
+
+                // GỌI HÀM GIẢI QUYẾT
+                content = CleanLatexForWord(content);
+                // 2. Thay thế text trong Find bằng LaTeX đã sửa
+                // Lúc này Range rng đang chứa "$...$", ta ghi đè luôn lên đó
+                rng.Text = content;
+
+                // 1. Thực hiện chuyển đổi trực tiếp trên Range hiện tại
+                // (Range này vẫn bao trùm chính xác công thức LaTeX)
+                rng.OMaths.Add(rng);
+                // OMaths[1] is the equation just added over rng. BuildUp turns its linear text
+                // into the built-up form.
+                rng.OMaths[1].BuildUp();
+                // Block \[...\] formulas are made inline as well.
+                rng.OMaths[1].Type = WdOMathType.wdOMathInline;
+
+                // 2. LỆNH QUAN TRỌNG: Thu gọn Range về cuối công thức mới vừa tạo
+                // Nếu không có dòng này, vòng lặp Find.Execute() sẽ bị đúng tại đó và tìm lại chính nó -> Lỗi "Không có thay đổi"
+                Object endAndMove = WdCollapseDirection.wdCollapseEnd;
+                // The next Find.Execute resumes from the end of this range. Collapsing it past the
+                // new equation keeps the loop from matching the same text again.
+                rng.Collapse(ref endAndMove);
+
+                return true;
+            }
+            catch
+            {
+                // Nếu lỗi (do công thức LaTeX quá lỗi), vẫn thu gọn để bỏ qua, tránh kẹt vòng lặp
+                Object endAndMove = WdCollapseDirection.wdCollapseEnd;
+                // A formula that fails to convert is still skipped the same way. Without this, the
+                // while loop would keep finding it.
+                rng.Collapse(ref endAndMove);
+                return false;
+            }
+        }
+    }
+}

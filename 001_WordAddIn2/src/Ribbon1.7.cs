@@ -1,0 +1,307 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Net;
+using System.Net.Http;
+using System.Windows.Forms;
+using Microsoft.Office.Tools.Ribbon;
+using Word = Microsoft.Office.Interop.Word;
+using Microsoft.Win32;
+using System.Management;
+using System.Globalization;
+
+namespace WordAddIn2
+{
+    public partial class Ribbon1
+    {
+        private List<string> QuetDapAnPhan1(Word.Document doc, int start, int count)
+        {
+            List<string> list = new List<string>();
+            for (int i = start; i < start + count; i++)
+            {
+                Word.Range qRange = GetRangeOfQuestion(doc, i);
+                if (qRange == null) { list.Add(""); continue; }
+                string foundAns = "";
+                string[] labels = { "A", "B", "C", "D" };
+                int[] pos = { -1, -1, -1, -1 };
+
+                // 1. Tìm vị trí các nhãn A, B, C, D
+                for (int k = 0; k < 4; k++)
+                {
+                    Word.Range rSkip = qRange.Duplicate;
+                    Word.Find fSkip = rSkip.Find;
+                    fSkip.ClearFormatting(); fSkip.MatchWildcards = true;
+                    fSkip.Text = labels[k] + @"[\.:\)]";
+                    while (fSkip.Execute() && rSkip.Start < qRange.End) { pos[k] = rSkip.Start; }
+                }
+
+                // 2. Tô vàng
+                int foundPos = -1;
+                Word.Range rHigh = qRange.Duplicate;
+                Word.Find fHigh = rHigh.Find;
+                fHigh.ClearFormatting(); fHigh.Highlight = 1;
+                while (fHigh.Execute() && rHigh.Start < qRange.End) { if (pos[0] == -1 || rHigh.Start >= pos[0]) { foundPos = rHigh.Start; break; } }
+
+                // 3. Chữ màu đỏ
+                if (foundPos == -1)
+                {
+                    Word.Range rRedS = qRange.Duplicate;
+                    Word.Find fRedS = rRedS.Find;
+                    fRedS.ClearFormatting(); fRedS.Font.Color = Word.WdColor.wdColorRed;
+                    while (fRedS.Execute() && rRedS.Start < qRange.End) { if (pos[0] == -1 || rRedS.Start >= pos[0]) { foundPos = rRedS.Start; break; } }
+                }
+
+                if (foundPos != -1)
+                {
+                    if (pos[3] != -1 && foundPos >= pos[3]) foundAns = "D";
+                    else if (pos[2] != -1 && foundPos >= pos[2]) foundAns = "C";
+                    else if (pos[1] != -1 && foundPos >= pos[1]) foundAns = "B";
+                    else if (pos[0] != -1 && foundPos >= pos[0]) foundAns = "A";
+                }
+                list.Add(foundAns);
+            }
+            return list;
+        }
+
+        private List<string[]> QuetDapAnPhan2(Word.Document doc, int start, int end)
+        {
+            List<string[]> list = new List<string[]>();
+            for (int i = start; i <= end; i++)
+            {
+                string[] rowAns = { "S", "S", "S", "S" };
+                Word.Range qRange = GetRangeOfQuestion(doc, i);
+                if (qRange != null)
+                {
+                    if (CheckHighlightInZone(qRange, "a", "b")) rowAns[0] = "Đ";
+                    if (CheckHighlightInZone(qRange, "b", "c")) rowAns[1] = "Đ";
+                    if (CheckHighlightInZone(qRange, "c", "d")) rowAns[2] = "Đ";
+                    if (CheckHighlightInZone(qRange, "d", "e")) rowAns[3] = "Đ";
+                }
+                list.Add(rowAns);
+            }
+            return list;
+        }
+
+        private List<string> QuetDapAnPhan3(Word.Document doc, int start, int end)
+        {
+            List<string> list = new List<string>();
+            for (int i = start; i <= end; i++)
+            {
+                string raw = "";
+                Word.Range qRange = GetRangeOfQuestion(doc, i);
+                if (qRange != null)
+                {
+                    Word.Range rH = qRange.Duplicate;
+                    Word.Find fH = rH.Find; fH.ClearFormatting(); fH.Highlight = 1;
+                    if (fH.Execute()) { raw = rH.Text; }
+                    else
+                    {
+                        Word.Range rR = qRange.Duplicate;
+                        Word.Find fR = rR.Find; fR.ClearFormatting(); fR.Font.Color = Word.WdColor.wdColorRed;
+                        if (fR.Execute()) raw = rR.Text;
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(raw))
+                {
+                    raw = raw.Replace("\r", "").Replace("\x07", "").Trim();
+                    if (raw.StartsWith(":") || raw.StartsWith(".") || raw.StartsWith(")"))
+                        raw = raw.Substring(1).Trim();
+                }
+                list.Add(raw);
+            }
+            return list;
+        }
+
+        private bool CheckHighlightInZone(Word.Range rngScope, string startLabel, string endLabel)
+        {
+            try
+            {
+                Word.Range rStart = rngScope.Duplicate;
+                Word.Find fStart = rStart.Find;
+                fStart.ClearFormatting(); fStart.MatchWildcards = true;
+                fStart.Text = "[" + startLabel.ToUpper() + startLabel.ToLower() + "][\\.:\\)]";
+
+                if (!fStart.Execute()) return false;
+                int idxStart = rStart.Start;
+
+                Word.Range rSearchEnd = rngScope.Duplicate;
+                rSearchEnd.Start = rStart.End;
+                Word.Find fEnd = rSearchEnd.Find;
+                fEnd.ClearFormatting(); fEnd.MatchWildcards = true;
+                fEnd.Text = "[" + endLabel.ToUpper() + endLabel.ToLower() + "][\\.:\\)]";
+
+                int idxEnd = (fEnd.Execute()) ? rSearchEnd.Start : rngScope.End;
+                Word.Range rangeA = rngScope.Document.Range(idxStart, idxEnd);
+
+                Word.Range rH = rangeA.Duplicate;
+                Word.Find fH = rH.Find;
+                fH.ClearFormatting(); fH.Highlight = 1;
+                if (fH.Execute()) return true;
+
+                Word.Range rR = rangeA.Duplicate;
+                Word.Find fR = rR.Find;
+                fR.ClearFormatting(); fR.Font.Color = Word.WdColor.wdColorRed;
+                if (fR.Execute()) return true;
+
+                return false;
+            }
+            catch { return false; }
+        }
+
+        private Word.Range GetRangeOfQuestion(Word.Document doc, int qNum)
+        {
+            Word.Range r = doc.Content;
+            Word.Find f = r.Find;
+            f.ClearFormatting(); f.MatchWildcards = true;
+            f.Text = "[Cc]âu @" + qNum + "[.:]";
+
+            if (!f.Execute()) return null;
+            int start = r.Start;
+
+            Word.Range r2 = doc.Content;
+            r2.Start = start + 1;
+            Word.Find f2 = r2.Find;
+            f2.ClearFormatting(); f2.MatchWildcards = true;
+            f2.Text = "[Cc]âu @" + (qNum + 1) + "[.:]";
+
+            int end = f2.Execute() ? r2.Start : doc.Content.End;
+            return doc.Range(start, end);
+        }
+
+        private void TaoTieuDePhan(Word.Document doc, string title, string subtitle)
+        {
+            Word.Range rng = doc.Content;
+            rng.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
+            rng.ParagraphFormat.Alignment = Word.WdParagraphAlignment.wdAlignParagraphLeft;
+            rng.Text = "\n" + title + "\n";
+            rng.Font.Bold = 1; rng.Font.Name = "Times New Roman"; rng.Font.Size = 14;
+            rng.InsertParagraphAfter();
+
+            Word.Range rng2 = doc.Content;
+            rng2.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
+            rng2.Text = subtitle + "\n";
+            rng2.Font.Bold = 0; rng2.Font.Name = "Times New Roman"; rng2.Font.Size = 14;
+            rng2.InsertParagraphAfter();
+        }
+
+        private void FormatCommonTable(Word.Table tbl)
+        {
+            tbl.Borders.Enable = 1;
+            tbl.Range.ParagraphFormat.Alignment = Word.WdParagraphAlignment.wdAlignParagraphCenter;
+            tbl.Range.Font.Name = "Times New Roman"; tbl.Range.Font.Size = 14;
+            tbl.Rows.Alignment = Word.WdRowAlignment.wdAlignRowCenter;
+            tbl.AutoFitBehavior(Word.WdAutoFitBehavior.wdAutoFitWindow);
+        }
+
+        private void TaoBangPhan1(Word.Document doc, List<string> answers)
+        {
+            Word.Range rng = doc.Content;
+            rng.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
+            Word.Table tbl = doc.Tables.Add(rng, 2, answers.Count + 1);
+            FormatCommonTable(tbl);
+            tbl.Cell(1, 1).Range.Text = "Câu"; tbl.Cell(2, 1).Range.Text = "Đáp án";
+            tbl.Cell(1, 1).Range.Font.Bold = 1; tbl.Cell(2, 1).Range.Font.Bold = 1;
+            for (int i = 0; i < answers.Count; i++)
+            {
+                tbl.Cell(1, i + 2).Range.Text = (i + 1).ToString();
+                tbl.Cell(1, i + 2).Range.Font.Bold = 1;
+                tbl.Cell(2, i + 2).Range.Text = answers[i];
+            }
+            tbl.Columns[1].Width = 60;
+            rng.InsertParagraphAfter();
+        }
+
+        private void TaoBangPhan2(Word.Document doc, int startNum, List<string[]> answers)
+        {
+            Word.Range rng = doc.Content;
+            rng.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
+            Word.Table tbl = doc.Tables.Add(rng, 5, answers.Count + 1);
+            FormatCommonTable(tbl);
+            tbl.Cell(1, 1).Range.Text = "Câu"; tbl.Cell(2, 1).Range.Text = "a"; tbl.Cell(3, 1).Range.Text = "b";
+            tbl.Cell(4, 1).Range.Text = "c"; tbl.Cell(5, 1).Range.Text = "d";
+            for (int i = 1; i <= 5; i++) tbl.Cell(i, 1).Range.Font.Bold = 1;
+
+            for (int i = 0; i < answers.Count; i++)
+            {
+                int col = i + 2;
+                tbl.Cell(1, col).Range.Text = (startNum + i).ToString();
+                tbl.Cell(1, col).Range.Font.Bold = 1;
+                for (int j = 0; j < 4; j++) tbl.Cell(j + 2, col).Range.Text = answers[i][j];
+            }
+            tbl.Columns[1].Width = 60;
+            rng.InsertParagraphAfter();
+        }
+
+        private void TaoBangPhan3(Word.Document doc, int startNum, List<string> answers)
+        {
+            Word.Range rng = doc.Content;
+            rng.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
+            Word.Table tbl = doc.Tables.Add(rng, 2, answers.Count + 1);
+            FormatCommonTable(tbl);
+            tbl.Cell(1, 1).Range.Text = "Câu"; tbl.Cell(2, 1).Range.Text = "Đáp án";
+            tbl.Cell(1, 1).Range.Font.Bold = 1; tbl.Cell(2, 1).Range.Font.Bold = 1;
+            for (int i = 0; i < answers.Count; i++)
+            {
+                tbl.Cell(1, i + 2).Range.Text = (startNum + i).ToString();
+                tbl.Cell(1, i + 2).Range.Font.Bold = 1;
+                tbl.Cell(2, i + 2).Range.Text = answers[i];
+            }
+            tbl.Columns[1].Width = 60;
+            rng.InsertParagraphAfter();
+        }
+
+        private async void KiemTraKichHoatNgam()
+        {
+            try
+            {
+                string machineID = GetMachineCode();
+                string urlCheck = "https://license.example/macros/exec" + "?action=check&machineId=" + machineID;
+
+                using (WebClient client = new WebClient())
+                {
+                    client.Encoding = System.Text.Encoding.UTF8;
+                    string result = await client.DownloadStringTaskAsync(urlCheck);
+                    if (result.Trim().StartsWith("OK"))
+                    {
+                        string[] parts = result.Trim().Split('|');
+                        string expireStr = parts[1];
+                        string planStr = parts.Length > 2 ? parts[2] : "VIP";
+
+                        DateTime look = DateTime.ParseExact(expireStr, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+                        RegistryKey k = Registry.CurrentUser.OpenSubKey(REG_PATH, true);
+                        if (k != null)
+                        {
+                            long binDate = look.ToBinary();
+                            k.SetValue("ExpireDate", binDate);
+                            k.SetValue("Plan", planStr);
+                            string newSig = GetMd5Hash(binDate.ToString() + machineID + SECRET_PHRASE);
+                            k.SetValue("Signature", newSig);
+                            k.SetValue("LastRunTime", DateTime.Now.ToBinary());
+                            k.Close();
+                        }
+                        MoKhoaGiaoDien();
+                    }
+                }
+            }
+            catch (Exception ex) { MessageBox.Show("Lỗi kiểm tra ngầm: " + ex.Message); }
+        }
+
+        private void MoKhoaGiaoDien()
+        {
+            if (button1 != null) button1.Enabled = true;
+            if (button2 != null) button2.Enabled = true;
+            if (button3 != null) button3.Enabled = true;
+            if (button4 != null) button4.Enabled = true;
+            if (btnXuongDong != null) btnXuongDong.Enabled = true;
+            if (btnMathTypeToEq != null) btnMathTypeToEq.Enabled = true;
+            if (btnEqToMathType != null) btnEqToMathType.Enabled = true;
+            if (btnXoaDongTrang != null) btnXoaDongTrang.Enabled = true;
+            if (btnTaoBangDapAn != null) btnTaoBangDapAn.Enabled = true;
+            if (btnCanChinh != null) btnCanChinh.Enabled = true;
+            if (btnTronDe != null) btnTronDe.Enabled = true;
+            if (btnChuyenDangPro != null) btnChuyenDangPro.Enabled = true;
+            if (btnDangKy != null) btnDangKy.Label = "Bản quyền: VIP";
+        }
+    }
+}

@@ -1,0 +1,619 @@
+using System;
+using System.IO.Compression;
+using System.Linq;
+using System.Management;
+using System.Net.Http;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Automation;
+using System.Threading;
+using System.Windows.Forms;
+using System.Drawing;
+using System.Drawing.Imaging;
+using Microsoft.Office.Interop.Word;
+using Microsoft.Office.Tools.Word;
+using Office = Microsoft.Office.Core;
+using Word = Microsoft.Office.Interop.Word;
+
+namespace WordAddIn2
+{
+    // =============================================================================
+    // FORM LỰA CHỌN CHẾ ĐỘ CHUYỂN ĐỔI (Nâng cấp Premium UI/UX)
+    // =============================================================================
+    public class FormChonCheDoChuyenLatex : System.Windows.Forms.Form
+    {
+        private const string REG_PATH = @"Software\TelleVio";
+        private const string REG_KEY_MODE = "LatexConversionMode";
+
+        /// <summary>
+        /// Only meaningful when the dialog returns OK. On Cancel it keeps its default of true.
+        /// </summary>
+        public bool IsFastMode { get; private set; } = true;
+        public bool RememberChoice { get; private set; } = false;
+
+        private System.Windows.Forms.RadioButton rbFast;
+        private System.Windows.Forms.RadioButton rbStandard;
+        private System.Windows.Forms.CheckBox chkRemember;
+        private System.Windows.Forms.Button btnStart;
+        private System.Windows.Forms.Button btnCancel;
+
+        public FormChonCheDoChuyenLatex()
+        {
+            InitializeComponent();
+        }
+
+        // Đọc chế độ đã lưu
+        public static string GetSavedMode()
+        {
+            try
+            {
+                using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(REG_PATH))
+                {
+                    if (key != null)
+                    {
+                        var val = key.GetValue(REG_KEY_MODE);
+                        if (val != null) return val.ToString();
+                    }
+                }
+            }
+            catch { }
+            // "Ask" is returned when no mode is stored or the registry read fails. Stored values
+            // are "Fast" or "Standard".
+            return "Ask";
+        }
+
+        // Lưu chế độ
+        public static void SaveMode(string mode)
+        {
+            try
+            {
+                // CreateSubKey opens the key or creates it. Any registry error is swallowed and
+                // the choice is simply not kept.
+                using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(REG_PATH))
+                {
+                    if (key != null) key.SetValue(REG_KEY_MODE, mode);
+                }
+            }
+            catch { }
+        }
+
+        private void InitializeComponent()
+        {
+            this.Text = "Tùy chọn chuyển đổi LaTeX sang MathType";
+            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
+            this.MaximizeBox = false;
+            this.MinimizeBox = false;
+            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+            this.TopMost = true;
+            this.ShowInTaskbar = false;
+            this.ClientSize = new System.Drawing.Size(540, 390);
+            this.BackColor = System.Drawing.Color.FromArgb(248, 250, 252); // bg-slate-50
+            this.Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Regular);
+
+            // 1. Header
+            var headerPanel = new System.Windows.Forms.Panel
+            {
+                Location = new System.Drawing.Point(0, 0),
+                Size = new System.Drawing.Size(540, 75),
+                BackColor = System.Drawing.Color.FromArgb(239, 246, 255) // header-blue-50
+            };
+            headerPanel.Paint += (s, e) =>
+            {
+                using (var bb = new System.Drawing.Pen(System.Drawing.Color.FromArgb(219, 234, 254), 1))
+                {
+                    e.Graphics.DrawLine(bb, 0, 74, 540, 74);
+                }
+            };
+
+            var lblTitle = new System.Windows.Forms.Label
+            {
+                Text = "⚡ CHUYỂN ĐỔI LATEX SANG MATHTYPE",
+                Font = new System.Drawing.Font("Segoe UI", 12f, System.Drawing.FontStyle.Bold),
+                ForeColor = System.Drawing.Color.FromArgb(30, 58, 138), // blue-900
+                Location = new System.Drawing.Point(20, 14),
+                Size = new System.Drawing.Size(500, 26)
+            };
+            var lblSub = new System.Windows.Forms.Label
+            {
+                Text = "Vui lòng chọn chế độ chuyển đổi công thức toán phù hợp với nhu cầu của bạn:",
+                Font = new System.Drawing.Font("Segoe UI", 9f, System.Drawing.FontStyle.Regular),
+                ForeColor = System.Drawing.Color.FromArgb(100, 116, 139), // slate-500
+                Location = new System.Drawing.Point(22, 42),
+                Size = new System.Drawing.Size(500, 22)
+            };
+            headerPanel.Controls.Add(lblTitle);
+            headerPanel.Controls.Add(lblSub);
+            this.Controls.Add(headerPanel);
+
+            // 2. Option Card 1: Siêu tốc
+            var cardFast = new System.Windows.Forms.Panel
+            {
+                Location = new System.Drawing.Point(20, 90),
+                Size = new System.Drawing.Size(500, 95),
+                BackColor = System.Drawing.Color.White,
+                Cursor = System.Windows.Forms.Cursors.Hand
+            };
+            cardFast.Paint += (s, e) =>
+            {
+                var borderColor = rbFast.Checked ? System.Drawing.Color.FromArgb(37, 99, 235) : System.Drawing.Color.FromArgb(226, 232, 240); // blue-600 : slate-200
+                var width = rbFast.Checked ? 2 : 1;
+                using (var pen = new System.Drawing.Pen(borderColor, width))
+                {
+                    e.Graphics.DrawRectangle(pen, 0, 0, cardFast.Width - 1, cardFast.Height - 1);
+                }
+            };
+            rbFast = new System.Windows.Forms.RadioButton
+            {
+                Text = "⚡ Chuyển Siêu Tốc (Khuyên dùng)",
+                Font = new System.Drawing.Font("Segoe UI", 10.5f, System.Drawing.FontStyle.Bold),
+                ForeColor = System.Drawing.Color.FromArgb(37, 99, 235), // blue-600
+                Location = new System.Drawing.Point(14, 12),
+                Size = new System.Drawing.Size(470, 28),
+                Checked = true
+            };
+            var lblFastDesc = new System.Windows.Forms.Label
+            {
+                Text = "Tốc độ cực nhanh (gấp 20 - 50 lần), sử dụng trực tiếp MathType Engine SDK ngầm. Không giật màn hình, không trễ giao diện Word.",
+                Font = new System.Drawing.Font("Segoe UI", 9f, System.Drawing.FontStyle.Regular),
+                ForeColor = System.Drawing.Color.FromArgb(71, 85, 105), // slate-600
+                Location = new System.Drawing.Point(38, 42),
+                Size = new System.Drawing.Size(450, 42)
+            };
+            lblFastDesc.Click += (s, e) => { rbFast.Checked = true; };
+            cardFast.Click += (s, e) => { rbFast.Checked = true; };
+            rbFast.CheckedChanged += (s, e) => { cardFast.Invalidate(); };
+            cardFast.Controls.Add(rbFast);
+            cardFast.Controls.Add(lblFastDesc);
+            this.Controls.Add(cardFast);
+
+            // 3. Option Card 2: Tiêu chuẩn
+            var cardStandard = new System.Windows.Forms.Panel
+            {
+                Location = new System.Drawing.Point(20, 195),
+                Size = new System.Drawing.Size(500, 95),
+                BackColor = System.Drawing.Color.White,
+                Cursor = System.Windows.Forms.Cursors.Hand
+            };
+            cardStandard.Paint += (s, e) =>
+            {
+                var borderColor = rbStandard.Checked ? System.Drawing.Color.FromArgb(37, 99, 235) : System.Drawing.Color.FromArgb(226, 232, 240);
+                var width = rbStandard.Checked ? 2 : 1;
+                using (var pen = new System.Drawing.Pen(borderColor, width))
+                {
+                    e.Graphics.DrawRectangle(pen, 0, 0, cardStandard.Width - 1, cardStandard.Height - 1);
+                }
+            };
+            rbStandard = new System.Windows.Forms.RadioButton
+            {
+                Text = "🛡️ Chuyển Tiêu Chuẩn (Nguyên bản)",
+                Font = new System.Drawing.Font("Segoe UI", 10.5f, System.Drawing.FontStyle.Bold),
+                ForeColor = System.Drawing.Color.FromArgb(51, 65, 85), // slate-700
+                Location = new System.Drawing.Point(14, 12),
+                Size = new System.Drawing.Size(470, 28),
+                Checked = false
+            };
+            var lblStdDesc = new System.Windows.Forms.Label
+            {
+                Text = "Cơ chế gốc (Toggle TeX) hiện tại của hệ thống. Tự động gọi lệnh MathType trên từng công thức, an toàn và hoàn toàn tương thích.",
+                Font = new System.Drawing.Font("Segoe UI", 9f, System.Drawing.FontStyle.Regular),
+                ForeColor = System.Drawing.Color.FromArgb(71, 85, 105), // slate-600
+                Location = new System.Drawing.Point(38, 42),
+                Size = new System.Drawing.Size(450, 42)
+            };
+            lblStdDesc.Click += (s, e) => { rbStandard.Checked = true; };
+            cardStandard.Click += (s, e) => { rbStandard.Checked = true; };
+            rbStandard.CheckedChanged += (s, e) => { cardStandard.Invalidate(); };
+            cardStandard.Controls.Add(rbStandard);
+            cardStandard.Controls.Add(lblStdDesc);
+            this.Controls.Add(cardStandard);
+
+            // 4. Remember checkbox
+            this.chkRemember = new System.Windows.Forms.CheckBox
+            {
+                Text = "Ghi nhớ lựa chọn này cho các lần sau (có thể giữ Shift khi bấm nút để chọn lại)",
+                Font = new System.Drawing.Font("Segoe UI", 8.5f, System.Drawing.FontStyle.Regular),
+                ForeColor = System.Drawing.Color.FromArgb(100, 116, 139), // slate-500
+                Location = new System.Drawing.Point(22, 300),
+                Size = new System.Drawing.Size(495, 24),
+                Checked = false
+            };
+            this.Controls.Add(this.chkRemember);
+
+            // 5. Buttons
+            this.btnStart = new System.Windows.Forms.Button
+            {
+                Text = "Bắt đầu chuyển",
+                Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Bold),
+                ForeColor = System.Drawing.Color.White,
+                BackColor = System.Drawing.Color.FromArgb(37, 99, 235), // blue-600
+                FlatStyle = System.Windows.Forms.FlatStyle.Flat,
+                Size = new System.Drawing.Size(150, 36),
+                Location = new System.Drawing.Point(225, 335),
+                Cursor = System.Windows.Forms.Cursors.Hand
+            };
+            this.btnStart.FlatAppearance.BorderSize = 0;
+            this.btnStart.Click += BtnStart_Click;
+
+            this.btnCancel = new System.Windows.Forms.Button
+            {
+                Text = "Hủy bỏ",
+                Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Regular),
+                ForeColor = System.Drawing.Color.FromArgb(71, 85, 105), // slate-600
+                BackColor = System.Drawing.Color.FromArgb(241, 245, 249), // slate-100
+                FlatStyle = System.Windows.Forms.FlatStyle.Flat,
+                Size = new System.Drawing.Size(110, 36),
+                Location = new System.Drawing.Point(390, 335),
+                Cursor = System.Windows.Forms.Cursors.Hand
+            };
+            this.btnCancel.FlatAppearance.BorderSize = 0;
+            this.btnCancel.Click += (s, e) => { this.DialogResult = System.Windows.Forms.DialogResult.Cancel; this.Close(); };
+
+            this.Controls.Add(this.btnStart);
+            this.Controls.Add(this.btnCancel);
+
+            this.AcceptButton = this.btnStart;
+            this.CancelButton = this.btnCancel;
+        }
+
+        private void BtnStart_Click(object sender, EventArgs e)
+        {
+            IsFastMode = rbFast.Checked;
+            RememberChoice = chkRemember.Checked;
+            // An unchecked box saves nothing, so a mode saved earlier stays in place.
+            if (RememberChoice)
+            {
+                SaveMode(IsFastMode ? "Fast" : "Standard");
+            }
+            this.DialogResult = System.Windows.Forms.DialogResult.OK;
+            this.Close();
+        }
+    }
+
+    // =============================================================================
+    // LỚP ĐỘNG CƠ SIÊU TỐC CHUYỂN LATEX SANG MATHTYPE (Nối thẳng MathType SDK)
+    // =============================================================================
+    public static class FastMathTypeEngine
+    {
+        /// <summary>
+        /// Wraps Word's raw window handle so it can be passed as a Windows Forms owner.
+        /// </summary>
+        internal class WindowWrapper : System.Windows.Forms.IWin32Window
+        {
+            private readonly IntPtr _hwnd;
+            public WindowWrapper(IntPtr handle) { _hwnd = handle; }
+            public IntPtr Handle => _hwnd;
+        }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll", SetLastError = true)]
+        private static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        public static bool? ExecuteFastConversion(Ribbon1 ribbon, Word.Application wordApp, Word.Range targetRange, bool isSelectionOnly, bool showProgressForm = true, bool showSuccessMessage = true, Action<int, int> onProgress = null)
+        {
+            // Null means a missing argument. True covers both nothing to convert and at least one
+            // success.
+            if (wordApp == null || targetRange == null) return null;
+
+            // Runs before the count so that step 1 sees the text after this cleanup.
+            ribbon.PreCleanLatexDelimitersPublic(targetRange);
+
+            Word.Document doc = wordApp.ActiveDocument;
+            // Revision tracking and screen updating stay off for the whole run. They are restored
+            // on both the early exit for no formulas and the normal exit.
+            bool oldTrackRevisions = doc.TrackRevisions;
+            doc.TrackRevisions = false;
+
+            bool oldScreenUpdating = wordApp.ScreenUpdating;
+            wordApp.ScreenUpdating = false;
+
+            int totalFormulas = 0;
+            int searchStart = targetRange.Start;
+            // A selection is scanned only to its end. Otherwise the scan runs from the range start
+            // to the end of the document.
+            int searchEnd = isSelectionOnly ? targetRange.End : doc.Content.End;
+
+            // BƯỚC 1: Đếm và chuẩn hóa các công thức LaTeX $...$ (không lấy $$...$$)
+            try
+            {
+                while (searchStart < searchEnd)
+                {
+                    Word.Range searchRange = doc.Range(searchStart, searchEnd);
+                    Word.Find fnd = searchRange.Find;
+                    fnd.ClearFormatting();
+                    // Word wildcard for a dollar, one or more non-dollar characters, then a
+                    // dollar. An empty pair "$$" cannot match, so a display "$$...$$" is not taken
+                    // as one formula.
+                    fnd.Text = "\\$[!\\$]@\\$";
+                    fnd.MatchWildcards = true;
+                    fnd.Forward = true;
+                    fnd.Wrap = Word.WdFindWrap.wdFindStop;
+
+                    if (!fnd.Execute()) break;
+                    // Ends the scan on a hit that starts at or beyond the scan limit.
+                    if (searchRange.Start >= searchEnd) break;
+
+                    string ft = (searchRange.Text != null) ? searchRange.Text.Trim() : "";
+                    if (ft.Length >= 2 && (ft.StartsWith("$") || ft.StartsWith("${")))
+                    {
+                        string inner = ft;
+                        if (inner.StartsWith("${") && inner.EndsWith("}$") && inner.Length >= 4)
+                            inner = inner.Substring(2, inner.Length - 4).Trim();
+                        else if (inner.StartsWith("$") && inner.EndsWith("$") && inner.Length >= 2)
+                            inner = inner.Substring(1, inner.Length - 2).Trim();
+                        if (inner.StartsWith("{") && inner.EndsWith("}") && inner.Length >= 2)
+                            inner = inner.Substring(1, inner.Length - 2).Trim();
+                        // Every match is rewritten to one form, so "$x^2$", "${x^2}$" and
+                        // "${{x^2}}$" all become "${x^2}$". Only one extra brace pair is stripped.
+                        searchRange.Text = "${" + inner + "}$";
+                        searchRange.Font.Bold = 0; // Fix bleed bold
+                        totalFormulas++;
+                    }
+
+                    // Math.Max always moves the scan forward by at least one character, so the
+                    // loop ends even if the range did not advance.
+                    searchStart = Math.Max(searchStart + 1, searchRange.End);
+                }
+            }
+            catch { }
+
+            if (totalFormulas == 0)
+            {
+                doc.TrackRevisions = oldTrackRevisions;
+                wordApp.ScreenUpdating = oldScreenUpdating;
+                if (showSuccessMessage && showProgressForm)
+                {
+                    System.Windows.Forms.MessageBox.Show(isSelectionOnly ? "Không tìm thấy công thức LaTeX ($...$) nào trong vùng bạn đã chọn!" : "Không tìm thấy công thức LaTeX ($...$) nào trong tài liệu!", "Thông báo", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                }
+                return true;
+            }
+
+            // Tạo and hiển thị FormProgress trên thread riêng
+            IntPtr wordHwnd = IntPtr.Zero;
+            try { if (wordApp.ActiveWindow != null) wordHwnd = (IntPtr)wordApp.ActiveWindow.Hwnd; } catch { }
+
+            FormProgressEquationToMathType progressForm = null;
+            if (showProgressForm)
+            {
+                // The progress form runs its own message loop on a separate STA thread. This
+                // thread stays busy with Word calls and cannot pump messages for it.
+                Thread uiThread = new Thread(() =>
+                {
+                    progressForm = new FormProgressEquationToMathType(totalFormulas, wordHwnd);
+                    System.Windows.Forms.Application.Run(progressForm);
+                });
+                uiThread.SetApartmentState(ApartmentState.STA);
+                uiThread.Start();
+
+                // Chờ form khởi tạo (tối đa 2 giây)
+                for (int i = 0; (progressForm == null || !progressForm.IsHandleCreated) && i < 40; i++)
+                {
+                    // 40 passes of 50 ms cap the wait at 2 s. After that progressForm may still be
+                    // null, and every later use checks for that.
+                    Thread.Sleep(50);
+                }
+            }
+            if (progressForm != null && !progressForm.IsDisposed)
+            {
+                // Progress is staged in quarters with integer division. With 8 formulas it shows
+                // 2/8 here and 6/8 after the toggle. With 3 formulas it shows 0/3 and 2/3.
+                progressForm.UpdateProgress(totalFormulas / 4, totalFormulas, $"⚡ Đang kích hoạt MathType xử lý siêu tốc {totalFormulas} công thức...", null);
+            }
+
+            // BƯỚC 2: CHẠY LỆNH NATIVE MATHTYPE SDK (MTCommand_TeXToggle) ĐỘT NGỘT
+            try
+            {
+                // The TeXToggle macro acts on the current selection, so the target is selected
+                // first.
+                if (isSelectionOnly)
+                {
+                    targetRange.Select();
+                }
+                else
+                {
+                    doc.Content.Select();
+                }
+                // Application.Run takes the macro name plus 30 optional arguments, and the unused
+                // ones are passed as Missing.Value.
+                wordApp.Run("MTCommand_TeXToggle", Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
+                wordApp.Selection.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseStart);
+            }
+            catch { }
+
+            if (progressForm != null && !progressForm.IsDisposed)
+            {
+                progressForm.UpdateProgress(totalFormulas * 3 / 4, totalFormulas, "Đang kiểm tra và hoàn thiện các công thức...", null);
+            }
+
+            int successCount = 0;
+            int oldMtCount = 0;
+
+            // BƯỚC 3: DÒN QUÉT KIỂM SOÁT CÁC CÔNG THỨC
+            try
+            {
+                searchStart = targetRange.Start;
+                searchEnd = isSelectionOnly ? targetRange.End : doc.Content.End;
+
+                // Any $...$ still present was not converted by the toggle. Each one is tried on
+                // its own, first with MathType and then as a Word equation.
+                while (searchStart < searchEnd)
+                {
+                    // Cancelling is only honoured here, between formulas of the rescan.
+                    if (progressForm != null && progressForm.IsCancelled) break;
+
+                    Word.Range searchRange = doc.Range(searchStart, searchEnd);
+                    Word.Find fnd = searchRange.Find;
+                    fnd.ClearFormatting();
+                    fnd.Text = "\\$[!\\$]@\\$";
+                    fnd.MatchWildcards = true;
+                    fnd.Forward = true;
+                    fnd.Wrap = Word.WdFindWrap.wdFindStop;
+
+                    if (!fnd.Execute()) break;
+                    if (searchRange.Start >= searchEnd) break;
+
+                    string ft = (searchRange.Text != null) ? searchRange.Text.Trim() : "";
+                    if (ft.StartsWith("$") || ft.StartsWith("${"))
+                    {
+                        oldMtCount++;
+                        bool processed = false;
+
+                        // THỬ CHUYỂN ĐỔI BẰNG MATHTYPE SDK TRÊN TỪNG VÙNG CHÍNH XÁC
+                        try
+                        {
+                            searchRange.Select();
+                            if (ribbon.TryRunMathTypeInternal(wordApp, searchRange))
+                            {
+                                processed = true;
+                                successCount++;
+                            }
+                        }
+                        catch { }
+
+                        // XỬ LÝ DỰ PHÒNG: CHUYỂN PHƯƠNG TRÌNH WORD EQUATION NẾU MATHTYPE SDK BỊ KẸT
+                        if (!processed)
+                        {
+                            try
+                            {
+                                if (ribbon.ConvertToWordEquationInternal(searchRange, ft))
+                                {
+                                    processed = true;
+                                    successCount++;
+                                }
+                            }
+                            catch { }
+                        }
+                    }
+
+                    searchStart = Math.Max(searchStart + 1, searchRange.End);
+                }
+            }
+            catch { }
+
+            // Fix bleed bold and restore cursor
+            try
+            {
+                wordApp.Selection.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseStart);
+            }
+            catch { }
+            FixBoldBleed(targetRange);
+
+            // If nothing was left for the rescan, the toggle converted every counted formula.
+            if (successCount == 0 && oldMtCount == 0) 
+            {
+                successCount = totalFormulas; // Đã chuyển thành OLE native từ quét đầu tiên
+            }
+            else
+            {
+                // The converted count is the formulas the toggle cleared plus those rescued one by
+                // one. For 10 formulas, with 3 left after the toggle and 2 rescued, that is 10 - 3
+                // + 2 = 9. Math.Max keeps it at least the rescued count when the rescan finds more
+                // leftovers than step 1 counted.
+                successCount = Math.Max(successCount, totalFormulas - oldMtCount + successCount);
+            }
+
+            doc.TrackRevisions = oldTrackRevisions;
+            wordApp.ScreenUpdating = oldScreenUpdating;
+
+            if (progressForm != null)
+            {
+                progressForm.UpdateProgress(totalFormulas, totalFormulas, "⚡ Chuyển đổi siêu tốc hoàn tất!", null);
+                progressForm.MarkFinished();
+            }
+
+            // Đưa cửa sổ Word lên trên lần cuối
+            try
+            {
+                // Brings Word back in front of the progress window, which runs on another thread.
+                wordApp.Activate();
+                if (wordHwnd != IntPtr.Zero)
+                {
+                    SetForegroundWindow(wordHwnd);
+                }
+            }
+            catch { }
+
+            if (showSuccessMessage && showProgressForm)
+            {
+                // The message box is owned by Word's window so it shows above Word. Without a
+                // handle it opens unowned.
+                IWin32Window win32 = (wordHwnd != IntPtr.Zero) ? new WindowWrapper(wordHwnd) : null;
+                if (win32 != null)
+                {
+                    System.Windows.Forms.MessageBox.Show(win32, $"⚡ CHUYỂN ĐỔI SIÊU TỐC HOÀN TẤT!\nĐã chuyển đổi thành công {successCount}/{totalFormulas} công thức toán.", "Hoàn tất", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                }
+                else
+                {
+                    System.Windows.Forms.MessageBox.Show($"⚡ CHUYỂN ĐỔI SIÊU TỐC HOÀN TẤT!\nĐã chuyển đổi thành công {successCount}/{totalFormulas} công thức toán.", "Hoàn tất", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Information);
+                }
+
+                // CỨU CỬA SỔ WORD: Đảm bảo Word được đưa trở lại hiển thị lên trên cùng sau khi đóng MessageBox
+                try
+                {
+                    wordApp.Activate();
+                    if (wordHwnd != IntPtr.Zero)
+                    {
+                        SetForegroundWindow(wordHwnd);
+                    }
+                }
+                catch { }
+            }
+
+            return successCount > 0;
+        }
+
+        // Fix bleed bold: In đậm (bold) dính từ tiêu đề sang dòng công thức / câu hỏi
+        private static void FixBoldBleed(Word.Range range)
+        {
+            if (range == null) return;
+            try
+            {
+                // Matches a heading prefix such as "Câu 1:" or "Ví dụ 2.", or a one-character
+                // label like "a)" or "3.", plus the spaces after it.
+                string pattern = @"^((Câu|Bài|Dạng|Ví dụ|Mục|Phần)\s+[0-9A-Za-z\.\-_]+[:\.]|[a-zA-Z0-9][\.\)])\s*";
+                foreach (Word.Paragraph p in range.Paragraphs)
+                {
+                    string text = p.Range.Text;
+                    if (string.IsNullOrWhiteSpace(text)) continue;
+
+                    var match = System.Text.RegularExpressions.Regex.Match(text, pattern);
+                    if (match.Success)
+                    {
+                        int prefixLen = match.Length;
+                        // Skips paragraphs with at most two characters after the prefix, counting
+                        // the paragraph mark.
+                        if (text.Length > prefixLen + 2)
+                        {
+                            int restStart = p.Range.Start + prefixLen;
+                            // End - 1 leaves the paragraph mark out of the range.
+                            int restEnd = p.Range.End - 1;
+                            if (restEnd > restStart)
+                            {
+                                Word.Range restRange = p.Range.Document.Range(restStart, restEnd);
+                                // Bold reads as nonzero for mixed runs too, so partly bold text is
+                                // also cleared.
+                                if (restRange.Font.Bold != 0)
+                                {
+                                    restRange.Font.Bold = 0;
+                                }
+                            }
+                        }
+                    }
+                }
+            }
+            catch { }
+        }
+    }
+
+    // =============================================================================
+    // DATA MODEL FOR API KEY MANAGER
+    // =============================================================================
+    public class ApiKeyEntry
+    {
+        public string Key { get; set; }
+        public bool IsEnabled { get; set; } = true;
+        public string Status { get; set; } = "[Chua kiem tra]";
+        public string LastChecked { get; set; } = "";
+    }
+}
