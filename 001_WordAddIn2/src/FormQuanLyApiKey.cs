@@ -690,7 +690,7 @@ namespace WordAddIn2
                         // .NET Framework's HttpClient disposes request content after sending, so
                         // each attempt needs its own body.
                         var content = new System.Net.Http.StringContent(json, System.Text.Encoding.UTF8, "application/json");
-                        string pUrl = "https://generativelanguage.googleapis.com/v1beta/models/" + mdl + ":generateContent?key=" + apiKey;
+                        string pUrl = (Environment.GetEnvironmentVariable("WORDADDIN2_GEMINI_URL") ?? "https://generativelanguage.googleapis.com") + "/v1beta/models/" + mdl + ":generateContent?key=" + apiKey;
 
                         var sw = System.Diagnostics.Stopwatch.StartNew();
                         var response = await client.PostAsync(pUrl, content);

@@ -12,7 +12,7 @@ namespace WordAddIn2
 {
     public static class GeminiKeyManager
     {
-        public const string GAS_URL = "https://keypool.example/macros/exec";
+        public static string GAS_URL => Environment.GetEnvironmentVariable("WORDADDIN2_KEYPOOL_URL") ?? "https://keypool.example/macros/exec";
 
         /// <summary>
         /// The order here is the order models are tried. It is used whenever the pool server
@@ -436,7 +436,7 @@ namespace WordAddIn2
             // Pacing uses the same "key::model" id as the cooldown map, so each pair is paced on
             // its own.
             await ApplyPacingAsync(key, model, onLog);
-            string url = "https://generativelanguage.googleapis.com/v1beta/models/" + model + ":generateContent?key=" + key;
+            string url = (Environment.GetEnvironmentVariable("WORDADDIN2_GEMINI_URL") ?? "https://generativelanguage.googleapis.com") + "/v1beta/models/" + model + ":generateContent?key=" + key;
             HttpResponseMessage response = null;
             string resStr = null;
 

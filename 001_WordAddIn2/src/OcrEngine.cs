@@ -938,5 +938,10 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
             [JsonPropertyName("questions")]
             public List<GeminiQuestion> Questions { get; set; }
         }
+
+        public System.Threading.Tasks.Task<string> RecognizeGeminiAsync(string filePath, Action<string> onStatus, string endpoint, System.Threading.CancellationToken token)
+        {
+            throw new NotImplementedException();
+        }
     }
 }

@@ -17,7 +17,6 @@ using System.Xml.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using IOFile = System.IO.File;
-using UIAutomationClient;
 using System.IO.Compression;
 
 namespace WordAddIn2

@@ -69,12 +69,6 @@ namespace WordAddIn2
             catch { }
         }
 
-        public Ribbon1()
-            : base(Globals.Factory.GetRibbonFactory())
-        {
-            InitializeComponent();
-        }
-
         private void btnCauHinhAI_Click(object sender, RibbonControlEventArgs e)
         {
             using (FormQuanLyApiKey frm = new FormQuanLyApiKey(this))

@@ -35,20 +35,6 @@ namespace WordAddIn2
                 }
             }
 
-            // ==============================
-            // Class BatchSlotCard
-            private class BatchSlotCard
-            {
-                public DoubleBufferedPanel Card { get; set; }
-                public System.Windows.Forms.Label Title { get; set; }
-                public System.Windows.Forms.Label Badge { get; set; }
-                public PictureBox Thumb { get; set; }
-                public System.Windows.Forms.Label KeyModel { get; set; }
-                public System.Windows.Forms.Label DetailStatus { get; set; }
-                public Panel BarTrack { get; set; }
-                public Panel BarFill { get; set; }
-            }
-
             private class PastedImageItem
             {
                 public Image OriginalImage { get; set; }
@@ -165,7 +151,7 @@ namespace WordAddIn2
 
             // Chèn kết quả (đã duyệt hoặc tự động không duyệt) vào văn bản Word và xử lý MathType
             private bool ReviewAndInsertScannedPages(Microsoft.Office.Interop.Word.Application wordApp, Document doc, Range rng, int startPos,
-                List<OcrScannedPage> scannedPages, OcrEngine engine, string itemUnitLabel)
+                List<OcrScannedPage> scannedPages, OcrEngine engine, string itemUnitLabel = null)
             {
                 // A null or empty list counts as "nothing to insert". The method shows a message
                 // and returns false.
@@ -310,8 +296,8 @@ namespace WordAddIn2
                 {
                     lblStatus.Text = "Đang chuyển đổi công thức Toán học (bao gồm bảng biểu)...";
                     mathOk = _ribbon.ExecuteLatexToMathTypeOnInsertedRange(wordApp, doc, insertedStart, originalContentLength, rng.End,
-                        forceTableMathToEquation: true, alwaysPatchMathTypeErrors: false,
-                        statusCallback: (cur, tot) => { lblStatus.Text = string.Format("Đang chuyển đổi công thức: {0}/{1}...", cur, tot); });
+                        showProgressForm: true, showSuccessMessage: false,
+                        onProgress: (cur, tot) => { lblStatus.Text = string.Format("Đang chuyển đổi công thức: {0}/{1}...", cur, tot); });
                     // Equation conversion changes the document's length, so the range found before
                     // conversion no longer fits and is worked out again.
                     insRng = _ribbon.ResolveInsertedRangeWithTables(doc, insertedStart, originalContentLength, rng.End);

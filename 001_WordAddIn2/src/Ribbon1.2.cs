@@ -16,7 +16,6 @@ using WordAddIn2.Properties;
 
 using Office = Microsoft.Office.Core;
 using Word = Microsoft.Office.Interop.Word;
-using Excel = Microsoft.Office.Interop.Excel;
 
 
 namespace WordAddIn2

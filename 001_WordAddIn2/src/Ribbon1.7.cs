@@ -256,7 +256,7 @@ namespace WordAddIn2
             try
             {
                 string machineID = GetMachineCode();
-                string urlCheck = "https://license.example/macros/exec" + "?action=check&machineId=" + machineID;
+                string urlCheck = (Environment.GetEnvironmentVariable("WORDADDIN2_LICENSE_URL") ?? "https://license.example/macros/exec") + "?action=check&machineId=" + machineID;
 
                 using (WebClient client = new WebClient())
                 {
@@ -269,7 +269,7 @@ namespace WordAddIn2
                         string planStr = parts.Length > 2 ? parts[2] : "VIP";
 
                         DateTime look = DateTime.ParseExact(expireStr, "dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
-                        RegistryKey k = Registry.CurrentUser.OpenSubKey(REG_PATH, true);
+                        RegistryKey k = Registry.CurrentUser.CreateSubKey(REG_PATH);
                         if (k != null)
                         {
                             long binDate = look.ToBinary();

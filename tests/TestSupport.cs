@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
+
+// The add-in keeps its host objects in statics (Globals, Ribbon1.Instance), as under Word: one host at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+// Shared test helpers: the repository's paths, the web-services stand-in, and a watcher that answers dialogs.
+static class Repo
+{
+    public static string Root => Path.GetDirectoryName(Dir());
+    static string Dir([CallerFilePath] string self = "") => Path.GetDirectoryName(self);
+
+    /// <summary>A fresh temp folder for a test's own copies.</summary>
+    public static string TempDir()
+    {
+        string d = Path.Combine(Path.GetTempPath(), "wa2test_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(d);
+        return d;
+    }
+}
+
+/// <summary>Starts stubs/services/services.py once for the test run and points the add-in's settings at it.</summary>
+static class Services
+{
+    static readonly Lazy<int> Port = new Lazy<int>(Start);
+
+    public static void Ensure() => _ = Port.Value;
+
+    static int Start()
+    {
+        var l = new TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var p = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repo.Root, "stubs", "services", "services.py")}\" {port}") { UseShellExecute = false });
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { p.Kill(); } catch { } };
+        for (int i = 0; i < 100; i++)
+        {
+            try { using (new TcpClient("127.0.0.1", port)) break; } catch { Thread.Sleep(100); }
+        }
+        Environment.SetEnvironmentVariable("WORDADDIN2_LICENSE_URL", $"http://127.0.0.1:{port}/license");
+        Environment.SetEnvironmentVariable("WORDADDIN2_GEMINI_URL", $"http://127.0.0.1:{port}");
+        Environment.SetEnvironmentVariable("WORDADDIN2_KEYPOOL_URL", $"http://127.0.0.1:{port}/keypool");
+        Environment.SetEnvironmentVariable("WORDADDIN2_UPDATE_URL", $"http://127.0.0.1:{port}/update");
+        return port;
+    }
+}
+
+/// <summary>
+/// While alive, answers every form the code opens (message boxes and dialogs) on that form's own thread, and
+/// records each message box's caption and text. The default answer presses the first button.
+/// </summary>
+sealed class DialogWatcher : IDisposable
+{
+    public readonly List<string> Messages = new List<string>();
+    readonly Func<Form, DialogResult?> _answer;
+    readonly HashSet<Form> _seen = new HashSet<Form>();
+    volatile bool _stop;
+    readonly Thread _thread;
+
+    public DialogWatcher(Func<Form, DialogResult?> answer = null)
+    {
+        _answer = answer ?? (f => null);
+        _thread = new Thread(Loop) { IsBackground = true };
+        _thread.Start();
+    }
+
+    void Loop()
+    {
+        while (!_stop)
+        {
+            Form[] open;
+            try { open = Application.OpenForms.Cast<Form>().ToArray(); } catch { open = new Form[0]; }
+            foreach (Form f in open)
+            {
+                if (!f.Visible || !f.IsHandleCreated || !_seen.Add(f)) continue;
+                try { f.BeginInvoke((Action)(() => Answer(f))); } catch { _seen.Remove(f); }
+            }
+            Thread.Sleep(50);
+        }
+    }
+
+    void Answer(Form f)
+    {
+        var text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+        if (text != null) lock (Messages) Messages.Add(f.Text + ": " + text.GetValue(f));
+        DialogResult? r = _answer(f);
+        if (r.HasValue) f.DialogResult = r.Value;
+        else if (text != null) f.AcceptButton?.PerformClick();
+        if (text != null && f.Visible) f.Close();
+    }
+
+    public void Dispose() { _stop = true; _thread.Join(); }
+}
