@@ -8,6 +8,7 @@ python3 "$root/stubs/services/services.py" "$port" &
 services=$!
 trap 'kill $services' EXIT
 export WORDADDIN2_LICENSE_URL="http://127.0.0.1:$port/license"
+export PATH="$root/stubs/explorer:$PATH"
 sh "$root/stubs/native/register-mt6.sh" >/dev/null
 host="$root/stubs/WordHost/bin/Debug/net48/WordHost.exe"
 if [ -n "$DISPLAY" ]; then mono "$host" "$@"; else xvfb-run -a -s "-screen 0 1500x900x24" mono "$host" "$@"; fi

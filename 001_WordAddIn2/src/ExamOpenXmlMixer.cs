@@ -741,7 +741,8 @@ namespace WordAddIn2
             string[] lowerLetters = new string[] { "a", "b", "c", "d" };
 
             Regex questionRegex = new Regex(@"^(?:#\s*|\[#\]\s*|<#câu>\s*)?(?:Câu|CAU|câu|Cau|Question|QUESTION|Bài|BAI|bài|C)\s*0*(\d+)[\s.:)-]*", RegexOptions.IgnoreCase);
-            Regex optionRegex = new Regex(@"^[\t\s]*(?:\[([A-Da-d])\]\.?|\(([A-Da-d])\)\.?|([A-Da-d])\s*(?:\)\.|\):|[.:)]))\s*(.*)$");
+            // Matches the label only, so relabelling keeps the option's text.
+            Regex optionRegex = new Regex(@"^[\t\s]*(?:\[([A-Da-d])\]\.?|\(([A-Da-d])\)\.?|([A-Da-d])\s*(?:\)\.|\):|[.:)]))\s*");
 
             for (int dIdx = 0; dIdx < soLuongDe; dIdx++)
             {
@@ -899,8 +900,9 @@ namespace WordAddIn2
                                         OptionItem opt = shuffledOptions[o];
                                         // Letters are reassigned by position, not kept from the
                                         // source. True/false options print as "a)", others as
-                                        // "A.".
-                                        string newLet = q.Type == "true_false" ? lowerLetters[o] : letters[o];
+                                        // "A."; as in the key below, an option past the fourth
+                                        // keeps its own label.
+                                        string newLet = o >= letters.Length ? null : q.Type == "true_false" ? lowerLetters[o] : letters[o];
                                         string newLetText = q.Type == "true_false" ? newLet + ")" : newLet + ".";
                                         XElement td = tds[o];
 
@@ -916,7 +918,7 @@ namespace WordAddIn2
                                                 if (optNode is XElement xe) td.Add(new XElement(xe));
                                                 else td.Add(optNode);
                                             }
-                                            ReplaceTextInElement(td, optionRegex, newLetText + " ");
+                                            if (newLet != null) ReplaceTextInElement(td, optionRegex, newLetText + " ");
                                             RemoveHighlightAndRedColor(td);
                                         }
                                     }
@@ -927,14 +929,14 @@ namespace WordAddIn2
                                     for (int o = 0; o < shuffledOptions.Count; o++)
                                     {
                                         OptionItem opt = shuffledOptions[o];
-                                        string newLet = q.Type == "true_false" ? lowerLetters[o] : letters[o];
+                                        string newLet = o >= letters.Length ? null : q.Type == "true_false" ? lowerLetters[o] : letters[o];
                                         string newLetText = q.Type == "true_false" ? newLet + ")" : newLet + ".";
 
                                         bool replacedOptText = false;
                                         foreach (var optEl in opt.Elements)
                                         {
                                             XElement cloned = new XElement(optEl);
-                                            if (!replacedOptText)
+                                            if (!replacedOptText && newLet != null)
                                             {
                                                 ReplaceTextInElement(cloned, optionRegex, newLetText + " ");
                                                 replacedOptText = true;

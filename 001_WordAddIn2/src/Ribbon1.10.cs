@@ -13,7 +13,11 @@ namespace WordAddIn2
         private void btnTronDe_Click(object sender, RibbonControlEventArgs e)
         {
             if (!IsLicenseValid()) return;
+            TronDeThi();
+        }
 
+        private void TronDeThi()
+        {
             FormTronDe frm = new FormTronDe();
             if (frm.ShowDialog() != DialogResult.OK) return;
 

@@ -125,9 +125,12 @@ namespace WordAddIn2
         private void btnLatexToEquation_Click(object sender, RibbonControlEventArgs e)
         {
             if (!IsLicenseValid()) { MessageBox.Show("Tính năng này đang bị khóa.\nVui lòng vào 'Đăng ký sử dụng' để kích hoạt!", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+            ChuyenLatexSangEquationWord();
+        }
 
-            
-
+        // Phần việc của nút sau bước kiểm tra bản quyền.
+        private void ChuyenLatexSangEquationWord()
+        {
             Microsoft.Office.Interop.Word.Application app = Globals.ThisAddIn.Application;
             Microsoft.Office.Interop.Word.Document doc = app.ActiveDocument;
             Microsoft.Office.Interop.Word.Range rng = null;
@@ -225,6 +228,7 @@ namespace WordAddIn2
                                 // Nếu vẫn không convert được thì để nguyên chữ
                             }
                         }
+                        else om.BuildUp(); // Công thức bình thường được dựng lại như cũ
                         // Step 1 fills the first half of the bar. With 4 equations, the first pass
                         // (i = 4) gives 12 and the last (i = 1) gives 50.
                         int p1 = (int)(((double)(oMathsCount - i + 1) / oMathsCount) * 50);
@@ -335,6 +339,20 @@ namespace WordAddIn2
             {
                 app.ScreenUpdating = true;
             }
+        }
+
+        /// <summary>
+        /// Làm sạch LaTeX do AI (ChatGPT/Gemini) viết để OMath.BuildUp dựng được: sửa lệnh viết hỏng
+        /// (\text{frac}, frac(a)(b), \sqrt(x)), đổi \dfrac/\tfrac thành \frac, bỏ \displaystyle/\textstyle,
+        /// rồi qua các luật chung của CleanLatexForWord.
+        /// </summary>
+        private string CleanAILatexForWord(string latex)
+        {
+            if (string.IsNullOrWhiteSpace(latex)) return "";
+            string s = LatexNormalizer.FixBrokenLatexCommands(latex);
+            s = System.Text.RegularExpressions.Regex.Replace(s, @"\\[dt]frac(?![A-Za-z])", @"\frac");
+            s = System.Text.RegularExpressions.Regex.Replace(s, @"\\(?:displaystyle|textstyle)(?![A-Za-z])\s*", "");
+            return CleanLatexForWord(s);
         }
 
         // --- EXPORT PDF CHUẨN OMATH ---

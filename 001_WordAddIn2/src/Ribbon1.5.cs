@@ -246,10 +246,10 @@ namespace WordAddIn2
                 int spaceIndex = found.IndexOf(" ");
                 if (spaceIndex > 0)
                 {
-                    // The number is kept with any trailing '.' or ':', and surrounding spaces are
-                    // trimmed. For example, "Bài 3." becomes "Câu 3.".
+                    // The number is kept with any trailing '.' or ':', and one space is kept after
+                    // it when the match ended in spaces. For example, "Bài 3. " becomes "Câu 3. ".
                     string soBai = found.Substring(spaceIndex).Trim();
-                    rng.Text = "Câu " + soBai;
+                    rng.Text = "Câu " + soBai + (rng.Text.EndsWith(" ") ? " " : "");
                 }
                 rng.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
             }
@@ -586,6 +586,12 @@ namespace WordAddIn2
             }
             catch (Exception ex) { MessageBox.Show("Lỗi: " + ex.Message); }
             finally { app.ScreenUpdating = true; }
+        }
+
+        // Bảng Markdown (các dòng "| a | b |") trong vùng chọn thành bảng Word ngay tại chỗ.
+        private void MarkdownToWordTable(Word.Range range)
+        {
+            AutoFormatTables(range);
         }
         #endregion
         private async void btnCapNhat_Click(object sender, Microsoft.Office.Tools.Ribbon.RibbonControlEventArgs e)

@@ -75,6 +75,36 @@ namespace WordAddIn2
             }
         }
 
+        // ==============================================================
+        // CHỨC NĂNG: Xóa dòng trắng thừa (vùng chọn hoặc cả văn bản)
+        // ==============================================================
+        private void btnXoaDongTrang_Click(object sender, RibbonControlEventArgs e)
+        {
+            if (!IsLicenseValid())
+            {
+                MessageBox.Show("Tính năng này đang bị khóa.\nVui lòng vào 'Đăng ký sử dụng' để kích hoạt!", "Thông báo bản quyền", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            Microsoft.Office.Interop.Word.Application wordApp = Globals.ThisAddIn.Application;
+            wordApp.ScreenUpdating = false;
+            try
+            {
+                // Không bôi đen thì xử lý toàn bộ văn bản.
+                Range rng = (wordApp.Selection.Type == WdSelectionType.wdSelectionIP)
+                    ? wordApp.ActiveDocument.Content : wordApp.Selection.Range;
+                CleanExtraBlankParagraphs(rng);
+                MessageBox.Show("Đã xóa các dòng trắng thừa!");
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Lỗi: " + ex.Message);
+            }
+            finally
+            {
+                wordApp.ScreenUpdating = true;
+            }
+        }
+
         // --- HÀM XÓA HẲN SỐ THỨ TỰ MỒ CÔI BẰNG ENGINE CỦA WORD ---
         private void XuLyHauKySatLe(Microsoft.Office.Interop.Word.Range rng)
         {
@@ -194,6 +224,12 @@ namespace WordAddIn2
                 MessageBox.Show("Tính năng này đang bị khóa.\nVui lòng vào 'Đăng ký sử dụng' để kích hoạt!", "Thông báo bản quyền", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
+            ChuyenMathTypeSangEquation();
+        }
+
+        // Phần việc của nút "MathType -> Equation" sau bước kiểm tra bản quyền.
+        private void ChuyenMathTypeSangEquation()
+        {
             Microsoft.Office.Interop.Word.Application wordApp = Globals.ThisAddIn.Application;
             wordApp.ScreenUpdating = false;
             try
@@ -225,8 +261,8 @@ namespace WordAddIn2
 
                 // --- PHẦN 2: THỰC HIỆN CHUYỂN LATEX ---
 
-                // Lấy lại vùng chọn (đề phòng MathType xử lý xong thì focus bị nhảy)
-                Range finalRange = wordApp.Selection.Range;
+                // Lấy lại vùng chọn (đề phòng MathType xử lý xong thì focus bị nhảy); không bôi đen thì vẫn là vùng đã chọn ở trên
+                Range finalRange = wordApp.Selection.Type == WdSelectionType.wdSelectionIP ? rng : wordApp.Selection.Range;
 
                 // Chuyển đổi LaTeX thành Equation
                 int count = ChuyenDoiLatexSangEquation(finalRange);
@@ -284,8 +320,8 @@ namespace WordAddIn2
             f.MatchWildcards = true;
 
             // Tìm: \[ ký tự bất kỳ \]
-            // Trong Wildcard, dấu ngoặc vuông là ký tự đặc biệt, cần escape bằng \
-            f.Text = @"\\[*\\]";
+            // Trong Wildcard, dấu ngoặc vuông là ký tự đặc biệt, cần escape bằng \ (sau \\ của dấu gạch chéo)
+            f.Text = @"\\\[*\\\]";
 
             while (f.Execute())
             {
@@ -369,6 +405,62 @@ namespace WordAddIn2
                 rng.Collapse(ref endAndMove);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Chạy lệnh Toggle TeX của MathType trên vùng đang chọn (đối tượng MathType thành TeX). Nếu
+        /// MathType báo "Only One MathType command can be executed at a time", luồng nền đóng hộp
+        /// thoại đó và lệnh được chạy lại một lần sau 450 ms; lỗi của lệnh để người gọi xử lý.
+        /// </summary>
+        private void RunMathTypeSafe(Microsoft.Office.Interop.Word.Application wordApp)
+        {
+            int wordPid = System.Diagnostics.Process.GetCurrentProcess().Id;
+            bool busyDialogSeen = false;
+            using (var stop = new System.Threading.CancellationTokenSource())
+            {
+                var watcher = new System.Threading.Thread(() =>
+                {
+                    while (!stop.IsCancellationRequested)
+                    {
+                        try { if (TryDismissMathTypeBusyDialog(wordPid)) busyDialogSeen = true; } catch { }
+                        System.Threading.Thread.Sleep(40);
+                    }
+                });
+                watcher.IsBackground = true;
+                watcher.Start();
+                try
+                {
+                    wordApp.Run("MTCommand_TeXToggle");
+                    if (busyDialogSeen)
+                    {
+                        System.Threading.Thread.Sleep(450);
+                        busyDialogSeen = false;
+                        wordApp.Run("MTCommand_TeXToggle");
+                    }
+                }
+                finally
+                {
+                    stop.Cancel();
+                    watcher.Join();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Làm sạch thân công thức LaTeX (đã bỏ $ hoặc \[ \]) để OMath.BuildUp của Word dựng được:
+        /// gộp về một dòng, escape %, bỏ \left/\right của ngoặc tròn và vuông, sửa đạo hàm ({{d}^{'}})
+        /// của MathType thành (d'), đổi môi trường align/eqnarray thành aligned.
+        /// </summary>
+        private string CleanLatexForWord(string latex)
+        {
+            if (string.IsNullOrWhiteSpace(latex)) return "";
+            string s = Regex.Replace(latex, @"[\r\n\v\t]+", " ");
+            // % chưa escape là chú thích của LaTeX: phần sau nó sẽ mất
+            s = Regex.Replace(s, @"(?<!\\)%", "\\%");
+            s = s.Replace(@"\left(", "(").Replace(@"\right)", ")").Replace(@"\left[", "[").Replace(@"\right]", "]");
+            s = Regex.Replace(s, @"\{?\(\s*\{\{d\}\^\{['’′]\}\}\s*\)\}?", "(d')");
+            s = Regex.Replace(s, @"\\(begin|end)\{(?:align|eqnarray)\*?\}", @"\$1{aligned}");
+            return Regex.Replace(s, @" {2,}", " ").Trim();
         }
     }
 }

@@ -251,6 +251,62 @@ namespace WordAddIn2
             rng.InsertParagraphAfter();
         }
 
+        private void btnTaoBangDapAn_Click(object sender, RibbonControlEventArgs e)
+        {
+            if (!IsLicenseValid())
+            {
+                MessageBox.Show("Tính năng này đang bị khóa.\nVui lòng vào 'Đăng ký sử dụng' để kích hoạt!", "Thông báo bản quyền", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
+            TaoBangDapAnTN();
+        }
+
+        private void TaoBangDapAnTN()
+        {
+            int n1, n2, n3;
+            using (FormHuongDan frmHD = new FormHuongDan())
+                if (frmHD.ShowDialog() != DialogResult.OK) return;
+            using (FormNhapSoLuong frm = new FormNhapSoLuong())
+            {
+                if (frm.ShowDialog() != DialogResult.OK) return;
+                n1 = frm.SoCauP1; n2 = frm.SoCauP2; n3 = frm.SoCauP3;
+            }
+
+            Word.Application app = Globals.ThisAddIn.Application;
+            app.ScreenUpdating = false;
+            try
+            {
+                Word.Document doc = app.ActiveDocument;
+
+                // 1. Quét đáp án cả 3 phần trước khi chèn bảng vào cuối tài liệu
+                List<string> k1 = QuetDapAnPhan1(doc, 1, n1);
+                List<string[]> k2 = QuetDapAnPhan2(doc, n1 + 1, n1 + n2);
+                List<string> k3 = QuetDapAnPhan3(doc, n1 + n2 + 1, n1 + n2 + n3);
+
+                // 2. Tạo tiêu đề và bảng đáp án cho từng phần có câu hỏi
+                if (k1.Count > 0)
+                {
+                    TaoTieuDePhan(doc, "Phần 1 (3,0 điểm). Câu trắc nghiệm nhiều phương án lựa chọn.", "Mỗi câu đúng được 0,25 điểm.");
+                    TaoBangPhan1(doc, k1);
+                }
+                if (k2.Count > 0)
+                {
+                    TaoTieuDePhan(doc, "Phần 2 (4,0 điểm). Câu hỏi trắc nghiệm đúng sai.", "Mỗi câu 4 ý đúng được 1,0 điểm. (1 ý: 0,1đ; 2 ý: 0,25đ; 3 ý: 0,5đ; 4 ý: 1,0đ)");
+                    TaoBangPhan2(doc, n1 + 1, k2);
+                }
+                if (k3.Count > 0)
+                {
+                    TaoTieuDePhan(doc, "Phần 3 (3,0 điểm). Câu trắc nghiệm trả lời ngắn.", "Mỗi câu đúng được 0,5 điểm.");
+                    TaoBangPhan3(doc, n1 + n2 + 1, k3);
+                }
+
+                MessageBox.Show("Đã tạo bảng đáp án ở cuối tài liệu!\n- Phần I: " + n1 + " câu\n- Phần II: " + n2 + " câu\n- Phần III: " + n3 + " câu",
+                                "Thành công", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
+            catch (Exception ex) { MessageBox.Show("Lỗi: " + ex.Message); }
+            finally { app.ScreenUpdating = true; }
+        }
+
         private async void KiemTraKichHoatNgam()
         {
             try

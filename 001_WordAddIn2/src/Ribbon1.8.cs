@@ -16,7 +16,11 @@ namespace WordAddIn2
                 MessageBox.Show("Tính năng này đang bị khóa.\nVui lòng kích hoạt bản quyền!", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
+            CanChinhTaiLieu();
+        }
 
+        private void CanChinhTaiLieu()
+        {
             using (FormCanChinh frm = new FormCanChinh())
             {
                 // Cancelling the dialog returns before any change is made to the document.
@@ -320,7 +324,12 @@ namespace WordAddIn2
             // Unlike the alignment button, this one returns without any message when the license
             // check fails.
             if (!IsLicenseValid()) return;
+            ChuanHoaChatGPTGemini();
+        }
 
+        // Phần việc của nút "Chuẩn hoá ChatGPT/Gemini" sau bước kiểm tra bản quyền.
+        private void ChuanHoaChatGPTGemini()
+        {
             W.Application app = Globals.ThisAddIn.Application;
             try
             {

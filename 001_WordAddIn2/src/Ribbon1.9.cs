@@ -147,6 +147,59 @@ namespace WordAddIn2
             f.Execute(Replace: Microsoft.Office.Interop.Word.WdReplace.wdReplaceAll);
         }
 
+        // Đơn vị đo có số mũ phải nằm trọn trong MỘT cặp $ (luật của lời nhắc OCR, tránh lỗi MathType):
+        // cm$^2$, cm$^{2}$, cm${^2}$, $cm{^2}$, cm^2 và cm² đều thành $cm^2$.
+        private void ChuanHoaDonViDoLuong(Microsoft.Office.Interop.Word.Range range)
+        {
+            Microsoft.Office.Interop.Word.Find f = range.Duplicate.Find;
+            f.ClearFormatting();
+            f.Replacement.ClearFormatting();
+            f.MatchWildcards = true;
+            f.Wrap = Microsoft.Office.Interop.Word.WdFindWrap.wdFindStop;
+            f.Forward = true;
+            string[,] luat =
+            {
+                // Số mũ đứng riêng trong cặp $ sau đơn vị: 5 cm$^2$ -> 5 $cm^2$
+                { @"([0-9 ])([cdkm]@)\$^^([23])\$", @"\1$\2^^\3$" },
+                { @"([0-9 ])([cdkm]@)\$^^\{([23])\}\$", @"\1$\2^^\3$" },
+                { @"([0-9 ])([cdkm]@)\$\{^^([23])\}\$", @"\1$\2^^\3$" },
+                // Mũ bọc trong ngoặc nhọn: $cm{^2}$ -> $cm^2$
+                { @"([cdkm]@)\{^^([23])\}", @"\1^^\2" },
+            };
+            for (int i = 0; i < luat.GetLength(0); i++)
+            {
+                f.Text = luat[i, 0];
+                f.Replacement.Text = luat[i, 1];
+                f.Execute(Replace: Microsoft.Office.Interop.Word.WdReplace.wdReplaceAll);
+            }
+
+            // Đơn vị viết ngoài công thức (sau số hoặc khoảng trắng): 5 cm^2, 5 cm² -> 5 $cm^2$
+            foreach (string mau in new[] { "[cdkm]@^^[23]", "[cdkm]@[²³]" })
+            {
+                Microsoft.Office.Interop.Word.Range r = range.Duplicate;
+                Microsoft.Office.Interop.Word.Find fd = r.Find;
+                fd.ClearFormatting();
+                fd.MatchWildcards = true;
+                fd.Wrap = Microsoft.Office.Interop.Word.WdFindWrap.wdFindStop;
+                fd.Text = mau;
+                while (fd.Execute() && r.End <= range.End)
+                {
+                    string truoc = range.Document.Range(r.Paragraphs[1].Range.Start, r.Start).Text ?? "";
+                    string sau = range.Document.Range(r.End, r.End + 1).Text ?? "";
+                    // Số dấu $ lẻ phía trước: đang nằm trong công thức
+                    bool trongCongThuc = (truoc.Split('$').Length - 1) % 2 != 0;
+                    char kyTruoc = truoc.Length > 0 ? truoc[truoc.Length - 1] : ' ';
+                    if (!trongCongThuc && (char.IsDigit(kyTruoc) || kyTruoc == ' ') && !(sau.Length > 0 && char.IsLetterOrDigit(sau[0])))
+                    {
+                        string t = r.Text;
+                        char mu = t[t.Length - 1] == '²' ? '2' : t[t.Length - 1] == '³' ? '3' : t[t.Length - 1];
+                        r.Text = "$" + t.Substring(0, t.Length - 1).TrimEnd('^') + "^" + mu + "$";
+                    }
+                    r.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
+                }
+            }
+        }
+
         private void DonRacSieuToc(Microsoft.Office.Interop.Word.Document doc)
         {
             Microsoft.Office.Interop.Word.Find f = doc.Content.Find;

@@ -35,7 +35,8 @@ namespace WordStandIn
         public bool MatchWildcards { get; set; }
         public bool MatchSoundsLike { get; set; }
         public bool MatchAllWordForms { get; set; }
-        public bool Found { get; private set; }
+        /// <summary>Whether the last Execute on this range found something (the range keeps it, as Word's does).</summary>
+        public bool Found => r.Found;
         public int Highlight { get => highlight; set { highlight = value; Format = true; } }
         public Font Font => new FontImpl(Wanted, () => Format = true);
         public Replacement Replacement => repl;
@@ -58,8 +59,7 @@ namespace WordStandIn
             if (Arg.Has(Format)) this.Format = Convert.ToBoolean(Format);
             if (Arg.Has(ReplaceWith)) repl.Text = (string)ReplaceWith;
             var mode = Arg.Get(Replace, WdReplace.wdReplaceNone);
-            Found = Run(mode);
-            return Found;
+            return r.Found = Run(mode);
         }
 
         bool Run(WdReplace mode)

@@ -2,7 +2,8 @@
 // the Microsoft.Office.Interop.Word stand-in). Font over a range reads and writes each character's
 // w:rPr (a mixed value reads as wdUndefined, 9999999; true reads as -1 as in Word); a Font of Find
 // or Replacement is a set of wanted values. Styles are not applied, except the document's default
-// run properties. Equations made by OMaths.Add keep their linear text (BuildUp leaves it as is).
+// run properties. OMaths.Add makes an equation of linear text; BuildUp and Linearize change it between that
+// text and its structures (MathLinear.cs), and the saved .docx keeps it as OMML in the form it is in.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -282,6 +283,7 @@ namespace WordStandIn
         public InlineShapeImpl(RangeImpl at) { this.at = at; }
         XElement X => at.Chars[at.s].X;
         public Range Range => new RangeImpl(at.S, at.s, at.s + 1);
+        public OLEFormat OLEFormat => new OLEFormatImpl(at.Chars[at.s]);
 
         float Get(string dim)
         {
@@ -346,8 +348,36 @@ namespace WordStandIn
                 return new RangeImpl(S, Math.Max(a, 0), Math.Max(b, 0));
             }
         }
-        public void BuildUp() { }
-        public void Linearize() { }
+        (int, int) Span() => (S.Chars.FindIndex(c => c.M == g), S.Chars.FindLastIndex(c => c.M == g) + 1);
+
+        /// <summary>The linear text (the equation's characters) becomes the structures it describes.</summary>
+        public void BuildUp()
+        {
+            var (a, b) = Span();
+            if (a < 0 || g.Xml != null && S.Text(a, b) == g.Text && MathLinear.BuiltUp(g.Xml)) return;
+            var x = MathLinear.BuildUp(S.Text(a, b));
+            string text = string.Concat(x.Descendants(Ns.M + "t").Select(t => t.Value));
+            if (text.Length == 0) return;
+            g.Xml = g.Display ? new XElement(Ns.M + "oMathPara", x) : x;
+            Reform(a, b, text);
+        }
+
+        /// <summary>A built-up equation becomes its linear text.</summary>
+        public void Linearize()
+        {
+            var (a, b) = Span();
+            if (a < 0 || g.Xml == null || S.Text(a, b) != g.Text) return;
+            string text = MathLinear.Linearize(g.Xml);
+            g.Xml = null;
+            Reform(a, b, text);
+        }
+
+        void Reform(int a, int b, string text)
+        {
+            var first = S.Chars[a];
+            g.Text = text;
+            S.Reform(a, b, text.Select(c => new Ch { C = c, K = K.Text, R = first.R, M = g, Wrap = first.Wrap, T = first.T }).ToList());
+        }
         public WdOMathType Type { get => g.Type == 1 || !g.Display ? WdOMathType.wdOMathInline : WdOMathType.wdOMathDisplay; set { g.Type = (int)value; S.Touch(); } }
     }
 }

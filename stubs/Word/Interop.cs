@@ -355,9 +355,13 @@ namespace Microsoft.Office.Interop.Word
     public interface InlineShape
     {
         float Height { get; set; }
+        OLEFormat OLEFormat { get; }
         Range Range { get; }
         float Width { get; set; }
     }
+
+    [ComImport, Guid("6E0A57A0-0000-4000-9000-000000000080")]
+    public interface OLEFormat { string ProgID { get; } }
 
     [ComImport, Guid("6E0A57A0-0000-4000-9000-000000000022")]
     public interface OMaths

@@ -178,6 +178,23 @@ namespace WordStandIn
             return at;
         }
 
+        /// <summary>Replaces [a, b) by ins as an equation changes form: ranges over the old characters cover the new ones.</summary>
+        public void Reform(int a, int b, List<Ch> ins)
+        {
+            Chars.RemoveRange(a, b - a);
+            Chars.InsertRange(a, ins);
+            mirror?.Remove(a, b - a);
+            mirror?.Insert(a, new string(ins.Select(c => c.C).ToArray()));
+            int d = ins.Count - (b - a);
+            foreach (var w in live)
+                if (w.TryGetTarget(out var r))
+                {
+                    r.s = r.s >= b ? r.s + d : Math.Min(r.s, a);
+                    r.e = r.e >= b ? r.e + d : r.e > a ? a + ins.Count : r.e;
+                }
+            Touch();
+        }
+
         void Shift(int p, int removed, int added)
         {
             foreach (var w in live)

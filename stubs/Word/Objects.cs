@@ -32,6 +32,8 @@ namespace WordStandIn
         /// <summary>Macros that Application.Run calls by name (case-insensitive); the arguments passed, Missing left out.</summary>
         public readonly Dictionary<string, Func<Application, object[], object>> Macros = new Dictionary<string, Func<Application, object[], object>>(StringComparer.OrdinalIgnoreCase);
 
+        public WordApplication() { Macros["MTCommand_TeXToggle"] = MathTypeTeXToggle.Run; }
+
         public void Activate() { }
         public Document ActiveDocument => Active ?? throw new COMException("This command is not available because no document is open.", unchecked((int)0x800A1098));
         public string ActivePrinter { get; set; } = "Microsoft Print to PDF";
@@ -224,7 +226,7 @@ namespace WordStandIn
 
         public void PrintOut(ref object a1, ref object a2, ref object a3, ref object a4, ref object a5, ref object a6, ref object a7, ref object a8,
             ref object a9, ref object a10, ref object a11, ref object a12, ref object a13, ref object a14, ref object a15, ref object a16, ref object a17, ref object a18)
-            => throw Arg.Later("PrintOut");
+            => PdfPrinter.PrintOut(this, a4, a11);
 
         /// <summary>Section properties, one per section, in order (the last is the body's).</summary>
         internal List<XElement> SectPrs()
@@ -283,6 +285,7 @@ namespace WordStandIn
     {
         internal readonly Story S;
         internal int s, e;
+        internal bool Found;   // what the last Find.Execute on this range returned
 
         internal RangeImpl(Story story, int start, int end)
         {

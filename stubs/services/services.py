@@ -204,6 +204,13 @@ class Handler(BaseHTTPRequestHandler):
         sys.stderr.write("services: " + fmt % args + "\n")
 
 
+def exit_with_parent(parent):
+    while os.getppid() == parent:
+        time.sleep(1)
+    os._exit(0)
+
+
 if __name__ == "__main__":
     port = int(sys.argv[1]) if len(sys.argv) > 1 else 8765
+    threading.Thread(target=exit_with_parent, args=(os.getppid(),), daemon=True).start()
     ThreadingHTTPServer(("127.0.0.1", port), Handler).serve_forever()
