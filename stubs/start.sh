@@ -8,6 +8,9 @@ python3 "$root/stubs/services/services.py" "$port" &
 services=$!
 trap 'kill $services' EXIT
 export WORDADDIN2_LICENSE_URL="http://127.0.0.1:$port/license"
+export WORDADDIN2_GEMINI_URL="http://127.0.0.1:$port"
+export WORDADDIN2_KEYPOOL_URL="http://127.0.0.1:$port/keypool"
+export WORDADDIN2_UPDATE_URL="http://127.0.0.1:$port/update"
 export PATH="$root/stubs/explorer:$PATH"
 sh "$root/stubs/native/register-mt6.sh" >/dev/null
 host="$root/stubs/WordHost/bin/Debug/net48/WordHost.exe"
