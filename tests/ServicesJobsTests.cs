@@ -42,34 +42,6 @@ public class ServicesJobsTests
             .SelectMany(g => g.Items).OfType<RibbonButton>().Single(b => b.Name == name);
     }
 
-    // Runs a press on its own UI thread whose awaits come back to it, as on the host's UI thread. Mono's own
-    // WindowsFormsSynchronizationContext posts to the process's first UI thread, so it is kept from installing.
-    static void OnUiThread(Action press)
-    {
-        Exception error = null;
-        var t = new Thread(() =>
-        {
-            var pump = new Control();
-            pump.CreateControl();
-            SynchronizationContext.SetSynchronizationContext(new ControlContext(pump));
-            try { press(); } catch (Exception ex) { error = ex; }
-        });
-        t.SetApartmentState(ApartmentState.STA);
-        bool auto = WindowsFormsSynchronizationContext.AutoInstall;
-        WindowsFormsSynchronizationContext.AutoInstall = false;
-        try { t.Start(); t.Join(); }
-        finally { WindowsFormsSynchronizationContext.AutoInstall = auto; }
-        Assert.Null(error);
-    }
-
-    // Posts to the thread that created the control.
-    sealed class ControlContext : SynchronizationContext
-    {
-        readonly Control _c;
-        public ControlContext(Control c) { _c = c; }
-        public override void Post(SendOrPostCallback d, object state) => _c.BeginInvoke(d, state);
-    }
-
     static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
     static async Task Until(Func<bool> done)
@@ -103,7 +75,7 @@ public class ServicesJobsTests
             var button = Ribbon("btnCauHinhAI");
             using (var w = new DialogWatcher(f => { if (f is FormQuanLyApiKey k) Drive(k); return null; }))
             {
-                OnUiThread(button.PerformClick);
+                UiThread.Run(button.PerformClick);
                 Assert.Null(failure);
                 Assert.Contains(w.Messages, m => m.Contains("Đã lưu cấu hình API Key thành công!"));
             }

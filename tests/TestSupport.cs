@@ -100,3 +100,35 @@ sealed class DialogWatcher : IDisposable
 
     public void Dispose() { _stop = true; _thread.Join(); }
 }
+
+/// <summary>For jobs whose forms await: runs the code on a UI thread of its own, as the host's.</summary>
+static class UiThread
+{
+    // Runs a press on its own UI thread whose awaits come back to it, as on the host's UI thread. Mono's own
+    // WindowsFormsSynchronizationContext posts to the process's first UI thread, so it is kept from installing.
+    public static void Run(Action press)
+    {
+        Exception error = null;
+        var t = new Thread(() =>
+        {
+            var pump = new Control();
+            pump.CreateControl();
+            SynchronizationContext.SetSynchronizationContext(new ControlContext(pump));
+            try { press(); } catch (Exception ex) { error = ex; }
+        });
+        t.SetApartmentState(ApartmentState.STA);
+        bool auto = WindowsFormsSynchronizationContext.AutoInstall;
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        try { t.Start(); t.Join(); }
+        finally { WindowsFormsSynchronizationContext.AutoInstall = auto; }
+        Xunit.Assert.Null(error);
+    }
+
+    // Posts to the thread that created the control.
+    sealed class ControlContext : SynchronizationContext
+    {
+        readonly Control _c;
+        public ControlContext(Control c) { _c = c; }
+        public override void Post(SendOrPostCallback d, object state) => _c.BeginInvoke(d, state);
+    }
+}
