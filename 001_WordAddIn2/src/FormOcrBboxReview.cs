@@ -71,6 +71,12 @@ namespace WordAddIn2
         private readonly Dictionary<OcrReviewedQuestion, int[]> _originalAiBoxes = new Dictionary<OcrReviewedQuestion, int[]>();
         private readonly Dictionary<OcrReviewedQuestion, bool> _originalPaddingFlags = new Dictionary<OcrReviewedQuestion, bool>();
 
+        /// <summary>Hình được khoanh lại trên một trang khác trang của câu hỏi: cắt từ trang đã chọn.</summary>
+        private readonly Dictionary<OcrReviewedQuestion, OcrScannedPage> _redrawnOnPage = new Dictionary<OcrReviewedQuestion, OcrScannedPage>();
+
+        private OcrScannedPage FigurePage(OcrScannedPage page, OcrReviewedQuestion q) =>
+            q != null && _redrawnOnPage.TryGetValue(q, out var drawnOn) ? drawnOn : page;
+
         private void SnapshotOriginalBoxes()
         {
             foreach (var page in _pages)
@@ -114,6 +120,7 @@ namespace WordAddIn2
                 q.CroppedPreview = null;
             }
 
+            page = FigurePage(page, q);
             if (q.HasImage && q.ImageBox != null && q.ImageBox.Count == 4 && page?.PageImage != null)
             {
                 q.CroppedPreview = _engine.CropImageByBox(page.PageImage, q.ImageBox, q.AddPaddingOnCrop);
@@ -564,6 +571,7 @@ namespace WordAddIn2
                 // OriginalAiBox.
                 q.ImageBox = new List<int>(entry.OriginalAiBox);
                 q.AddPaddingOnCrop = entry.OriginalAddPadding;
+                _redrawnOnPage.Remove(q);
                 RefreshCroppedPreview(page, q);
                 RebuildFigureList();
             };
@@ -571,7 +579,7 @@ namespace WordAddIn2
             btnRedrawCard.Click += (s, e) =>
             {
                 // If the page is not found in the list, the dialog opens on the first page.
-                int pageIdx = _pages.IndexOf(page);
+                int pageIdx = _pages.IndexOf(FigurePage(page, q));
                 if (pageIdx < 0) pageIdx = 0;
 
                 // The current box is passed in so the redraw dialog opens showing it.
@@ -584,6 +592,7 @@ namespace WordAddIn2
                         q.ImageBox = redrawForm.SelectedBox;
                         // A box drawn by hand is taken as exact, so no padding is added on crop.
                         q.AddPaddingOnCrop = false;
+                        _redrawnOnPage[q] = redrawForm.SelectedPage ?? page;
                         RefreshCroppedPreview(page, q);
                         RebuildFigureList();
                     }
@@ -596,7 +605,7 @@ namespace WordAddIn2
             topBar.Controls.Add(btnResetCard);
             topBar.Controls.Add(btnDeleteCard);
 
-            ExpandedCropCanvas editor = new ExpandedCropCanvas(page.PageImage, q.ImageBox, q.AddPaddingOnCrop)
+            ExpandedCropCanvas editor = new ExpandedCropCanvas(FigurePage(page, q).PageImage, q.ImageBox, q.AddPaddingOnCrop)
             {
                 Location = new Point(10, 44),
                 Width = cardWidth - 22,

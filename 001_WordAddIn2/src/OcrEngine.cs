@@ -939,9 +939,17 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
             public List<GeminiQuestion> Questions { get; set; }
         }
 
-        public System.Threading.Tasks.Task<string> RecognizeGeminiAsync(string filePath, Action<string> onStatus, string endpoint, System.Threading.CancellationToken token)
+        /// <summary>
+        /// Quét một trang (ảnh PNG của trang PDF) và trả về JSON câu hỏi đã chuẩn hóa để OcrTextParser dựng trang.
+        /// Lỗi hoặc hủy thì ném ngoại lệ để luồng gọi đánh dấu trang thất bại.
+        /// </summary>
+        public async System.Threading.Tasks.Task<string> RecognizeGeminiAsync(string filePath, Action<string> onStatus, string endpoint, System.Threading.CancellationToken token)
         {
-            throw new NotImplementedException();
+            // endpoint: GeminiKeyManager chọn Key/Model cho từng lượt gọi song song nên không cần địa chỉ riêng.
+            List<GeminiQuestion> questions = await ScanFileAsync(filePath, token, true, true, onStatus);
+            token.ThrowIfCancellationRequested();
+            if (questions == null) throw new Exception("AI không nhận diện được trang này.");
+            return JsonSerializer.Serialize(new GeminiResponseData { Questions = questions });
         }
     }
 }

@@ -414,6 +414,9 @@ namespace WordAddIn2
                             }
                         }
 
+                        if (isPdf && chkFilterHeaderFooter != null && chkFilterHeaderFooter.Checked)
+                            OcrEngine.WhitenRepeatingHeaderFooterOnPdfPages(filesToScan);
+
                         int totalFiles = filesToScan.Count;
                         List<OcrScannedPage> scannedPages = new List<OcrScannedPage>();
                         // Aliases the list of rendered temp pages only for PDFs, so the cleanup in
@@ -531,6 +534,10 @@ namespace WordAddIn2
 
                                             string processed = isPdf ? ThemePdfPageLabel(recognizedText, pageIdx) : recognizedText;
                                             var parsedOne = OcrTextParser.ParseScannedPage(processed, shouldPreview);
+                                            if (parsedOne != null)
+                                                using (FileStream fs = new FileStream(currentFile, FileMode.Open, FileAccess.Read))
+                                                using (Image pageImg = Image.FromStream(fs))
+                                                    parsedOne.PageImage = new System.Drawing.Bitmap(pageImg);
 
                                             // Each task writes only its own page index, so no lock
                                             // is needed. The results keep the user's order no
@@ -611,6 +618,12 @@ namespace WordAddIn2
             {
                 _ribbon.InsertRichTextWithTables(rng, text);
             }
+
+            // GeminiKeyManager tự xoay vòng Key/Model cho từng lượt gọi song song, nên không có địa chỉ riêng cho từng trang.
+            private string GetNextGeminiEndpoint() => null;
+
+            // Gắn nhãn trang (dòng đầu) vào kết quả nhận diện, OcrTextParser lấy làm tiêu đề trang.
+            private string ThemePdfPageLabel(string recognizedText, int pageIndex) => $"Trang thứ {pageIndex + 1}\n{recognizedText}";
 
             protected override void OnFormClosed(FormClosedEventArgs e)
             {

@@ -33,6 +33,9 @@ namespace WordAddIn2
                 // A Windows Forms message loop needs a single-threaded apartment.
                 uiThread.SetApartmentState(System.Threading.ApartmentState.STA);
                 uiThread.Start();
+                // Chờ form có handle (tối đa 2 giây), để các lần đóng/cập nhật ngay sau đây tới được nó.
+                for (int i = 0; (progressForm == null || !progressForm.IsHandleCreated) && i < 40; i++)
+                    System.Threading.Thread.Sleep(50);
             }
 
             string selText = "";

@@ -1,5 +1,5 @@
 /* Stands in for the kernel32/user32 functions on the jobs' path (LoadLibrary, SetDllDirectory,
-   GetProcAddress, FreeLibrary, SetForegroundWindow), over dlopen/dlsym. Mono maps kernel32.dll and
+   GetProcAddress, FreeLibrary, SetForegroundWindow, EnumWindows), over dlopen/dlsym. Mono maps kernel32.dll and
    user32.dll here through dllmap; Windows path separators become '/'. */
 #include <dlfcn.h>
 #include <stdio.h>
@@ -49,3 +49,5 @@ int SetDllDirectoryW(const unsigned short *dir) { if (dir) narrow(dir, dll_dir, 
 void *GetProcAddress(void *module, const char *name) { return dlsym(module, name); }
 int FreeLibrary(void *module) { return dlclose(module) == 0; }
 int SetForegroundWindow(void *hwnd) { return 1; }
+/* The host has no native top-level windows (its WinForms windows are not Win32 ones): nothing to enumerate. */
+int EnumWindows(void *callback, void *lparam) { return 1; }

@@ -5,12 +5,13 @@
 - /v1beta/models/{model}:generateContent?key=...  stands in for Google's Gemini API. Keys listed in keys.txt
   (beside this file) are accepted, others get Gemini's API_KEY_INVALID error. Images and PDFs sent as inline_data
   are read with tesseract (PDF pages rendered by pdftoppm first) and the text is answered in the JSON shape the
-  caller's prompt asks for; a text-only request gets its own text back.
+  caller's prompt asks for; a drawing (ink away from the words) on a PNG or PDF page is the figure of the question it
+  stands in, its box on Gemini's 0-1000 scale [ymin, xmin, ymax, xmax]. A text-only request gets its own text back.
 - /keypool  stands in for the shared-key pool (actions get_working_keys, get_working_key, report_cooldown,
   report_exhausted), handing out the keys of keys.txt.
 - /update  stands in for the update server: the latest version and where to get it, read from latest-version.txt.
 """
-import base64, datetime, json, os, re, subprocess, sys, tempfile, threading, time
+import base64, datetime, json, os, re, struct, subprocess, sys, tempfile, threading, time, zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
@@ -19,6 +20,8 @@ GEMINI_PATH = re.compile(r"^/v1beta/models/([^/:]+):generateContent$")
 QUESTION = re.compile(r"^(Câu|Bài|Question)\s*\d+", re.I)
 PART = re.compile(r"^(PHẦN\s+[IVX\d]+\b|[IVX]+\.\s)", re.I)
 OPTION = re.compile(r"(?:^|(?<=\s))([A-D])\.", re.M)
+FIGURE = re.compile(r"^\[figure (\d+) (\d+) (\d+) (\d+)\]$")   # a drawing's place among a page's lines
+DARK = bytes(1 if v < 128 else 0 for v in range(256))
 HEADER_FIELDS = [("department", r"^(SỞ|PHÒNG|BỘ)\b"), ("school", r"^TRƯỜNG\b"), ("time", r"THỜI GIAN"),
                  ("title", r"^(ĐỀ|KIỂM TRA|KỲ THI|KÌ THI|KHẢO SÁT)\b"), ("subject", r"^MÔN\b")]
 
@@ -47,10 +50,122 @@ def ocr_pages(data, mime):
             f.write(data)
         images = [src]
         if mime == "application/pdf":
-            subprocess.run(["pdftoppm", "-r", "200", "-png", src, os.path.join(d, "p")], check=True, capture_output=True)
+            subprocess.run(["pdftoppm", "-r", "200", "-gray", src, os.path.join(d, "p")], check=True, capture_output=True)
             images = sorted(os.path.join(d, n) for n in os.listdir(d) if n.startswith("p-"))
-        return [subprocess.run(["tesseract", img, "stdout", "-l", "vie"], check=True, capture_output=True)
-                .stdout.decode("utf-8", "replace") for img in images]
+        return [page_text(img) for img in images]
+
+
+def page_text(img):
+    """The page's lines as tesseract reads them, with a line "[figure ymin xmin ymax xmax]" where a drawing starts
+    (words inside a drawing are its labels, not text)."""
+    tsv = subprocess.run(["tesseract", img, "stdout", "-l", "vie", "tsv"], check=True, capture_output=True).stdout
+    words = [c for c in (r.split("\t") for r in tsv.decode("utf-8", "replace").splitlines()[1:])
+             if len(c) == 12 and c[0] == "5" and c[11].strip()]
+    words = [(int(c[7]), int(c[6]), int(c[7]) + int(c[9]), int(c[6]) + int(c[8]), tuple(c[2:5]), c[11]) for c in words]
+    with open(img, "rb") as f:
+        data = f.read()
+    try:
+        w, h, rows = pgm_rows(data) if data.startswith(b"P5") else png_rows(data)
+        figures = drawings(w, h, rows, words)
+    except (ValueError, struct.error, zlib.error):
+        w, h, figures = 1, 1, []
+    lines, marks = {}, []
+    for top, left, bottom, right, line, text in words:
+        inside = [f for f in figures if f[0] <= (top + bottom) // 2 <= f[2] and f[1] <= (left + right) // 2 <= f[3]]
+        for f in inside:
+            f[:] = [min(f[0], top), min(f[1], left), max(f[2], bottom), max(f[3], right)]
+        if not inside:
+            lines.setdefault(line, [top, []])[1].append(text)
+    for f in sorted(figures):
+        at = next((i for i, (top, _) in enumerate(lines.values()) if top >= f[0]), len(lines))
+        marks.append((at, "[figure %d %d %d %d]" % (f[0] * 1000 // h, f[1] * 1000 // w, -(-f[2] * 1000 // h), -(-f[3] * 1000 // w))))
+    out = [" ".join(t) for _, t in lines.values()]
+    for at, mark in reversed(marks):
+        out.insert(at, mark)
+    return "\n".join(out)
+
+
+def drawings(w, h, rows, words):
+    """Boxes [top, left, bottom, right] (pixels) of the dark ink away from the words, in groups close together, of a
+    drawing's size (a rule or a speck is none)."""
+    cell, masks, ink, boxes = max(4, w // 150), {}, set(), []
+    for top, left, bottom, right, _, _ in words:
+        for y in range(max(0, top - 3), min(h, bottom + 3)):
+            masks.setdefault(y, []).append((max(0, left - 3), right + 3))
+    for y, row in enumerate(rows):
+        dark = bytearray(row.translate(DARK))
+        for a, b in masks.get(y, ()):
+            dark[a:b] = bytes(len(dark[a:b]))
+        i = dark.find(1)
+        while i >= 0:
+            ink.add((y // cell, i // cell))
+            i = dark.find(1, (i // cell + 1) * cell)
+    while ink:
+        todo, cells = [ink.pop()], []
+        while todo:
+            cy, cx = todo.pop()
+            cells.append((cy, cx))
+            for near in [(cy + dy, cx + dx) for dy in range(-2, 3) for dx in range(-2, 3)]:
+                if near in ink:
+                    ink.remove(near)
+                    todo.append(near)
+        ys, xs = [c[0] for c in cells], [c[1] for c in cells]
+        box = [min(ys) * cell, min(xs) * cell, min(h, (max(ys) + 1) * cell), min(w, (max(xs) + 1) * cell)]
+        if box[2] - box[0] >= h * 0.04 and box[3] - box[1] >= w * 0.06:
+            boxes.append(box)
+    return boxes
+
+
+def pgm_rows(data):
+    """Width, height and pixel rows of a binary 8-bit PGM (pdftoppm -gray)."""
+    m = re.match(rb"P5\s+(\d+)\s+(\d+)\s+255\s", data)
+    if not m:
+        raise ValueError("not a PGM read here")
+    w, h = int(m.group(1)), int(m.group(2))
+    return w, h, [data[m.end() + y * w:m.end() + (y + 1) * w] for y in range(h)]
+
+
+def png_rows(data):
+    """Width, height and pixel rows (gray, or the green of colour) of an 8-bit non-interlaced PNG."""
+    if data[:8] != b"\x89PNG\r\n\x1a\n":
+        raise ValueError("not a PNG")
+    pos, idat = 8, []
+    while pos < len(data):
+        n, kind = struct.unpack(">I4s", data[pos:pos + 8])
+        if kind == b"IHDR":
+            w, h, depth, ctype, _, _, interlace = struct.unpack(">IIBBBBB", data[pos + 8:pos + 21])
+        elif kind == b"IDAT":
+            idat.append(data[pos + 8:pos + 8 + n])
+        pos += 12 + n
+    if depth != 8 or interlace or ctype not in (0, 2, 4, 6):
+        raise ValueError("not a PNG read here")
+    bpp = {0: 1, 2: 3, 4: 2, 6: 4}[ctype]
+    n, raw = w * bpp, zlib.decompress(b"".join(idat))
+    low, high = int.from_bytes(b"\x7f" * n, "little"), int.from_bytes(b"\x80" * n, "little")
+    add = lambda a, b: ((a & low) + (b & low)) ^ ((a ^ b) & high)   # bytewise, modulo 256
+    prev, rows = bytes(n), []
+    for y in range(h):
+        f, line = raw[y * (n + 1)], raw[y * (n + 1) + 1:(y + 1) * (n + 1)]
+        if f == 2:   # PNG's row filters: Up, Sub (a running sum, by doubling steps), Average, Paeth
+            line = add(int.from_bytes(line, "little"), int.from_bytes(prev, "little")).to_bytes(n, "little")
+        elif f == 1:
+            cur, step = int.from_bytes(line, "little"), bpp
+            while step < n:
+                cur, step = add(cur, (cur << 8 * step) & (low | high)), step * 2
+            line = cur.to_bytes(n, "little")
+        elif f in (3, 4):
+            line = bytearray(line)
+            for i in range(n):
+                a, b, c = (line[i - bpp] if i >= bpp else 0), prev[i], (prev[i - bpp] if i >= bpp else 0)
+                if f == 3:
+                    line[i] = (line[i] + (a + b) // 2) & 255
+                else:
+                    pa, pb, pc = abs(b - c), abs(a - c), abs(a + b - 2 * c)
+                    line[i] = (line[i] + (a if pa <= pb and pa <= pc else b if pb <= pc else c)) & 255
+            line = bytes(line)
+        prev = line
+        rows.append(line[(1 if bpp >= 3 else 0)::bpp])
+    return w, h, rows
 
 
 def split_options(lines):
@@ -80,6 +195,8 @@ def segment(pages):
                 parts[-1][1].append((page, [line]))
             elif parts[-1][1]:
                 parts[-1][1][-1][1].append(line)
+            elif FIGURE.match(line):   # a drawing before any question belongs to none
+                continue
             elif parts[-1][0] is not None:
                 parts[-1][0] += "\n" + line
             else:
@@ -87,6 +204,12 @@ def segment(pages):
     if not any(qs for _, qs in parts) and header:  # no numbered question: the whole text is one
         parts, header = [[None, [(0, header)]]], []
     return header, [p for p in parts if p[0] is not None or p[1]]
+
+
+def figure_of(lines):
+    """A question's lines without its drawings' marks, and the first drawing's box (None without one)."""
+    boxes = [[int(v) for v in m.groups()] for m in map(FIGURE.match, lines) if m]
+    return [l for l in lines if not FIGURE.match(l)], boxes[0] if boxes else None
 
 
 def answer_json(prompt, pages):
@@ -100,11 +223,14 @@ def answer_json(prompt, pages):
                 head[name] = line
         return {"header": {n: head.get(n, "") for n, _ in HEADER_FIELDS}, "parts": [
             {"partTitle": title or "", "questions": [
-                {"content": stem, "options": opts, "hasImage": False, "imageBox": [0, 0, 0, 0], "pageIndex": page}
-                for page, lines in qs for stem, opts in [split_options(lines)]]} for title, qs in parts]}
+                {"content": stem, "options": opts, "hasImage": box is not None, "imageBox": box or [0, 0, 0, 0],
+                 "pageIndex": page}
+                for page, lines in qs for lines, box in [figure_of(lines)] for stem, opts in [split_options(lines)]]}
+            for title, qs in parts]}
     questions = []
     for title, qs in parts:
         for i, (page, lines) in enumerate(qs or [(0, [])]):
+            lines, box = figure_of(lines)
             stem, opts = split_options(lines)
             if i == 0 and title:
                 stem = (title + "\n" + stem).strip()
@@ -112,8 +238,8 @@ def answer_json(prompt, pages):
                 questions.append({"type": "trac_nghiem" if opts else "tu_luan", "content": stem, "options": opts,
                                   "answer": "", "explanation": ""})
             else:
-                questions.append({"text": "\n".join([stem] + opts), "hasImage": False, "imageBox": [0, 0, 0, 0],
-                                  "explanation": ""})
+                questions.append({"text": "\n".join([stem] + opts), "hasImage": box is not None,
+                                  "imageBox": box or [0, 0, 0, 0], "explanation": ""})
     return {"headerText": "\n".join(header), "questions": questions}
 
 
