@@ -495,7 +495,8 @@ namespace WordAddIn2
             // Display rendered page label and question hint, e.g.
             // "Hình #3  •  Trang 1  •  Tam giác ABC có đường cao..."
             // giúp giáo viên biết ảnh đang chỉnh thuộc trang nào.
-            string pageLabel = string.IsNullOrEmpty(page.PageTitle) ? "Trang" : page.PageTitle;
+            OcrScannedPage figurePage = FigurePage(page, q);
+            string pageLabel = string.IsNullOrEmpty(figurePage.PageTitle) ? "Trang" : figurePage.PageTitle;
             string questionHint = ExtractShortQuestionHint(q);
             Label lblTitleText = new Label
             {
@@ -578,8 +579,9 @@ namespace WordAddIn2
 
             btnRedrawCard.Click += (s, e) =>
             {
-                // If the page is not found in the list, the dialog opens on the first page.
-                int pageIdx = _pages.IndexOf(FigurePage(page, q));
+                // The dialog opens on the page the figure is cropped from, or on the first page
+                // if that page is not in the list.
+                int pageIdx = _pages.IndexOf(figurePage);
                 if (pageIdx < 0) pageIdx = 0;
 
                 // The current box is passed in so the redraw dialog opens showing it.
@@ -592,6 +594,8 @@ namespace WordAddIn2
                         q.ImageBox = redrawForm.SelectedBox;
                         // A box drawn by hand is taken as exact, so no padding is added on crop.
                         q.AddPaddingOnCrop = false;
+                        // The box belongs to the page chosen in the dialog, which may not be the
+                        // question's page: the figure is cropped from that page from now on.
                         _redrawnOnPage[q] = redrawForm.SelectedPage ?? page;
                         RefreshCroppedPreview(page, q);
                         RebuildFigureList();
@@ -605,7 +609,7 @@ namespace WordAddIn2
             topBar.Controls.Add(btnResetCard);
             topBar.Controls.Add(btnDeleteCard);
 
-            ExpandedCropCanvas editor = new ExpandedCropCanvas(FigurePage(page, q).PageImage, q.ImageBox, q.AddPaddingOnCrop)
+            ExpandedCropCanvas editor = new ExpandedCropCanvas(figurePage.PageImage, q.ImageBox, q.AddPaddingOnCrop)
             {
                 Location = new Point(10, 44),
                 Width = cardWidth - 22,

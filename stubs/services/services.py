@@ -11,7 +11,7 @@
   report_exhausted), handing out the keys of keys.txt.
 - /update  stands in for the update server: the latest version and where to get it, read from latest-version.txt.
 """
-import base64, datetime, json, os, re, struct, subprocess, sys, tempfile, threading, time, zlib
+import base64, datetime, json, os, re, subprocess, sys, tempfile, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
@@ -65,9 +65,12 @@ def page_text(img):
     with open(img, "rb") as f:
         data = f.read()
     try:
-        w, h, rows = pgm_rows(data) if data.startswith(b"P5") else png_rows(data)
+        if not data.startswith(b"P5"):   # a PNG, made 8-bit gray by netpbm
+            pnm = subprocess.run(["pngtopnm", img], check=True, capture_output=True).stdout
+            data = subprocess.run(["ppmtopgm"], input=pnm, check=True, capture_output=True).stdout
+        w, h, rows = pgm_rows(data)
         figures = drawings(w, h, rows, words)
-    except (ValueError, struct.error, zlib.error):
+    except (ValueError, subprocess.CalledProcessError):
         w, h, figures = 1, 1, []
     lines, marks = {}, []
     for top, left, bottom, right, line, text in words:
@@ -117,55 +120,12 @@ def drawings(w, h, rows, words):
 
 
 def pgm_rows(data):
-    """Width, height and pixel rows of a binary 8-bit PGM (pdftoppm -gray)."""
+    """Width, height and pixel rows of a binary 8-bit PGM (pdftoppm -gray, or ppmtopgm)."""
     m = re.match(rb"P5\s+(\d+)\s+(\d+)\s+255\s", data)
     if not m:
         raise ValueError("not a PGM read here")
     w, h = int(m.group(1)), int(m.group(2))
     return w, h, [data[m.end() + y * w:m.end() + (y + 1) * w] for y in range(h)]
-
-
-def png_rows(data):
-    """Width, height and pixel rows (gray, or the green of colour) of an 8-bit non-interlaced PNG."""
-    if data[:8] != b"\x89PNG\r\n\x1a\n":
-        raise ValueError("not a PNG")
-    pos, idat = 8, []
-    while pos < len(data):
-        n, kind = struct.unpack(">I4s", data[pos:pos + 8])
-        if kind == b"IHDR":
-            w, h, depth, ctype, _, _, interlace = struct.unpack(">IIBBBBB", data[pos + 8:pos + 21])
-        elif kind == b"IDAT":
-            idat.append(data[pos + 8:pos + 8 + n])
-        pos += 12 + n
-    if depth != 8 or interlace or ctype not in (0, 2, 4, 6):
-        raise ValueError("not a PNG read here")
-    bpp = {0: 1, 2: 3, 4: 2, 6: 4}[ctype]
-    n, raw = w * bpp, zlib.decompress(b"".join(idat))
-    low, high = int.from_bytes(b"\x7f" * n, "little"), int.from_bytes(b"\x80" * n, "little")
-    add = lambda a, b: ((a & low) + (b & low)) ^ ((a ^ b) & high)   # bytewise, modulo 256
-    prev, rows = bytes(n), []
-    for y in range(h):
-        f, line = raw[y * (n + 1)], raw[y * (n + 1) + 1:(y + 1) * (n + 1)]
-        if f == 2:   # PNG's row filters: Up, Sub (a running sum, by doubling steps), Average, Paeth
-            line = add(int.from_bytes(line, "little"), int.from_bytes(prev, "little")).to_bytes(n, "little")
-        elif f == 1:
-            cur, step = int.from_bytes(line, "little"), bpp
-            while step < n:
-                cur, step = add(cur, (cur << 8 * step) & (low | high)), step * 2
-            line = cur.to_bytes(n, "little")
-        elif f in (3, 4):
-            line = bytearray(line)
-            for i in range(n):
-                a, b, c = (line[i - bpp] if i >= bpp else 0), prev[i], (prev[i - bpp] if i >= bpp else 0)
-                if f == 3:
-                    line[i] = (line[i] + (a + b) // 2) & 255
-                else:
-                    pa, pb, pc = abs(b - c), abs(a - c), abs(a + b - 2 * c)
-                    line[i] = (line[i] + (a if pa <= pb and pa <= pc else b if pb <= pc else c)) & 255
-            line = bytes(line)
-        prev = line
-        rows.append(line[(1 if bpp >= 3 else 0)::bpp])
-    return w, h, rows
 
 
 def split_options(lines):
