@@ -20,6 +20,7 @@ GEMINI_PATH = re.compile(r"^/v1beta/models/([^/:]+):generateContent$")
 QUESTION = re.compile(r"^(Câu|Bài|Question)\s*\d+", re.I)
 PART = re.compile(r"^(PHẦN\s+[IVX\d]+\b|[IVX]+\.\s)", re.I)
 OPTION = re.compile(r"(?:^|(?<=\s))([A-D])\.", re.M)
+SOLUTION = re.compile(r"^Lời giải\s*:?\s*", re.I)
 FIGURE = re.compile(r"^\[figure (\d+) (\d+) (\d+) (\d+)\]$")   # a drawing's place among a page's lines
 DARK = bytes(1 if v < 128 else 0 for v in range(256))
 HEADER_FIELDS = [("department", r"^(SỞ|PHÒNG|BỘ)\b"), ("school", r"^TRƯỜNG\b"), ("time", r"THỜI GIAN"),
@@ -172,8 +173,15 @@ def figure_of(lines):
     return [l for l in lines if not FIGURE.match(l)], boxes[0] if boxes else None
 
 
+def solution_of(lines):
+    """A question's lines before the worked solution printed under it ("Lời giải: ..."), and that solution."""
+    at = next((i for i, l in enumerate(lines) if SOLUTION.match(l)), len(lines))
+    return lines[:at], " ".join([SOLUTION.sub("", l) for l in lines[at:at + 1]] + lines[at + 1:])
+
+
 def answer_json(prompt, pages):
-    """The reply text in the shape the prompt asks for: GenExam header/parts, Chuyển dạng or OCR/solve questions."""
+    """The reply text in the shape the prompt asks for: GenExam header/parts, Chuyển dạng (the types and counts asked)
+    or OCR/solve questions; where the prompt asks for an explanation, it is the solution printed under the question."""
     header, parts = segment(pages)
     if '"partTitle"' in prompt:
         head = {}
@@ -191,15 +199,20 @@ def answer_json(prompt, pages):
     for title, qs in parts:
         for i, (page, lines) in enumerate(qs or [(0, [])]):
             lines, box = figure_of(lines)
+            lines, solution = solution_of(lines) if '"explanation"' in prompt else (lines, "")
             stem, opts = split_options(lines)
             if i == 0 and title:
                 stem = (title + "\n" + stem).strip()
-            if '"content"' in prompt:
-                questions.append({"type": "trac_nghiem" if opts else "tu_luan", "content": stem, "options": opts,
-                                  "answer": "", "explanation": ""})
+            if '"content"' in prompt:   # a new question, without the number of the one it comes from
+                questions.append({"content": re.sub(r"^(Câu|Bài)\s*\d+\s*[.:]?\s*", "", stem), "options": opts, "answer": "",
+                                  "explanation": solution})
             else:
                 questions.append({"text": "\n".join([stem] + opts), "hasImage": box is not None,
-                                  "imageBox": box or [0, 0, 0, 0], "explanation": ""})
+                                  "imageBox": box or [0, 0, 0, 0], "explanation": solution})
+    if '"content"' in prompt and questions:   # Chuyển dạng: each type asked, as many as asked, from the questions in turn
+        asked = [t for n, t in re.findall(r"Sinh đúng (\d+) câu.*?type: '(\w+)'", prompt) for _ in range(int(n))]
+        questions = [dict(questions[k % len(questions)], type=t, **({} if t == "trac_nghiem" else {"options": []}))
+                     for k, t in enumerate(asked)]
     return {"headerText": "\n".join(header), "questions": questions}
 
 
