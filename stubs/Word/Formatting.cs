@@ -298,7 +298,7 @@ namespace WordStandIn
         {
             long emu = (long)Math.Round(pt * 12700);
             var ext = X.Descendants(wp + "extent").FirstOrDefault();
-            if (ext == null) throw Arg.Later("resizing a VML picture");
+            if (ext == null) throw Arg.Unsupported("resizing a VML picture");
             ext.SetAttributeValue(dim, emu);
             foreach (var e in X.Descendants(a + "ext").Where(e => e.Attribute(dim) != null)) e.SetAttributeValue(dim, emu);
             at.S.Touch();

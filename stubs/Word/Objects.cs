@@ -17,7 +17,7 @@ namespace WordStandIn
     {
         public static bool Has(object o) => o != null && !(o is System.Reflection.Missing);
         public static T Get<T>(object o, T dflt) => Has(o) ? (T)(typeof(T).IsEnum ? Enum.ToObject(typeof(T), Convert.ToInt32(o)) : Convert.ChangeType(o, typeof(T))) : dflt;
-        public static Exception Later(string what) => new NotImplementedException("Word stand-in: " + what + " is not implemented yet");
+        public static Exception Unsupported(string what) => new NotSupportedException("Word stand-in: " + what + " is beyond what the add-in uses");
     }
 
     /// <summary>Word's Application: create one, then open or add documents through Documents.</summary>
@@ -413,7 +413,7 @@ namespace WordStandIn
         public dynamic get_Information(WdInformation Type)
         {
             if (Type == WdInformation.wdWithInTable) return s < S.Length && Chars[s].T != null && (s == e || Chars[Math.Max(s, e - 1)].T != null);
-            throw Arg.Later("Range.Information[" + Type + "]");
+            throw Arg.Unsupported("Range.Information[" + Type + "]");
         }
 
         public Range FormattedText
@@ -516,7 +516,7 @@ namespace WordStandIn
         {
             var t = XML.TrimStart();
             if (t.Contains("<pkg:package") || t.Contains(Ns.Pkg.NamespaceName)) { InsertPackage(Package.FromFlatOpc(XML)); return; }
-            throw Arg.Later("InsertXML with a document other than Flat OPC");
+            throw Arg.Unsupported("InsertXML with a document other than Flat OPC");
         }
 
         /// <summary>Puts the body of another package here (its last paragraph joins the text after the range).</summary>
@@ -650,7 +650,7 @@ namespace WordStandIn
             get => Get("pgSz", "w", 0) == 11906 / 20f ? WdPaperSize.wdPaperA4 : (WdPaperSize)41;   // 41: wdPaperCustom
             set
             {
-                if (value != WdPaperSize.wdPaperA4) throw Arg.Later("PaperSize " + value);
+                if (value != WdPaperSize.wdPaperA4) throw Arg.Unsupported("PaperSize " + value);
                 Set("pgSz", "w", 11906); Set("pgSz", "h", 16838);
             }
         }
@@ -699,7 +699,7 @@ namespace WordStandIn
         {
             var at = (RangeImpl)Range;
             var type = Arg.Get(Type, (WdFieldType)(-1));
-            string code = type == WdFieldType.wdFieldPage ? "PAGE" : type == WdFieldType.wdFieldNumPages ? "NUMPAGES" : type == (WdFieldType)(-1) ? "" : throw Arg.Later("field type " + type);
+            string code = type == WdFieldType.wdFieldPage ? "PAGE" : type == WdFieldType.wdFieldNumPages ? "NUMPAGES" : type == (WdFieldType)(-1) ? "" : throw Arg.Unsupported("field type " + type);
             code = (code + " " + Arg.Get(Text, "")).Trim();
             var l = at.S.MakeChars("\u0013 " + code + " \u0014" + "1" + "\u0015", at.s, at.e);
             int state = 0;

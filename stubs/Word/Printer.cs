@@ -22,7 +22,7 @@ namespace WordStandIn
 
         public static void PrintOut(DocumentImpl doc, object outputFileName, object printToFile)
         {
-            if (doc.App.ActivePrinter != Name) throw Arg.Later("printing on \"" + doc.App.ActivePrinter + "\"");
+            if (doc.App.ActivePrinter != Name) throw Arg.Unsupported("printing on \"" + doc.App.ActivePrinter + "\"");
             if (!Arg.Get(printToFile, false) || !Arg.Has(outputFileName) || string.IsNullOrEmpty((string)outputFileName))
                 throw new COMException("Microsoft Print to PDF: no output file name was given.", unchecked((int)0x800A1066));
             Write(Path.GetFullPath((string)outputFileName), doc);

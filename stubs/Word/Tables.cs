@@ -78,7 +78,7 @@ namespace WordStandIn
             if (at.s < at.e) S.Replace(at.s, at.e, null);
             int p = Math.Min(at.s, S.Length - 1);
             if (p > 0 && !S.Chars[p - 1].IsMark) p = S.Replace(p, p, S.MakeChars("\r", p, p)) + 1;
-            if (S.Chars[p].T != null) throw Arg.Later("a table inside a table");
+            if (S.Chars[p].T != null) throw Arg.Unsupported("a table inside a table");
             var mark = S.Chars[S.MarkAt(p)];
             var t = NewTable(S.Doc, NumColumns);
             var l = new List<Ch>();
