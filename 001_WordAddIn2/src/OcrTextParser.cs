@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Text.Json;
 
 namespace WordAddIn2
@@ -23,18 +22,7 @@ namespace WordAddIn2
             }
 
             var data = json.Length > 0 ? JsonSerializer.Deserialize<OcrEngine.GeminiResponseData>(json) : null;
-            var page = new OcrScannedPage { PageTitle = title };
-            foreach (var q in data?.Questions ?? new List<OcrEngine.GeminiQuestion>())
-            {
-                page.Questions.Add(new OcrReviewedQuestion
-                {
-                    Text = q.Text ?? "",
-                    HasImage = q.HasImage,
-                    ImageBox = (q.ImageBox != null && q.ImageBox.Count == 4) ? new List<int>(q.ImageBox) : null,
-                    AddPaddingOnCrop = true,
-                    IsImageOnly = false
-                });
-            }
+            var page = Ribbon1.FormOcrPanel.BuildScannedPage(title, null, data?.Questions);
             return page.Questions.Count > 0 || keepForPreview ? page : null;
         }
     }

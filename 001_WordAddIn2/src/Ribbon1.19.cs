@@ -122,7 +122,7 @@ namespace WordAddIn2
             }
 
             // Xây dựng đối tượng OcrScannedPage từ danh sách câu hỏi OCR trả về
-            private OcrScannedPage BuildScannedPage(string title, Image pageImage, List<OcrEngine.GeminiQuestion> questions)
+            internal static OcrScannedPage BuildScannedPage(string title, Image pageImage, List<OcrEngine.GeminiQuestion> questions)
             {
                 var p = new OcrScannedPage
                 {

@@ -382,7 +382,7 @@ namespace WordAddIn2
                                     {
                                         Bitmap bmpCopy = null;
                                         if (item.OriginalImage != null) lock (item.OriginalImage) bmpCopy = new Bitmap(item.OriginalImage);
-                                        orderedResults[pageIdx] = this.BuildScannedPage($"Ảnh thứ {(pageIdx + 1)} (Lỗi AI - chưa có text)", bmpCopy, new List<OcrEngine.GeminiQuestion>());
+                                        orderedResults[pageIdx] = BuildScannedPage($"Ảnh thứ {(pageIdx + 1)} (Lỗi AI - chưa có text)", bmpCopy, new List<OcrEngine.GeminiQuestion>());
                                     }
                                     this.SetSlotCompleted(localSlot, pageIdx, false, "Không nhận diện được");
                                 }
@@ -391,7 +391,7 @@ namespace WordAddIn2
                                     if (questions.Count > 0) batchSucceededFlags[localSlot] = true;
                                     Bitmap bmpCopy = null;
                                     if (item.OriginalImage != null) lock (item.OriginalImage) bmpCopy = new Bitmap(item.OriginalImage);
-                                    orderedResults[pageIdx] = this.BuildScannedPage($"Ảnh thứ {(pageIdx + 1)}", bmpCopy, questions);
+                                    orderedResults[pageIdx] = BuildScannedPage($"Ảnh thứ {(pageIdx + 1)}", bmpCopy, questions);
                                     this.SetSlotCompleted(localSlot, pageIdx, true, $"Xong ({questions.Count} mục)");
                                 }
                                 else
