@@ -12,6 +12,7 @@ using Microsoft.Office.Tools.Ribbon;
 using Microsoft.Win32;
 using WordAddIn2;
 using Xunit;
+using static Lookups;
 using Word = Microsoft.Office.Interop.Word;
 
 // "Giải Đề Pro", "Chuyển Dạng Bài" and "Tạo Đề Tương Tự": each form's own code, behind its gate, against the Gemini
@@ -34,7 +35,6 @@ public class AiExamJobsTests
         return bmp;
     }
 
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
     static void SetField(object o, string name, object value) => o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
     static object Call(object o, string name, params object[] args) =>
         o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, args);
@@ -104,15 +104,6 @@ public class AiExamJobsTests
         doc.SaveAs2(path);
         return doc.Application.Documents.Open(path);
     }
-
-    static Word.Range At(Word.Document doc, string text)
-    {
-        int i = doc.Content.Text.IndexOf(text);
-        Assert.True(i >= 0, text);
-        return doc.Range(i, i + text.Length);
-    }
-
-    static object Ask(string text) => new { contents = new[] { new { parts = new object[] { new { text } } } } };
 
     [Fact]
     public void GiaiDeProWritesEachQuestionAndItsSolution() => WithSharedKeysOnly(() =>

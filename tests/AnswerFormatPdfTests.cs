@@ -11,6 +11,7 @@ using Microsoft.Win32;
 using WordAddIn2;
 using WordHost;
 using Xunit;
+using static Lookups;
 using Word = Microsoft.Office.Interop.Word;
 
 // "Tạo Đáp Án TN", "Auto Format Word" and "Chuyển File sang PDF", run on a document the host opened.
@@ -21,13 +22,6 @@ public class AnswerFormatPdfTests
 
     static void Set(object o, string field, Action<Control> set) =>
         set((Control)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o));
-
-    static Word.Range At(Word.Document doc, string text)
-    {
-        int i = doc.Content.Text.IndexOf(text);
-        Assert.True(i >= 0, text);
-        return doc.Range(i, i + text.Length);
-    }
 
     static string Cell(Word.Table t, int r, int c) => t.Cell(r, c).Range.Text.TrimEnd('\r', '\a');
 

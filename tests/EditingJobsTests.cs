@@ -2,6 +2,7 @@ using System.Linq;
 using System.Reflection;
 using WordAddIn2;
 using Xunit;
+using static Lookups;
 using Word = Microsoft.Office.Interop.Word;
 
 // The exam-editing jobs of group 2 ("Chuẩn hóa Câu Bài", "Xuống Dòng Đáp Án", "Xóa Dòng Trắng", "Chia cột Đáp Án TN",
@@ -16,14 +17,6 @@ public class EditingJobsTests
 
     static object Call(Ribbon1 r, string name, params object[] args) =>
         typeof(Ribbon1).GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Invoke(r, args);
-
-    /// <summary>The range of the first occurrence of text (the story holds no table before it).</summary>
-    static Word.Range At(Word.Document doc, string text)
-    {
-        int i = doc.Content.Text.IndexOf(text);
-        Assert.True(i >= 0, text);
-        return doc.Range(i, i + text.Length);
-    }
 
     [Fact]
     public void ChuanHoaCauBaiNamesPartsAndQuestionsRelabelsOptionsAndRepairsBold()

@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using WordAddIn2;
 using Xunit;
+using static Lookups;
 using Word = Microsoft.Office.Interop.Word;
 
 // "Latex -> Equation", "Chuẩn hoá ChatGPT/Gemini" and "MathType -> Equation", each run as its handler runs it after the
@@ -16,13 +17,6 @@ public class LatexEquationTests
 
     static object Call(Ribbon1 r, string name, params object[] args) =>
         typeof(Ribbon1).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(r, args);
-
-    static Word.Range At(Word.Document doc, string text)
-    {
-        int i = doc.Content.Text.IndexOf(text);
-        Assert.True(i >= 0, text);
-        return doc.Range(i, i + text.Length);
-    }
 
     /// <summary>The equations of the saved document, as OMML.</summary>
     static XElement[] SavedEquations(Word.Document doc)

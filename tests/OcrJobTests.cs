@@ -15,6 +15,7 @@ using Microsoft.Win32;
 using WordAddIn2;
 using WordHost;
 using Xunit;
+using static Lookups;
 using Word = Microsoft.Office.Interop.Word;
 
 // "Chuyển PDF/ảnh-->Word": pages made by the test, scanned by the panel's own code through the Gemini stand-in
@@ -38,9 +39,6 @@ public class OcrJobTests
         }
         return bmp;
     }
-
-    static T Field<T>(object o, string name) =>
-        (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
     /// <summary>The saved document's paragraphs, a picture shown as "[hình]", and its media parts.</summary>
     static (string[] paras, int media) Saved(Word.Document doc)

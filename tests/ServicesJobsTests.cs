@@ -10,6 +10,7 @@ using Microsoft.Office.Tools.Ribbon;
 using Microsoft.Win32;
 using WordAddIn2;
 using Xunit;
+using static Lookups;
 
 // "Cấu Hình AI", "Cập Nhật Online" and GeminiKeyManager against the web-services stand-in (stubs/services).
 public class ServicesJobsTests
@@ -18,7 +19,6 @@ public class ServicesJobsTests
     static readonly string ServicesDir = Path.Combine(Repo.Root, "stubs", "services");
     static string PoolKey => File.ReadLines(Path.Combine(ServicesDir, "keys.txt")).First(l => l.Trim().Length > 0 && !l.StartsWith("#")).Trim();
     static string WrongKey() => "AIzaWrongKey-" + Guid.NewGuid().ToString("N");
-    static object Ask(string text) => new { contents = new[] { new { parts = new object[] { new { text } } } } };
 
     // Sets the given values under Ribbon1.REG_PATH (null deletes), runs the body, then puts the touched values back.
     static async Task WithValues(Func<Task> body, params (string name, object value)[] values)
@@ -41,8 +41,6 @@ public class ServicesJobsTests
         return WordHost.AddInHost.Load(null).Ribbons.SelectMany(r => r.Tabs).SelectMany(t => t.Groups)
             .SelectMany(g => g.Items).OfType<RibbonButton>().Single(b => b.Name == name);
     }
-
-    static T Field<T>(object o, string name) => (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
 
     static async Task Until(Func<bool> done)
     {

@@ -10,19 +10,13 @@ using System.Xml.Linq;
 using WordAddIn2;
 using WordHost;
 using Xunit;
+using static Lookups;
 using Word = Microsoft.Office.Interop.Word;
 
 // "Trộn Đề Thi TN": the exam shuffled into versions by ExamOpenXmlMixer, with the combined key built through Word.
 public class ShuffleExamTests
 {
     static readonly XNamespace W = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-
-    static Word.Range At(Word.Document doc, string text)
-    {
-        int i = doc.Content.Text.IndexOf(text);
-        Assert.True(i >= 0, text);
-        return doc.Range(i, i + text.Length);
-    }
 
     /// <summary>The .docx bytes of a document typed into Word (paragraphs split at '\r'), after edit.</summary>
     static byte[] Docx(string text, Action<Word.Document> edit = null)

@@ -8,11 +8,12 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Windows.Forms;
+using Word = Microsoft.Office.Interop.Word;
 
 // The add-in keeps its host objects in statics (Globals, Ribbon1.Instance), as under Word: one host at a time.
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
-// Shared test helpers: the repository's paths, the web-services stand-in, and a watcher that answers dialogs.
+// Shared test helpers: the repository's paths, the web-services stand-in, a watcher that answers dialogs, and small lookups.
 static class Repo
 {
     public static string Root => Path.GetDirectoryName(Dir());
@@ -131,4 +132,23 @@ static class UiThread
         public ControlContext(Control c) { _c = c; }
         public override void Post(SendOrPostCallback d, object state) => _c.BeginInvoke(d, state);
     }
+}
+
+/// <summary>Small lookups the test classes share (imported with "using static Lookups").</summary>
+static class Lookups
+{
+    /// <summary>The range of the first occurrence of text in the document.</summary>
+    public static Word.Range At(Word.Document doc, string text)
+    {
+        int i = doc.Content.Text.IndexOf(text);
+        Xunit.Assert.True(i >= 0, text);
+        return doc.Range(i, i + text.Length);
+    }
+
+    /// <summary>A private instance field (a form's control, say).</summary>
+    public static T Field<T>(object o, string name) =>
+        (T)o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(o);
+
+    /// <summary>A Gemini request with one text part.</summary>
+    public static object Ask(string text) => new { contents = new[] { new { parts = new object[] { new { text } } } } };
 }
