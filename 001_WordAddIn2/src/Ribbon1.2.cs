@@ -309,7 +309,7 @@ namespace WordAddIn2
         /// Returns the index of the "}" that closes the "{" at openBraceIndex, scanning only below
         /// limit.
         /// </summary>
-        private static int FindMatchingCloseBrace(string s, int openBraceIndex, int limit)
+        internal static int FindMatchingCloseBrace(string s, int openBraceIndex, int limit)
         {
             int depth = 0;
             for (int i = openBraceIndex; i < limit; i++)
