@@ -11,6 +11,7 @@ using OpenMcdf;
 using WordAddIn2;
 using WordAddIn2.FastMathType;
 using Xunit;
+using static Lookups;
 using Word = Microsoft.Office.Interop.Word;
 
 // "Latex -> Mathtype" (standard and fast), "Mathtype -> Latex" and "Equation -> MathType", run as their handlers run
@@ -190,6 +191,27 @@ public class LatexMathTypeTests
             finally { busy.SetValue(null, 0); }
             Assert.Equal("Tính $x+1$ nhé\r", doc.Content.Text);
         }
+    }
+
+    [Fact]
+    public void ModeDialogKeepsAndSavesTheStandardChoice()
+    {
+        With("Ask", true, () =>
+        {
+            using (var dlg = new FormChonCheDoChuyenLatex())
+            using (new DialogWatcher(f =>
+            {
+                Field<System.Windows.Forms.RadioButton>(f, "rbStandard").PerformClick();
+                Field<System.Windows.Forms.CheckBox>(f, "chkRemember").Checked = true;
+                Field<System.Windows.Forms.Button>(f, "btnStart").PerformClick();
+                return null;
+            }))
+            {
+                Assert.Equal(System.Windows.Forms.DialogResult.OK, dlg.ShowDialog());
+                Assert.False(dlg.IsFastMode);
+            }
+            Assert.Equal("Standard", FormChonCheDoChuyenLatex.GetSavedMode());
+        });
     }
 
     [Fact]

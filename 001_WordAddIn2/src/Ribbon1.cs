@@ -164,7 +164,7 @@ namespace WordAddIn2
             };
             lblFastDesc.Click += (s, e) => { rbFast.Checked = true; };
             cardFast.Click += (s, e) => { rbFast.Checked = true; };
-            rbFast.CheckedChanged += (s, e) => { cardFast.Invalidate(); };
+            rbFast.CheckedChanged += (s, e) => { if (rbFast.Checked) rbStandard.Checked = false; cardFast.Invalidate(); };
             cardFast.Controls.Add(rbFast);
             cardFast.Controls.Add(lblFastDesc);
             this.Controls.Add(cardFast);
@@ -205,7 +205,7 @@ namespace WordAddIn2
             };
             lblStdDesc.Click += (s, e) => { rbStandard.Checked = true; };
             cardStandard.Click += (s, e) => { rbStandard.Checked = true; };
-            rbStandard.CheckedChanged += (s, e) => { cardStandard.Invalidate(); };
+            rbStandard.CheckedChanged += (s, e) => { if (rbStandard.Checked) rbFast.Checked = false; cardStandard.Invalidate(); };
             cardStandard.Controls.Add(rbStandard);
             cardStandard.Controls.Add(lblStdDesc);
             this.Controls.Add(cardStandard);
