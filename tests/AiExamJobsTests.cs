@@ -142,7 +142,9 @@ public class AiExamJobsTests
     [Fact]
     public void TaoDeTuongTuWritesTheNewExamFromTheButton() => WithSharedKeysOnly(() =>
     {
-        var host = AddInStartTests.StartOn("");
+        const string mine = "Câu 2. Một câu khác có sẵn.";
+        var host = AddInStartTests.StartOn(mine);
+        host.Application.ActiveDocument.Range(mine.Length, mine.Length).Select();
         var button = host.Ribbons[0].Tabs[0].Groups.SelectMany(g => g.Items).OfType<RibbonButton>().Single(b => b.Name == "btnTaoDeTuongTuPro");
         var messages = RunForm<FormTaoDePro>(() =>
         {
@@ -160,9 +162,11 @@ public class AiExamJobsTests
         }, "btnStart");
         Assert.Contains(messages, m => m.Contains("Tạo đề tương tự thành công!"));
         var doc = Saved(host.Application.ActiveDocument);
-        Assert.Equal("SỞ GIÁO DỤC VÀ ĐÀO TẠO\rTRƯỜNG THPT AN BÌNH\rĐỀ KIỂM TRA GIỮA KỲ I\rMÔN: TOÁN 10\rTHỜI GIAN: 45 PHÚT\r\r" +
+        Assert.Equal(mine + "\rSỞ GIÁO DỤC VÀ ĐÀO TẠO\rTRƯỜNG THPT AN BÌNH\rĐỀ KIỂM TRA GIỮA KỲ I\rMÔN: TOÁN 10\rTHỜI GIAN: 45 PHÚT\r\r" +
                      "PHẦN I. TRẮC NGHIỆM\rCâu 1: Tính tổng của 12 và 30.\rA.40\rB.42\rC.44\rD.46\r\r" +
                      "PHẦN II. TỰ LUẬN\rCâu 1: Tìm x biết x + 5 = 9.\r\u0001\r\r", doc.Content.Text);
+        var first = doc.Paragraphs[1].Range;
+        Assert.Equal((mine + "\r", Word.WdParagraphAlignment.wdAlignParagraphLeft, 0), (first.Text, first.ParagraphFormat.Alignment, first.Font.Bold));
         using (var z = ZipFile.OpenRead(doc.FullName))
         using (var s = z.Entries.Single(en => en.FullName.StartsWith("word/media/")).Open())
         using (var img = new Bitmap(s))

@@ -407,7 +407,7 @@ QUY TẮC TOÁN HỌC VÀ LATEX (LUẬT THÉP):
         }
 
         /// <summary>
-        /// Writes after the selection: the header lines bold and centred, then each part's title
+        /// Writes on a new paragraph after the selection: the header lines bold and centred, then each part's title
         /// and its questions numbered from 1, each with its figure and options, then converts the
         /// formulas of everything inserted.
         /// </summary>
@@ -425,6 +425,8 @@ QUY TẮC TOÁN HỌC VÀ LATEX (LUẬT THÉP):
                 workRange.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
                 int insertionStart = workRange.Start;
                 int beforeInsertLength = Math.Max(0, doc.Content.End - insertionStart);
+                workRange.InsertAfter("\r\n");
+                workRange.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
 
                 var h = exam.Header;
                 var headLines = new[] { h?.Department, h?.School, h?.Title, h?.Subject, h?.Time }.Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
