@@ -87,6 +87,42 @@ public class ServicesJobsTests
     }
 
     [Fact]
+    public async Task AKeyAddedWhileAllAreRecheckedLeavesTheCheckToFinish()
+    {
+        string[] keys = File.ReadLines(Path.Combine(ServicesDir, "keys.txt")).Where(l => l.Trim().Length > 0 && !l.StartsWith("#")).Take(3).ToArray();
+        List<ApiKeyEntry> entries = null;
+        bool checkAllDone = false;
+        Exception failure = null;
+        async void Drive(FormQuanLyApiKey form)
+        {
+            try
+            {
+                var checkAll = Field<Button>(form, "btnCheckAll");
+                var add = Field<Button>(form, "btnAddAndCheck");
+                checkAll.PerformClick();
+                Field<TextBox>(form, "txtInputKeys").Text = keys[2];
+                add.PerformClick();
+                for (int i = 0; i < 300 && !(checkAll.Enabled && add.Enabled); i++) await Task.Delay(100);
+                checkAllDone = checkAll.Enabled;
+                entries = Field<List<ApiKeyEntry>>(form, "_keyEntries").ToList();
+            }
+            catch (Exception ex) { failure = ex; }
+            form.Close();
+        }
+
+        await WithValues(async () =>
+        {
+            var button = Ribbon("btnCauHinhAI");
+            using (new DialogWatcher(f => { if (f is FormQuanLyApiKey k) Drive(k); return null; }))
+                UiThread.Run(button.PerformClick);
+            Assert.Null(failure);
+            Assert.True(checkAllDone);
+            Assert.Equal(keys, entries.Select(e => e.Key));
+            Assert.All(entries, e => Assert.StartsWith("[Sẵn sàng]", e.Status));
+        }, ("AI_ApiKey", keys[0] + "," + keys[1]));
+    }
+
+    [Fact]
     public async Task UpdateCheckReportsANewerVersionAndTheLatest()
     {
         Services.Ensure();
@@ -145,6 +181,16 @@ public class ServicesJobsTests
         Assert.Equal("Câu hỏi", await GeminiKeyManager.CallGeminiRawAsync(Ask("Câu hỏi"), m => { lock (log) log.Add(m); }));
         Assert.Contains(log, m => m.Contains("API Key cá nhân không hợp lệ"));
     }, ("AI_ApiKey", WrongKey()));
+
+    [Fact]
+    public Task ConcurrentBatchCallsShareTheOnlyPersonalKeyWithoutSharedAllowance() => WithValues(async () =>
+    {
+        // The first call leaves the key's next slot 5s ahead, so the first batch call holds the key while it waits.
+        Assert.Equal("Xin chào", await GeminiKeyManager.CallGeminiRawAsync(Ask("Xin chào")));
+        var first = GeminiKeyManager.CallGeminiParallelBatchAsync(Ask("Câu 1"));
+        var second = GeminiKeyManager.CallGeminiParallelBatchAsync(Ask("Câu 2"));
+        Assert.Equal(new[] { "Câu 1", "Câu 2" }, await Task.WhenAll(first, second));
+    }, ("AI_ApiKey", PoolKey), ("SharedKeyDate", DateTime.Now.ToString("yyyyMMdd")), ("SharedKeyCount", 10));
 
     [Fact]
     public Task ABadRequestEndsTheCallWithItsMessage() => WithValues(async () =>

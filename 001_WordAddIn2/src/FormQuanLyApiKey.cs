@@ -599,7 +599,8 @@ namespace WordAddIn2
                 e.Status = "[Đang kiểm tra...]";
             RefreshListView();
 
-            foreach (var e in _keyEntries)
+            // A copy is walked, because keys can be added or deleted while a test is awaited.
+            foreach (var e in _keyEntries.ToList())
             {
                 await TestSingleKeyAsync(e);
             }

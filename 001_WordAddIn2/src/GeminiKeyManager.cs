@@ -160,7 +160,7 @@ namespace WordAddIn2
         /// a model is given. The slot is reserved under the lock, so concurrent callers queue
         /// behind each other.
         /// </summary>
-        public static async Task ApplyPacingAsync(string key, string model = "", Action<string> onLog = null)
+        public static async Task ApplyPacingAsync(string key, string model = "", Action<string> onLog = null, CancellationToken cancellationToken = default)
         {
             if (string.IsNullOrEmpty(key)) return;
             string uniqueId = string.IsNullOrEmpty(model) ? key : key + "::" + model;
@@ -196,7 +196,7 @@ namespace WordAddIn2
             if (waitMs > 100)
             {
                 onLog?.Invoke($"Đang điều tiết nhịp an toàn ({waitMs / 1000.0:F1}s) để tránh lỗi 429...");
-                await Task.Delay(waitMs);
+                await Task.Delay(waitMs, cancellationToken);
             }
         }
 
@@ -435,7 +435,7 @@ namespace WordAddIn2
         {
             // Pacing uses the same "key::model" id as the cooldown map, so each pair is paced on
             // its own.
-            await ApplyPacingAsync(key, model, onLog);
+            await ApplyPacingAsync(key, model, onLog, cancellationToken);
             string url = (Environment.GetEnvironmentVariable("WORDADDIN2_GEMINI_URL") ?? "https://generativelanguage.googleapis.com") + "/v1beta/models/" + model + ":generateContent?key=" + key;
             HttpResponseMessage response = null;
             string resStr = null;
@@ -784,6 +784,14 @@ namespace WordAddIn2
                             }
                         }
                     }
+                }
+
+                // When every untried personal key is busy and no shared key was taken, one is
+                // used anyway, as with shared keys above.
+                if (selectedKey == null && personalSpans.Count > 0)
+                {
+                    selectedKey = personalSpans[Math.Abs(Interlocked.Increment(ref _rrIndex)) % personalSpans.Count];
+                    _inUseKeys[selectedKey] = true;
                 }
 
                 // An attempt that found no key is used up on a pool refill. Twelve empty rounds
