@@ -377,9 +377,13 @@ namespace WordAddIn2
                     if (img != null)
                     {
                         // Copies the clipboard image into a new Bitmap, so the stored image does
-                        // not depend on the clipboard object.
+                        // not depend on the clipboard object, which is then released with the
+                        // image it replaces.
+                        Image previous = _pastedImage;
                         _pastedImage = new Bitmap(img);
                         picPreview.Image = _pastedImage;
+                        img.Dispose();
+                        previous?.Dispose();
                         // Clearing the path marks the pasted image as the current source.
                         _loadedFilePath = null;
                         lblPasteHint.Visible = false;
@@ -406,6 +410,7 @@ namespace WordAddIn2
                 {
                     try
                     {
+                        Image previous = _pastedImage;
                         _loadedFilePath = ofd.FileName;
                         // The extension is lowercased, so ".PDF" and ".pdf" take the same branch.
                         // Every other extension goes to image decoding, and any decoding failure
@@ -456,8 +461,10 @@ namespace WordAddIn2
                             }
                             Log("Đã tải tệp ảnh thành công!");
                         }
-                        // The hint is hidden only after a successful load.
+                        // The hint is hidden and the replaced image released only after a
+                        // successful load.
                         lblPasteHint.Visible = false;
+                        previous?.Dispose();
                     }
                     catch (Exception ex)
                     {

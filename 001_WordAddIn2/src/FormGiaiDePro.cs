@@ -153,8 +153,10 @@ namespace WordAddIn2
             {
                 if (Clipboard.ContainsImage())
                 {
+                    Image previous = _pastedImage;
                     _pastedImage = Clipboard.GetImage();
                     picPreview.Image = _pastedImage;
+                    previous?.Dispose();
                     _loadedFilePath = null;
                     lblPasteHint.Visible = false;
                     Log("Đã dán ảnh từ Clipboard. Sẵn sàng giải!");
@@ -168,7 +170,7 @@ namespace WordAddIn2
 
         private void BtnBrowse_Click(object sender, EventArgs e)
         {
-            OpenFileDialog ofd = new OpenFileDialog();
+            using OpenFileDialog ofd = new OpenFileDialog();
             ofd.Filter = "Files (*.pdf;*.png;*.jpg;*.jpeg)|*.pdf;*.png;*.jpg;*.jpeg";
             ofd.Title = "Chọn ảnh hoặc file PDF đề bài";
 
@@ -176,6 +178,7 @@ namespace WordAddIn2
             {
                 try
                 {
+                    Image previous = _pastedImage;
                     _loadedFilePath = ofd.FileName;
                     
                     if (Path.GetExtension(ofd.FileName).ToLower() == ".pdf")
@@ -205,6 +208,7 @@ namespace WordAddIn2
                         Log("Đã tải ảnh thành công. Sẵn sàng giải!");
                     }
                     lblPasteHint.Visible = false;
+                    previous?.Dispose();
                 }
                 catch (Exception ex)
                 {
