@@ -148,12 +148,16 @@ public class OcrJobTests
         const string header = "TRƯỜNG THPT AN PHÚ - ĐỀ KIỂM TRA";
         string pdf = Pdf(Path.Combine(Repo.TempDir(), "đề.pdf"), Page(header, new[] { Q1 }, true), Page(header, new[] { Q2 }, false));
         var titles = new List<string>();
+        var thumbs = new List<Size>();
         WithFreePagesUsed(null, host =>
         {
             RunPanel(host, p => Field<Button>(p, "btnSelectFile").PerformClick(), f =>
             {
                 if (f is Ribbon1.FormPdfPageSelector)
+                {
+                    thumbs.AddRange(All(f).OfType<PictureBox>().Select(pb => pb.Image?.Size ?? Size.Empty));
                     foreach (string press in new[] { "Chọn tất cả", "Bắt đầu quét" }) All(f).OfType<Button>().Single(x => x.Text == press).PerformClick();
+                }
                 else if (f.Text == "Chọn ảnh đề thi hoặc file PDF")   // the file dialog: its file name box, then Open
                 {
                     All(f).OfType<ComboBox>().Single(c => c.Text == "").Text = pdf;
@@ -165,6 +169,7 @@ public class OcrJobTests
             Assert.Equal(new[] { Q1, "[hình]", Q2 }, paras);
             Assert.Equal(1, media);
             Assert.Equal(new[] { "Trang thứ 1", "Trang thứ 2" }, titles);
+            Assert.Equal(new[] { new Size(150, 200), new Size(150, 200) }, thumbs);   // each page drawn at the thumbnail's size
         });
     }
 
@@ -222,6 +227,10 @@ public class OcrJobTests
         Assert.Equal("SỞ GD&ĐT AN GIANG", withHeader[0].Text);
         Assert.Matches(@"^Câu 2: \$\\begin\{cases\} ?x=1 *\\\\ *y=2 ?\\end\{cases\}\$$", withHeader[1].Text);
         Assert.Equal(new[] { 100, 200, 300, 400 }, withHeader[1].ImageBox);
+
+        // The answers' line breaks, escaped as the prompt asks, become one paragraph break each.
+        var answers = await Reply("[{\"text\": \"Câu 3: Chọn đáp án đúng.\\\\nA. 1\\\\nB. 2\"}]");
+        Assert.Equal("Câu 3: Chọn đáp án đúng.\r\nA. 1\r\nB. 2", Assert.Single(answers).Text);
 
         var empty = await Assert.ThrowsAnyAsync<Exception>(() => Reply("{\"questions\": []}"));
         Assert.Contains("AI trả về danh sách câu hỏi rỗng.", empty.Message);

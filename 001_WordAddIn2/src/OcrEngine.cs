@@ -422,7 +422,7 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
                     // always precedes the questions.
                     if (!string.IsNullOrEmpty(responseData.HeaderText))
                     {
-                        string hText = responseData.HeaderText.Replace("\\n", "\r\n").Replace("\n", "\r\n");
+                        string hText = responseData.HeaderText.Replace("\\n", "\n").Replace("\n", "\r\n");
                         hText = hText.Replace("@@@@", "\\\\").Replace("@@", "\\");
                         hText = StripRepeatedHeaderFooterLines(hText);
                         hText = LatexNormalizer.NormalizeDocumentText(hText);
@@ -449,7 +449,7 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
                                 // Dollars are paired left to right, so ${...}$ from the solve
                                 // prompt is covered, but an odd number of $ shifts every later
                                 // pairing.
-                                q.Text = q.Text.Replace("\\n", "\r\n").Replace("\n", "\r\n");
+                                q.Text = q.Text.Replace("\\n", "\n").Replace("\n", "\r\n");
 
                                 // BỘ LỌC BẢO VỆ FORMULA: GỠ BỎ DẤU XUỐNG DÒNG RỜI RẠC BÊN TRONG KÝ HIỆU $...$
                                 // NGĂN CHẶN HOÀN TOÀN LỖI NHẢY SỐ HÀNG NGANG TRONG TABLE MATHTYPE
@@ -484,7 +484,7 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
                                 // ÁP DỤNG LỚP ÁO GIÁP CHO LỜI GIẢI (EXPLANATION) TƯƠNG TỰ NHƯ VĂN BẢN CÂU HỎI
                                 if (!string.IsNullOrEmpty(q.Explanation))
                                 {
-                                    q.Explanation = q.Explanation.Replace("\\n", "\r\n").Replace("\n", "\r\n");
+                                    q.Explanation = q.Explanation.Replace("\\n", "\n").Replace("\n", "\r\n");
                                     q.Explanation = System.Text.RegularExpressions.Regex.Replace(q.Explanation, @"\$([\s\S]*?)\$", match => match.Value.Replace("\r\n", " "));
                                     q.Explanation = q.Explanation.Replace("−", "-").Replace("–", "-").Replace("—", "-");
                                     q.Explanation = System.Text.RegularExpressions.Regex.Replace(q.Explanation, @"_\s+", "_");

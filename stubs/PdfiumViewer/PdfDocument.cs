@@ -28,11 +28,21 @@ namespace PdfiumViewer
         }
 
         /// <summary>Renders the zero-based page at the given resolution.</summary>
-        public Image Render(int page, float dpiX, float dpiY, bool forPrinting)
+        public Image Render(int page, float dpiX, float dpiY, bool forPrinting) => RenderPng(page, $"-rx {(int)dpiX} -ry {(int)dpiY}");
+
+        /// <summary>Renders the zero-based page stretched to width x height pixels, tagged with the given resolution.</summary>
+        public Image Render(int page, int width, int height, float dpiX, float dpiY, bool forPrinting)
+        {
+            var bmp = (Bitmap)RenderPng(page, $"-scale-to-x {width} -scale-to-y {height}");
+            bmp.SetResolution(dpiX, dpiY);
+            return bmp;
+        }
+
+        private Image RenderPng(int page, string size)
         {
             string prefix = Path.Combine(Path.GetTempPath(), "pdfpage_" + Guid.NewGuid().ToString("N"));
             int n = page + 1;
-            Run("pdftoppm", $"-f {n} -l {n} -singlefile -png -rx {(int)dpiX} -ry {(int)dpiY} {Quote(_path)} {Quote(prefix)}");
+            Run("pdftoppm", $"-f {n} -l {n} -singlefile -png {size} {Quote(_path)} {Quote(prefix)}");
             string png = prefix + ".png";
             try
             {
