@@ -686,10 +686,12 @@ namespace WordAddIn2
 
                     RebuildFigureList();
 
-                    if (flowFigures.Controls.Count > 0)
+                    // The cards follow the figure order, so the new figure's card sits at its index.
+                    int newCardIdx = CollectOrderedFigures().FindIndex(f => f.Question == newFigure);
+                    if (newCardIdx >= 0)
                     {
                         flowFigures.ScrollControlIntoView(
-                            flowFigures.Controls[flowFigures.Controls.Count - 1]
+                            flowFigures.Controls[newCardIdx]
                         );
                     }
                 }

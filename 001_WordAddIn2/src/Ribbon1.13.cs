@@ -401,17 +401,19 @@ namespace WordAddIn2
         {
             if (rng == null || string.IsNullOrEmpty(text)) return;
             Word.Document doc = rng.Document;
+            // Text before lastIndex is already in the document, so a failure inserts only the rest.
+            int lastIndex = 0;
             try
             {
                 text = LatexNormalizer.NormalizeDocumentText(text);
                 if (Regex.Match(text, @"(?is)<table.*?>.*?</table>").Success)
                 {
-                    int lastIndex = 0;
                     foreach (Match tableMatch in Regex.Matches(text, @"(?is)<table.*?>.*?</table>"))
                     {
                         string before = text.Substring(lastIndex, tableMatch.Index - lastIndex);
                         if (!string.IsNullOrWhiteSpace(before))
                             InsertPlainOrMarkdownBlock(rng, before);
+                        lastIndex = tableMatch.Index;
 
                         string tblHtml = EscapeMathAnglesInHtmlTable(LatexNormalizer.NormalizeHtmlTables(tableMatch.Value));
                         // Any attributes on the model's <table> tag are replaced, so every HTML
@@ -453,12 +455,12 @@ namespace WordAddIn2
             }
             catch
             {
-                // On any failure the whole text is inserted raw, so the answer is never lost, only
-                // left unformatted.
+                // On any failure the text not yet inserted goes in raw, so the answer is never lost,
+                // only left unformatted.
                 try
                 {
                     rng.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
-                    rng.InsertAfter(text.TrimEnd('\r', '\n') + "\r\n");
+                    rng.InsertAfter(text.Substring(lastIndex).TrimEnd('\r', '\n') + "\r\n");
                     rng.Collapse(Word.WdCollapseDirection.wdCollapseEnd);
                 }
                 catch { }
@@ -767,8 +769,10 @@ namespace WordAddIn2
                 }
             }
 
-            FormOcrPanel f = new FormOcrPanel(this);
-            f.ShowDialog();
+            using (FormOcrPanel f = new FormOcrPanel(this))
+            {
+                f.ShowDialog();
+            }
         }
 
 

@@ -771,6 +771,13 @@ namespace WordAddIn2
                 // Layout is suspended so the strip lays out once after all pills are added, not
                 // once per pill.
                 flowPageMap.SuspendLayout();
+                // The previous run's pills are disposed with the font each one owns.
+                foreach (var oldPill in _pageMapPills)
+                {
+                    System.Drawing.Font pillFont = oldPill.Font;
+                    oldPill.Dispose();
+                    pillFont.Dispose();
+                }
                 flowPageMap.Controls.Clear();
                 _pageMapPills.Clear();
 

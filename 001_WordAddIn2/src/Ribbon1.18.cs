@@ -691,11 +691,13 @@ namespace WordAddIn2
                 {
                     if (Clipboard.ContainsImage())
                     {
-                        Image img = Clipboard.GetImage();
-                        if (img != null)
+                        using (Image img = Clipboard.GetImage())
                         {
-                            AddPastedImage(new Bitmap(img));
-                            lblStatus.Text = "Đã dán 1 ảnh từ Clipboard.";
+                            if (img != null)
+                            {
+                                AddPastedImage(new Bitmap(img));
+                                lblStatus.Text = "Đã dán 1 ảnh từ Clipboard.";
+                            }
                         }
                     }
                     else if (Clipboard.ContainsFileDropList())
@@ -832,22 +834,26 @@ namespace WordAddIn2
                 // Click đúp vào ảnh để xem trước ảnh mỏ to
                 pb.DoubleClick += (s, e) =>
                 {
-                    Form prevForm = new Form
+                    using (Form prevForm = new Form
                     {
                         Text = $"Xem trước Ảnh #{itemIndex}",
                         Size = new Size(800, 700),
                         StartPosition = FormStartPosition.CenterParent,
                         MinimizeBox = false,
                         MaximizeBox = true
-                    };
-                    PictureBox largePb = new PictureBox
+                    })
                     {
-                        Dock = DockStyle.Fill,
-                        SizeMode = PictureBoxSizeMode.Zoom,
-                        Image = item.OriginalImage
-                    };
-                    prevForm.Controls.Add(largePb);
-                    prevForm.ShowDialog(this);
+                        // The picture shows the item's own image, which stays with the item when
+                        // the preview is disposed.
+                        PictureBox largePb = new PictureBox
+                        {
+                            Dock = DockStyle.Fill,
+                            SizeMode = PictureBoxSizeMode.Zoom,
+                            Image = item.OriginalImage
+                        };
+                        prevForm.Controls.Add(largePb);
+                        prevForm.ShowDialog(this);
+                    }
                 };
 
                 // Sự kiện nhấp đổi lựa chọn của Checkbox

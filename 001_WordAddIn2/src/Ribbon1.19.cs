@@ -194,6 +194,8 @@ namespace WordAddIn2
                 // The previous value is saved so the finally block can restore it. Reading or
                 // setting it over COM may throw, which is why both steps sit in a try.
                 try { wasScreenUpdating = wordApp.ScreenUpdating; wordApp.ScreenUpdating = false; } catch { }
+                // Figures whose picture could not be saved or placed are counted for the final message.
+                int failedFigures = 0;
 
                 try
                 {
@@ -260,7 +262,7 @@ namespace WordAddIn2
                                             rng.Collapse(WdCollapseDirection.wdCollapseEnd);
                                             rng.ParagraphFormat.Alignment = WdParagraphAlignment.wdAlignParagraphLeft;
                                         }
-                                        catch {}
+                                        catch { failedFigures++; }
                                         finally
                                         {
                                             try { File.Delete(tmp); } catch { }
@@ -313,6 +315,10 @@ namespace WordAddIn2
                 if (autoConvertToMathType && mathOk == false)
                 {
                     successMsg += "\n\n(Lưu ý: Máy chưa cài MathType nên công thức đã được tự động chuyển sang Word Equation chuẩn mực)";
+                }
+                if (failedFigures > 0)
+                {
+                    successMsg += string.Format("\n\n(Lưu ý: {0} hình vẽ gặp lỗi khi chèn vào Word, hãy kiểm tra lại.)", failedFigures);
                 }
 
                 string trialNote = "";
