@@ -96,6 +96,8 @@ public class ShuffleExamTests
         {
             List<XElement> body = Paragraphs(Path.Combine(dir, $"Kiểm tra - Ma de {maDe}.docx"));
             List<string> ps = body.Select(Text).ToList();
+            // The marked short answer is left out of the printed question.
+            Assert.Contains("Câu 4. Tính 2 + 2. Đáp số: ", ps);
             var keyP1 = new List<(int, string)>();
             string keyP2 = null;
             foreach (var q in source)

@@ -508,7 +508,7 @@ namespace WordAddIn2
                 exam.SectPr = body.Elements(w + "sectPr").LastOrDefault();
                 var children = body.Elements().Where(e => e.Name != w + "sectPr").ToList();
 
-                Regex partRegex = new Regex(@"^\W*(?:PHẦN|PHAN|PART)\s+([IVXLCDM\d]+)[\s.:)-]*(.*)$", RegexOptions.IgnoreCase);
+                Regex partRegex = new Regex(@"^\W*(?:PHẦN|PHAN|PART)\s+([IVXLCDM\d]+)\b[\s.:)-]*(.*)$", RegexOptions.IgnoreCase);
                 // \W* skips leading bullets or symbols, and 0* lets "Câu 05:" match. The captured
                 // number is not used; OriginalNumber comes from a running counter.
                 Regex questionRegex = new Regex(@"^\W*(?:#\s*|\[#\]\s*|<#câu>\s*)?(?:Câu|CAU|câu|Cau|Question|QUESTION|Bài|BAI|bài|C)\s*0*(\d+)[\s.:)-]*", RegexOptions.IgnoreCase);
@@ -872,9 +872,10 @@ namespace WordAddIn2
                                     }
                                     if (q.Type == "short_answer")
                                     {
-                                        // The marks that identified the short answer would show it
-                                        // to students, so highlight, underline and red are
-                                        // stripped from the copied intro.
+                                        // The marked runs hold the short answer, so they are left
+                                        // out of the copied intro, and any highlight, underline
+                                        // and red left are stripped too.
+                                        cloned.Descendants(w + "r").Where(IsElementMarkedAsCorrect).ToList().Remove();
                                         RemoveHighlightAndRedColor(cloned);
                                     }
                                     body.Add(cloned);
@@ -1315,11 +1316,11 @@ namespace WordAddIn2
                     ctPara.Range.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
                     ctPara.Range.InsertParagraphAfter();
 
-                    // Every part is passed startQ 1, so question numbers in this document restart
-                    // at 1 for each part.
+                    // Each part starts after the earlier parts' questions, as the versions number
+                    // them.
                     if (key.KeyP1.Count > 0) DrawMasterTableWord(doc, "Phần I", key.KeyP1, 1);
-                    if (key.KeyP2.Count > 0) DrawMasterTableWord(doc, "Phần II", key.KeyP2, 1);
-                    if (key.KeyP3.Count > 0) DrawMasterTableWord(doc, "Phần III", key.KeyP3, 1);
+                    if (key.KeyP2.Count > 0) DrawMasterTableWord(doc, "Phần II", key.KeyP2, key.KeyP1.Count + 1);
+                    if (key.KeyP3.Count > 0) DrawMasterTableWord(doc, "Phần III", key.KeyP3, key.KeyP1.Count + key.KeyP2.Count + 1);
 
                     doc.Content.InsertParagraphAfter();
                 }
