@@ -42,21 +42,10 @@ public class ShuffleExamTests
     static bool Marked(XElement e) => e.Descendants(W + "highlight").Any() || e.Descendants(W + "u").Any() ||
         e.Descendants(W + "color").Any(c => (string)c.Attribute(W + "val") == "FF0000");
 
-    [Fact]
-    public void TronDeWritesTheVersionsAndTheCombinedKeyThenShowsTheFolder()
+    /// <summary>Presses "Trộn Đề Thi TN" with 2 versions titled "Kiểm tra" into dir; the messages shown.</summary>
+    static List<string> TronDe(LoadedAddIn host, string dir)
     {
-        var host = AddInStartTests.StartOn("Trường THPT A\rPhần I. Trắc nghiệm\rCâu 1. Tính 5 + 7\rA. 12\rB. 13\rC. 14\rD. 15\r" +
-            "Câu 2. Thủ đô của Việt Nam\rA. Huế\rB. Hà Nội\rC. Đà Nẵng\rD. Vinh\rPhần II. Đúng sai\rCâu 3. Xét hàm số y = x\r" +
-            "a) đồng biến\rb) nghịch biến\rc) qua gốc\rd) là hằng\rPhần III. Trả lời ngắn\rCâu 4. Tính 2 + 2. Đáp số: 4");
-        Word.Document doc = host.Application.ActiveDocument;
-        At(doc, "12").HighlightColorIndex = Word.WdColorIndex.wdYellow;
-        At(doc, "B. Hà Nội").Font.Color = Word.WdColor.wdColorRed;
-        At(doc, "đồng biến").HighlightColorIndex = Word.WdColorIndex.wdYellow;
-        At(doc, "qua gốc").Font.Underline = Word.WdUnderline.wdUnderlineSingle;
-        doc.Range(At(doc, "số: 4").End - 1, At(doc, "số: 4").End).HighlightColorIndex = Word.WdColorIndex.wdYellow;
-
-        string dir = Repo.TempDir(), log = Path.Combine(dir, "explorer.log");
-        string path = Environment.GetEnvironmentVariable("PATH");
+        string log = Path.Combine(dir, "explorer.log"), path = Environment.GetEnvironmentVariable("PATH");
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo.Root, "stubs", "explorer") + ":" + path);
         Environment.SetEnvironmentVariable("EXPLORER_STANDIN_LOG", log);
         var answers = new DialogWatcher(f =>
@@ -81,8 +70,26 @@ public class ShuffleExamTests
             Environment.SetEnvironmentVariable("PATH", path);
             Environment.SetEnvironmentVariable("EXPLORER_STANDIN_LOG", null);
         }
-        Assert.Contains(answers.Messages, m => m.StartsWith("Thành công") && m.Contains("Phần I: 2 câu") && m.Contains("Phần III: 1 câu"));
-        Assert.Equal(dir, File.ReadAllText(log).Trim());
+        return answers.Messages;
+    }
+
+    [Fact]
+    public void TronDeWritesTheVersionsAndTheCombinedKeyThenShowsTheFolder()
+    {
+        var host = AddInStartTests.StartOn("Trường THPT A\rPhần I. Trắc nghiệm\rCâu 1. Tính 5 + 7\rA. 12\rB. 13\rC. 14\rD. 15\r" +
+            "Câu 2. Thủ đô của Việt Nam\rA. Huế\rB. Hà Nội\rC. Đà Nẵng\rD. Vinh\rPhần II. Đúng sai\rCâu 3. Xét hàm số y = x\r" +
+            "a) đồng biến\rb) nghịch biến\rc) qua gốc\rd) là hằng\rPhần III. Trả lời ngắn\rCâu 4. Tính 2 + 2. Đáp số: 4");
+        Word.Document doc = host.Application.ActiveDocument;
+        At(doc, "12").HighlightColorIndex = Word.WdColorIndex.wdYellow;
+        At(doc, "B. Hà Nội").Font.Color = Word.WdColor.wdColorRed;
+        At(doc, "đồng biến").HighlightColorIndex = Word.WdColorIndex.wdYellow;
+        At(doc, "qua gốc").Font.Underline = Word.WdUnderline.wdUnderlineSingle;
+        doc.Range(At(doc, "số: 4").End - 1, At(doc, "số: 4").End).HighlightColorIndex = Word.WdColorIndex.wdYellow;
+
+        string dir = Repo.TempDir();
+        List<string> messages = TronDe(host, dir);
+        Assert.Contains(messages, m => m.StartsWith("Thành công") && m.Contains("Phần I: 2 câu") && m.Contains("Phần III: 1 câu"));
+        Assert.Equal(dir, File.ReadAllText(Path.Combine(dir, "explorer.log")).Trim());
         Assert.True(doc.Saved);
 
         var source = new Dictionary<string, string[]>
@@ -119,6 +126,33 @@ public class ShuffleExamTests
             Assert.Equal(keyP2, key[c2 + 1]);
             Assert.Equal("4", key[c3 + 1]);
         }
+    }
+
+    [Fact]
+    public void TronDeOnADocumentNeverSavedLeavesItWithoutAFile()
+    {
+        var host = AddInHost.Load(null);
+        Word.Document doc = host.Application.ActiveDocument;
+        doc.Content.Text = "Câu 1. Tính 1 + 1\rA. 2\rB. 3";
+        string dir = Repo.TempDir();
+        Assert.Contains(TronDe(host, dir), m => m.StartsWith("Thành công"));
+        Assert.True(File.Exists(Path.Combine(dir, "Kiểm tra - Ma de 102.docx")));
+        Assert.Equal("", doc.Path);
+        Assert.Equal(1, host.Application.Documents.Count);
+    }
+
+    [Fact]
+    public void WordEngineFindsTheMarkedOptionsAfterLettersEndingWordsInTheStem()
+    {
+        var host = AddInStartTests.StartOn("Phần I. Trắc nghiệm\rCâu 1. Cho tam giác ABC. Chọn đúng\rA. x\rB. y\rC. z\rD. t\r" +
+            "Phần II. Đúng sai\rCâu 2. Cho hàm số bậc ba.\ra) p\rb) q\rc) r\rd) s");
+        Word.Document doc = host.Application.ActiveDocument;
+        At(doc, "C. z").HighlightColorIndex = Word.WdColorIndex.wdYellow;
+        At(doc, "a) p").Font.Color = Word.WdColor.wdColorRed;
+        var data = (Ribbon1.ExamData)typeof(Ribbon1).GetMethod("ParseExamDocument_EngineRAM", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(host.Ribbons[0], new object[] { doc });
+        Assert.Equal("C", data.Part1.Single().CorrectAnswer);
+        Assert.Equal("Đ|S|S|S", data.Part2.Single().CorrectAnswer);
     }
 
     [Fact]

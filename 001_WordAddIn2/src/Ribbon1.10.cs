@@ -18,7 +18,7 @@ namespace WordAddIn2
 
         private void TronDeThi()
         {
-            FormTronDe frm = new FormTronDe();
+            using FormTronDe frm = new FormTronDe();
             if (frm.ShowDialog() != DialogResult.OK) return;
 
             Document doc = Globals.ThisAddIn.Application.ActiveDocument;
@@ -37,9 +37,9 @@ namespace WordAddIn2
                 {
                     if (!doc.Saved)
                     {
-                        // A failed save is ignored, so the bytes read can be older than what is on
-                        // screen.
-                        try { doc.Save(); } catch { } // Ensure latest changes are saved to file
+                        // A failed save stops the mix with its error, so no exam is made from bytes
+                        // older than what is on screen.
+                        doc.Save(); // Ensure latest changes are saved to file
                     }
                     // Word keeps the open document's file open, so the read must allow shared
                     // read/write access or it fails.
@@ -52,8 +52,13 @@ namespace WordAddIn2
                 }
                 else
                 {
-                    // Document is unsaved, save to a temp file and read it back
-                    doc.SaveAs2(currentDocumentPath, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    // Document is unsaved, save a copy of its content to a temp file and read it
+                    // back. SaveAs2 on doc itself would rename the open document to the temp file
+                    // and keep that file locked; the closed copy leaves both free.
+                    Document copy = Globals.ThisAddIn.Application.Documents.Add();
+                    copy.Content.FormattedText = doc.Content.FormattedText;
+                    copy.SaveAs2(currentDocumentPath, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+                    copy.Close(WdSaveOptions.wdDoNotSaveChanges);
                     currentDocumentBytes = File.ReadAllBytes(currentDocumentPath);
                     try { File.Delete(currentDocumentPath); } catch { }
                 }
@@ -187,9 +192,10 @@ namespace WordAddIn2
                     // Execute narrows f.Parent to the match.
                     Find f = qRng.Duplicate.Find;
                     f.ClearFormatting();
-                    // The wildcard matches the letter followed by '.', ':' or ')', e.g. "B." or
-                    // "B)". Only the first such match inside the question is checked.
-                    f.Text = opt + @"[\.:)]";
+                    // The wildcard matches the letter at the start of a word followed by '.', ':'
+                    // or ')', e.g. "B." or "B)" but not the "C." of "ABC.". Only the first such
+                    // match inside the question is checked.
+                    f.Text = "<" + opt + @"[\.:)]";
                     f.MatchWildcards = true;
 
                     if (f.Execute())
@@ -222,7 +228,8 @@ namespace WordAddIn2
                 {
                     Find f = qRng.Duplicate.Find;
                     f.ClearFormatting();
-                    f.Text = opts[i] + @"[\.:)]";
+                    // As in Part I, the letter must start a word, so "ba." in the stem is skipped.
+                    f.Text = "<" + opts[i] + @"[\.:)]";
                     f.MatchWildcards = true;
 
                     if (f.Execute())

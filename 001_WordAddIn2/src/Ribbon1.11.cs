@@ -22,8 +22,8 @@ namespace WordAddIn2
             int maDe = 100 + seed;
             // One generator serves every part in order, so the draws for later parts depend on how
             // many were used before them. The clock millisecond makes two runs with the same seed
-            // differ.
-            Random rnd = new Random(seed * DateTime.Now.Millisecond);
+            // differ, and adding it below seed * 1000 keeps the seeds of different codes apart.
+            Random rnd = new Random(seed * 1000 + DateTime.Now.Millisecond);
 
             SetupPageStandard(doc);
             CreateExamHeader(doc, tieuDe, "TOÁN", thoiGian, maDe);
@@ -204,7 +204,7 @@ namespace WordAddIn2
             if (srcData.Part2.Count > 0)
             {
                 InsertPartHeader(doc, "Phần II. (4,0 điểm) Câu hỏi trắc nghiệm đúng sai.");
-                InsertTextLine(doc, $"Thí sinh trả lời từ câu 1 đến câu {srcData.Part2.Count}. Trong mỗi ý a), b), c), d) ở mỗi câu thí sinh chọn đúng hoặc sai.", false, true);
+                InsertTextLine(doc, $"Thí sinh trả lời từ câu {srcData.Part1.Count + 1} đến câu {srcData.Part1.Count + srcData.Part2.Count}. Trong mỗi ý a), b), c), d) ở mỗi câu thí sinh chọn đúng hoặc sai.", false, true);
 
                 List<QuestionBlock> p2Shuffled = new List<QuestionBlock>(srcData.Part2);
                 if (kieuTron == 1 || kieuTron == 2) Shuffle(p2Shuffled, rnd);
@@ -377,8 +377,9 @@ namespace WordAddIn2
             string safeName = string.Join("_", tieuDe.Split(Path.GetInvalidFileNameChars()));
             string savePath = Path.Combine(thuMucLuu, $"{safeName} - Ma de {maDe}.docx");
 
-            doc.SaveAs2(savePath);
-            doc.Close(Word.WdSaveOptions.wdDoNotSaveChanges);
+            // The new document is closed even when the save fails, so it does not stay open in Word.
+            try { doc.SaveAs2(savePath); }
+            finally { doc.Close(Word.WdSaveOptions.wdDoNotSaveChanges); }
 
             return new ExamKeyData { MaDe = maDe, KeyP1 = keyP1, KeyP2 = keyP2, KeyP3 = keyP3 };
         }
