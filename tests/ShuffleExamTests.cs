@@ -169,4 +169,26 @@ public class ShuffleExamTests
         Assert.Equal(new[] { "A. ", "B. ", "C. ", "D. " }, opts.Take(4).Select(c => c.Substring(0, 3)));
         Assert.Equal(new[] { "ba", "bốn", "hai", "một", "ý hai", "ý một" }, opts.Select(c => c.Substring(3)).OrderBy(c => c, StringComparer.Ordinal));
     }
+
+    // The Word-built engine's pieces: the key page after a version, and the new label on a copied question.
+    static void Invoke(LoadedAddIn host, string name, params object[] args) =>
+        typeof(Ribbon1).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host.Ribbons[0], args);
+
+    [Fact]
+    public void TheKeyPageStartsANewPageWithItsCodeLineAboveTheHeading()
+    {
+        var host = AddInStartTests.StartOn("Câu 1. Tính");
+        Word.Document doc = host.Application.ActiveDocument;
+        Invoke(host, "CreateAnswerKeyLikeImage", doc, 101, new List<string> { "A" }, new List<string>(), new List<string>());
+        Assert.Contains("\fMã đề 101\rHƯỚNG DẪN CHẤM VÀ BIỂU ĐIỂM\r", doc.Content.Text);
+    }
+
+    [Fact]
+    public void ANewLabelLeavesADecimalInTheQuestionText()
+    {
+        var host = AddInStartTests.StartOn("Câu 3 Tính 2.5 + 1");
+        Word.Document doc = host.Application.ActiveDocument;
+        Invoke(host, "CleanPastedQuestion", doc.Content, "Câu 1: ");
+        Assert.Contains("Tính 2.5 + 1", doc.Content.Text);
+    }
 }

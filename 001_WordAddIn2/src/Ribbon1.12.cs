@@ -151,14 +151,16 @@ namespace WordAddIn2
 
             // Matches optional leading non-word characters, then "Câu" or "Bài" in any case,
             // whitespace and digits.
-            if (System.Text.RegularExpressions.Regex.IsMatch(text, @"^\W*(?:Câu|Bài)\s+\d+(?:[\.:]|\W|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase))
+            System.Text.RegularExpressions.Match numbered = System.Text.RegularExpressions.Regex.Match(text, @"^\W*(?:Câu|Bài)\s+\d+(?:[\.:]|\W|$)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            if (numbered.Success)
             {
-                // Picks the earlier of the first dot or colon, but only if it falls at index 1 to
-                // 14. For "Câu 12. Tính" the dot is at index 6, so the first 7 characters, "Câu
-                // 12.", are swapped for newLabel. Leading symbols matched by \W* count toward that
-                // limit.
-                int firstDotIdx = text.IndexOf(".");
-                int firstColonIdx = text.IndexOf(":");
+                // Picks the earlier of the first dot or colon of the matched "Câu n" prefix, so a
+                // dot further on in the question (as in "2.5") is never taken, and only if it falls
+                // at index 1 to 14. For "Câu 12. Tính" the dot is at index 6, so the first 7
+                // characters, "Câu 12.", are swapped for newLabel. Leading symbols matched by \W*
+                // count toward that limit.
+                int firstDotIdx = numbered.Value.IndexOf(".");
+                int firstColonIdx = numbered.Value.IndexOf(":");
                 int splitIdx = -1;
 
                 if (firstDotIdx > 0 && firstDotIdx < 15) splitIdx = firstDotIdx;
@@ -167,7 +169,7 @@ namespace WordAddIn2
                     if (splitIdx == -1 || firstColonIdx < splitIdx) splitIdx = firstColonIdx;
                 }
 
-                // A numbered line with no dot or colon in its first 15 characters, such as "Câu 3
+                // A numbered line with no dot or colon right after its number, such as "Câu 3
                 // Tính", is left unchanged and gets no new label.
                 if (splitIdx != -1)
                 {
@@ -361,15 +363,22 @@ namespace WordAddIn2
             Microsoft.Office.Interop.Word.Range rng = doc.Content;
             rng.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
             rng.InsertBreak(Microsoft.Office.Interop.Word.WdBreakType.wdPageBreak);
+            // The range is now the break itself; collapsing past it keeps the break when the code
+            // line is written.
+            rng.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
 
             rng.Text = $"Mã đề {maDe}";
             rng.Font.Bold = 1;
             rng.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphCenter;
             rng.InsertParagraphAfter();
+            // InsertParagraphAfter widens the range over the line just written, so it is collapsed
+            // onto the new paragraph before the next text goes in.
+            rng.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
 
             rng.Text = "HƯỚNG DẪN CHẤM VÀ BIỂU ĐIỂM";
             rng.Font.Size = 14;
             rng.InsertParagraphAfter();
+            rng.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
             rng.ParagraphFormat.Alignment = Microsoft.Office.Interop.Word.WdParagraphAlignment.wdAlignParagraphLeft;
             rng.Font.Size = 13;
 
@@ -523,10 +532,10 @@ namespace WordAddIn2
             }
 
             // The file name is the same on every run. The document is closed without saving again,
-            // since it has just been saved.
+            // since it has just been saved, and is closed too when saving fails.
             string saveFile = System.IO.Path.Combine(folderPath, "DAP_AN_TONG_HOP.docx");
-            doc.SaveAs2(saveFile);
-            ((Word._Document)doc).Close(Word.WdSaveOptions.wdDoNotSaveChanges);
+            try { doc.SaveAs2(saveFile); }
+            finally { ((Word._Document)doc).Close(Word.WdSaveOptions.wdDoNotSaveChanges); }
         }
     }
 }
