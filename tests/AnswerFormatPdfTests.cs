@@ -29,13 +29,13 @@ public class AnswerFormatPdfTests
     public void TaoDapAnReadsHighlightAndRedMarksIntoThreeTablesAtTheEnd()
     {
         LoadedAddIn host = AddInStartTests.StartOn("Câu 1. Chọn\rA. một\rB. hai\rC. ba\rD. bốn\rCâu 2. Chọn tiếp\rA. x\rB. y\rC. z\rD. t\r" +
-            "Câu 3. Xét mệnh đề\ra) p\rb) q\rc) r\rd) s\rCâu 4. Xét tiếp\ra) p\rb) q\rc) r\rd) s\r" +
+            "Câu 3. Xét mệnh đề\ra) p\rb) q\rc) r trên (c; d)\rd) s\rCâu 4. Xét tiếp\ra) p\rb) q\rc) r\rd) s\r" +
             "Câu 5. Tính\rĐáp số: 12\rCâu 6. Tìm m\rĐáp số: m=1");
         var r = (Ribbon1)host.Ribbons[0];
         Word.Document doc = host.Application.ActiveDocument;
         At(doc, "C. ba").HighlightColorIndex = Word.WdColorIndex.wdYellow;
         At(doc, "B. y").Font.Color = Word.WdColor.wdColorRed;
-        At(doc, "a) p\rb) q\rc) r").Paragraphs[1].Range.HighlightColorIndex = Word.WdColorIndex.wdYellow;   // Câu 3: a and c
+        At(doc, "a) p\rb) q\rc) r").Paragraphs[1].Range.HighlightColorIndex = Word.WdColorIndex.wdYellow;   // Câu 3: a and c; "d)" in c's text is no label
         At(doc, "a) p\rb) q\rc) r").Paragraphs[3].Range.HighlightColorIndex = Word.WdColorIndex.wdYellow;
         doc.Range(At(doc, "Câu 4.").Start, doc.Content.End).Paragraphs[5].Range.Font.Color = Word.WdColor.wdColorRed;   // Câu 4: d
         At(doc, "12").HighlightColorIndex = Word.WdColorIndex.wdYellow;

@@ -122,7 +122,12 @@ namespace WordAddIn2
                 fStart.ClearFormatting(); fStart.MatchWildcards = true;
                 fStart.Text = "[" + startLabel.ToUpper() + startLabel.ToLower() + "][\\.:\\)]";
 
-                if (!fStart.Execute()) return false;
+                // A label counts only where it opens its paragraph (after spaces or tabs), so "f(c)"
+                // or "(c; d)" inside an item's text neither starts nor ends a zone.
+                bool OpensParagraph(Word.Range r) => rngScope.Document.Range(r.Paragraphs[1].Range.Start, r.Start).Text.Trim().Length == 0;
+                bool found = fStart.Execute();
+                while (found && rStart.Start < rngScope.End && !OpensParagraph(rStart)) found = fStart.Execute();
+                if (!found || rStart.Start >= rngScope.End) return false;
                 int idxStart = rStart.Start;
 
                 Word.Range rSearchEnd = rngScope.Duplicate;
@@ -131,7 +136,9 @@ namespace WordAddIn2
                 fEnd.ClearFormatting(); fEnd.MatchWildcards = true;
                 fEnd.Text = "[" + endLabel.ToUpper() + endLabel.ToLower() + "][\\.:\\)]";
 
-                int idxEnd = (fEnd.Execute()) ? rSearchEnd.Start : rngScope.End;
+                found = fEnd.Execute();
+                while (found && rSearchEnd.Start < rngScope.End && !OpensParagraph(rSearchEnd)) found = fEnd.Execute();
+                int idxEnd = (found && rSearchEnd.Start < rngScope.End) ? rSearchEnd.Start : rngScope.End;
                 Word.Range rangeA = rngScope.Document.Range(idxStart, idxEnd);
 
                 Word.Range rH = rangeA.Duplicate;
