@@ -83,7 +83,7 @@ public class EditingJobsTests
     [Fact]
     public void ChiaCotTurnsEachAnswerGroupIntoABorderlessTable()
     {
-        var (r, doc) = Start("Câu 1: x\rA. 1\tmột\rB. 2\rC. 3\rD. 4\rCâu 2: y\rA. một\rB. hai\rC. ba\rD. bốn\rHết");
+        var (r, doc) = Start("Câu 1: x\rA. 1\tmột\rB. 2\r\rC. 3\rD. 4\rCâu 2: y\rA. một\rB. hai\rC. ba\rD. bốn\rHết");
         At(doc, "A. một\rB. hai\rC. ba\rD. bốn\r").ConvertToTable(Word.WdTableFieldSeparator.wdSeparateByParagraphs, 2, 2);
 
         Assert.Equal(2, Call(r, "ProcessSplitColumns_V6", doc.Content, 4));

@@ -362,6 +362,14 @@ namespace WordAddIn2
             // string. For example, 14 gives "XIV".
             if ((number < 0) || (number > 3999)) return number.ToString();
             if (number < 1) return string.Empty;
+            if (number >= 1000) return "M" + ToRoman(number - 1000);
+            if (number >= 900) return "CM" + ToRoman(number - 900);
+            if (number >= 500) return "D" + ToRoman(number - 500);
+            if (number >= 400) return "CD" + ToRoman(number - 400);
+            if (number >= 100) return "C" + ToRoman(number - 100);
+            if (number >= 90) return "XC" + ToRoman(number - 90);
+            if (number >= 50) return "L" + ToRoman(number - 50);
+            if (number >= 40) return "XL" + ToRoman(number - 40);
             if (number >= 10) return "X" + ToRoman(number - 10);
             if (number >= 9) return "IX" + ToRoman(number - 9);
             if (number >= 5) return "V" + ToRoman(number - 5);
@@ -528,6 +536,12 @@ namespace WordAddIn2
                                 // Thử tạo Bảng Tàng hình (Đã tính toán Cố định tuyệt đối cột)
                                 if (numCols == 2 || numCols == 4)
                                 {
+                                    // Blank lines skipped between the answers would become cells of
+                                    // their own, so they are removed first.
+                                    for (int k = subList.Count - 1; k >= 1; k--)
+                                        if (subList[k].Range.Start > subList[k - 1].Range.End)
+                                            pA.Range.Document.Range(subList[k - 1].Range.End, subList[k].Range.Start).Delete();
+
                                     // The row count is 4 / numCols, so 4 columns make 1 row and 2
                                     // columns make 2 rows.
                                     Word.Table tbl = rngChuyenBang.ConvertToTable(
@@ -544,11 +558,11 @@ namespace WordAddIn2
                                     tbl.Range.ParagraphFormat.SpaceBefore = 3f;
                                 }
                             }
-                            catch { }
+                            catch { continue; }
                         }
 
                         // Every complete A–D group is counted, including 1-column groups that are
-                        // not turned into a table.
+                        // not turned into a table, but not a group whose conversion failed.
                         count++;
                     }
                 }
