@@ -1325,10 +1325,10 @@ namespace WordAddIn2
                     doc.Content.InsertParagraphAfter();
                 }
                 string filePath = Path.Combine(folderPath, "DAP_AN_TONG_HOP.docx");
-                doc.SaveAs2(filePath);
                 // SaveAs2 has already written the file, so closing without saving discards
-                // nothing.
-                doc.Close(Microsoft.Office.Interop.Word.WdSaveOptions.wdDoNotSaveChanges);
+                // nothing; a failed save still closes the document.
+                try { doc.SaveAs2(filePath); }
+                finally { doc.Close(Microsoft.Office.Interop.Word.WdSaveOptions.wdDoNotSaveChanges); }
             }
             catch { }
         }
