@@ -122,6 +122,51 @@ public class LatexMathTypeTests
     }
 
     [Fact]
+    public void FastModeLeavesDisplayDollarPairsAndTheProseBetweenThemAsText()
+    {
+        var (r, app) = Start("Ta có\r$$\rx^2+1\r$$\rvà $a+b$ nhé");
+        var doc = app.ActiveDocument;
+        Assert.True(FastMathTypeEngine.ExecuteFastConversion(r, app, doc.Content, false, false, false, null));
+        Assert.Equal("Ta có\r$$\rx^2+1\r$$\rvà \u0001 nhé\r", doc.Content.Text);
+        Assert.Equal(0, doc.Content.OMaths.Count);
+    }
+
+    [Fact]
+    public void FastModeCountsTheLastFormulasAfterBracingLengthensTheText()
+    {
+        var (r, app) = Start("Tính $a$, $b$ và $c$");
+        using (var dialogs = new DialogWatcher())
+        {
+            FastMathTypeEngine.ExecuteFastConversion(r, app, app.ActiveDocument.Content, false, true, true, null);
+            Assert.Contains(dialogs.Messages, m => m.Contains("thành công 3/3 công thức"));
+        }
+        Assert.Equal(3, MathTypeObjects(app.ActiveDocument).Count);
+    }
+
+    [Fact]
+    public void FastModeLeavesFormulasAfterTheSelectionWhenLeftoversShorten()
+    {
+        // MathType cannot read "a}" or "b}", so the rescan makes them Word equations, shorter than their TeX.
+        var (r, app) = Start("Cho $a}$ và $b}$; $z$");
+        var doc = app.ActiveDocument;
+        var sel = doc.Range(0, doc.Content.Text.IndexOf(";"));
+        sel.Select();
+        FastMathTypeEngine.ExecuteFastConversion(r, app, sel, true, false, false, null);
+        Assert.Equal("Cho a} và b}; $z$\r", doc.Content.Text);
+        Assert.Equal(2, doc.Content.OMaths.Count);
+    }
+
+    [Fact]
+    public void WithoutMathTypeAStrayDollarDoesNotMakeTheProseUpToTheNextFormulaAnEquation()
+    {
+        var (r, app) = Start("Giá 5$ một cái.\rTính $x+1$ nhé");
+        var doc = app.ActiveDocument;
+        With("Standard", false, () => Assert.False(r.ExecuteLatexToMathTypeConversion(app, doc.Content, false, false, false, null)));
+        Assert.Equal("Giá 5$ một cái.\rTính x+1 nhé\r", doc.Content.Text);
+        Assert.Equal(1, doc.Content.OMaths.Count);
+    }
+
+    [Fact]
     public void MathTypeToLatexGivesTheTexBack()
     {
         var (r, app) = Start(@"Cho $a+b$ và $$c_1$$ hết");

@@ -397,9 +397,9 @@ namespace WordAddIn2
                     Microsoft.Office.Interop.Word.Range findTarget = targetRange.Duplicate;
                     var find = findTarget.Find;
                     find.ClearFormatting();
-                    // Unlike the counting patterns, this one does not exclude line breaks. Only
-                    // dollars are excluded.
-                    find.Text = @"\$[!\$]@\$";
+                    // Like the counting pattern, a formula stays within one line: an unpaired
+                    // dollar never pairs with one on a later line.
+                    find.Text = @"\$[!^11^13\$]@\$";
                     find.MatchWildcards = true;
                     find.Forward = true;
                     find.Wrap = Microsoft.Office.Interop.Word.WdFindWrap.wdFindStop;

@@ -311,8 +311,10 @@ namespace WordAddIn2
             int totalFormulas = 0;
             int searchStart = targetRange.Start;
             // A selection is scanned only to its end. Otherwise the scan runs from the range start
-            // to the end of the document.
+            // to the end of the document. The text after a selection is never edited, so its end
+            // stays tailLength from the document's end while formulas change length.
             int searchEnd = isSelectionOnly ? targetRange.End : doc.Content.End;
+            int tailLength = doc.Content.End - searchEnd;
 
             // BƯỚC 1: Đếm và chuẩn hóa các công thức LaTeX $...$ (không lấy $$...$$)
             try
@@ -333,6 +335,13 @@ namespace WordAddIn2
                     if (!fnd.Execute()) break;
                     // Ends the scan on a hit that starts at or beyond the scan limit.
                     if (searchRange.Start >= searchEnd) break;
+                    // A "$" just before the hit that no earlier formula closed opens a display
+                    // "$$...$$": the scan goes on after its closing "$$".
+                    if (searchRange.Start > searchStart && doc.Range(searchRange.Start - 1, searchRange.Start).Text == "$")
+                    {
+                        searchStart = searchRange.End + 1;
+                        continue;
+                    }
 
                     string ft = (searchRange.Text != null) ? searchRange.Text.Trim() : "";
                     if (ft.Length >= 2 && (ft.StartsWith("$") || ft.StartsWith("${")))
@@ -350,6 +359,8 @@ namespace WordAddIn2
                         searchRange.Font.Bold = 0; // Fix bleed bold
                         totalFormulas++;
                     }
+                    // Rewriting a formula lengthens the text; the scan limit moves with it.
+                    searchEnd = doc.Content.End - tailLength;
 
                     // Math.Max always moves the scan forward by at least one character, so the
                     // loop ends even if the range did not advance.
@@ -433,14 +444,21 @@ namespace WordAddIn2
             try
             {
                 searchStart = targetRange.Start;
-                searchEnd = isSelectionOnly ? targetRange.End : doc.Content.End;
+                searchEnd = doc.Content.End - tailLength;
 
                 // Any $...$ still present was not converted by the toggle. Each one is tried on
                 // its own, first with MathType and then as a Word equation.
                 while (searchStart < searchEnd)
                 {
-                    // Cancelling is only honoured here, between formulas of the rescan.
-                    if (progressForm != null && progressForm.IsCancelled) break;
+                    // Cancelling is only honoured here, between formulas of the rescan. The
+                    // formulas it has not reached stay as text, so they count as left over
+                    // (display "$$...$$" aside, as in step 1).
+                    if (progressForm != null && progressForm.IsCancelled)
+                    {
+                        oldMtCount += Regex.Matches(doc.Range(searchStart, searchEnd).Text ?? "", @"\$\$[^\$]+\$\$|\$[^\$]+\$")
+                            .Cast<Match>().Count(m => !m.Value.StartsWith("$$"));
+                        break;
+                    }
 
                     Word.Range searchRange = doc.Range(searchStart, searchEnd);
                     Word.Find fnd = searchRange.Find;
@@ -452,6 +470,12 @@ namespace WordAddIn2
 
                     if (!fnd.Execute()) break;
                     if (searchRange.Start >= searchEnd) break;
+                    // Display "$$...$$", skipped as in step 1.
+                    if (searchRange.Start > searchStart && doc.Range(searchRange.Start - 1, searchRange.Start).Text == "$")
+                    {
+                        searchStart = searchRange.End + 1;
+                        continue;
+                    }
 
                     string ft = (searchRange.Text != null) ? searchRange.Text.Trim() : "";
                     if (ft.StartsWith("$") || ft.StartsWith("${"))
@@ -485,6 +509,8 @@ namespace WordAddIn2
                             catch { }
                         }
                     }
+                    // Converting a formula shortens the text; the scan limit moves with it.
+                    searchEnd = doc.Content.End - tailLength;
 
                     searchStart = Math.Max(searchStart + 1, searchRange.End);
                 }
