@@ -167,6 +167,16 @@ public class LatexMathTypeTests
     }
 
     [Fact]
+    public void WithoutMathTypeOnlyTheSelectedFormulasBecomeEquations()
+    {
+        var (r, app) = Start("Tính $a+1$ và $b+2$ nhé");
+        var doc = app.ActiveDocument;
+        var sel = doc.Range(0, doc.Content.Text.IndexOf(" và"));
+        With("Standard", false, () => r.ExecuteLatexToMathTypeConversion(app, sel, true, false, false, null));
+        Assert.Equal("Tính a+1 và $b+2$ nhé\r", doc.Content.Text);
+    }
+
+    [Fact]
     public void MathTypeToLatexGivesTheTexBack()
     {
         var (r, app) = Start(@"Cho $a+b$ và $$c_1$$ hết");

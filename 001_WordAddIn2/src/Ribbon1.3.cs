@@ -409,6 +409,10 @@ namespace WordAddIn2
                         Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing,
                         Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing))
                     {
+                        // After the first hit the search runs on to the end of the document, so a
+                        // hit past the target ends the pass.
+                        if (findTarget.Start >= targetRange.End) break;
+
                         if (progressForm != null && progressForm.IsCancelled)
                         {
                             isCancelled = true;
