@@ -33,8 +33,9 @@ namespace WordAddIn2
                 // A Windows Forms message loop needs a single-threaded apartment.
                 uiThread.SetApartmentState(System.Threading.ApartmentState.STA);
                 uiThread.Start();
-                // Chờ form có handle (tối đa 2 giây), để các lần đóng/cập nhật ngay sau đây tới được nó.
-                for (int i = 0; (progressForm == null || !progressForm.IsHandleCreated) && i < 40; i++)
+                // Chờ form có handle (chừng nào luồng của nó còn chạy, dù khởi động chậm), để các lần
+                // đóng/cập nhật ngay sau đây tới được nó.
+                while ((progressForm == null || !progressForm.IsHandleCreated) && uiThread.IsAlive)
                     System.Threading.Thread.Sleep(50);
             }
 
@@ -96,6 +97,7 @@ namespace WordAddIn2
             int convertedCount = 0;
             bool isCancelled = false;
             bool mathTypeStuck = false;
+            Exception runError = null;
 
             System.Threading.CancellationTokenSource watcherCts = null;
 
@@ -300,7 +302,7 @@ namespace WordAddIn2
                                     }
                                 }
                                 // Assumes every $...$ in the unit was converted by the toggle. The
-                                // recount after the loop corrects this total.
+                                // recount after the loop lowers this total to what really went.
                                 convertedCount += unitLatexCount;
 
                                 try { wordApp.ScreenUpdating = false; } catch { }
@@ -383,10 +385,11 @@ namespace WordAddIn2
                             int latexLeft = System.Text.RegularExpressions.Regex.Matches(
                                 targetRange.Text ?? "",
                                 @"\$[^\$\r\n]+?\$").Count;
-                            // Takes the larger of the running count and the number of formulas
-                            // that actually disappeared. For example, with a total of 10 and 3
-                            // left, at least 7 are reported.
-                            convertedCount = Math.Max(convertedCount, totalFormulas - latexLeft);
+                            // Takes the smaller of the running count, which assumes each toggled
+                            // unit fully converted, and the number of formulas that actually
+                            // disappeared. For example, with a total of 10 and 3 left, at most 7
+                            // are reported.
+                            convertedCount = Math.Min(convertedCount, totalFormulas - latexLeft);
                         }
                         catch { }
                     }
@@ -452,9 +455,10 @@ namespace WordAddIn2
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                // Bắt lỗi quét tổng quát
+                // Bắt lỗi quét tổng quát: the run stopped part-way and is reported as an error.
+                runError = ex;
             }
             finally
             {
@@ -466,9 +470,9 @@ namespace WordAddIn2
                 }
 
                 // Runs only after a complete run. Any leftover purely alphanumeric $...$ becomes
-                // italic plain text, so "$x$" becomes an italic "x". After a cancel or a stuck
-                // run, the dollars are kept so a rerun can still find them.
-                if (totalFormulas > 0 && !mathTypeStuck && !isCancelled)
+                // italic plain text, so "$x$" becomes an italic "x". After a cancel, a stuck run
+                // or an error, the dollars are kept so a rerun can still find them.
+                if (totalFormulas > 0 && !mathTypeStuck && !isCancelled && runError == null)
                 {
                     try
                     {
@@ -529,8 +533,8 @@ namespace WordAddIn2
                 {
                     progressForm.MarkFinished();
                 }
-                // Only one message is shown, in priority order: stuck, then cancelled, then no
-                // MathType, then success.
+                // Only one message is shown, in priority order: stuck, then error, then
+                // cancelled, then no MathType, then success.
                 if (totalFormulas > 0 && showSuccessMessage)
                 {
                     if (mathTypeStuck)
@@ -546,6 +550,14 @@ namespace WordAddIn2
                             "MathType đang bị kẹt lệnh",
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Warning);
+                    }
+                    else if (runError != null)
+                    {
+                        MessageBox.Show(
+                            "Có lỗi xảy ra, quá trình chuyển đổi đã dừng: " + runError.Message,
+                            "Lỗi",
+                            MessageBoxButtons.OK,
+                            MessageBoxIcon.Error);
                     }
                     else if (isCancelled)
                     {

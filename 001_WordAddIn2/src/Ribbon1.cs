@@ -397,11 +397,12 @@ namespace WordAddIn2
                 uiThread.SetApartmentState(ApartmentState.STA);
                 uiThread.Start();
 
-                // Chờ form khởi tạo (tối đa 2 giây)
-                for (int i = 0; (progressForm == null || !progressForm.IsHandleCreated) && i < 40; i++)
+                // Chờ form khởi tạo (chừng nào luồng của nó còn chạy)
+                while ((progressForm == null || !progressForm.IsHandleCreated) && uiThread.IsAlive)
                 {
-                    // 40 passes of 50 ms cap the wait at 2 s. After that progressForm may still be
-                    // null, and every later use checks for that.
+                    // However slow the form's start, the wait lasts until it exists, so MarkFinished
+                    // reaches it. progressForm stays null only when its thread failed, and every
+                    // later use checks for that.
                     Thread.Sleep(50);
                 }
             }
