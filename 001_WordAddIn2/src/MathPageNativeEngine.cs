@@ -50,7 +50,7 @@ namespace WordAddIn2
         private static IntPtr _hMathPage = IntPtr.Zero;
         private static MTSetEqnFromLangStrDelegate _fnSetEqn = null;
         private static MTCloseOleObjectDelegate _fnCloseOle = null;
-        private static bool _initAttempted = false;
+        private static volatile bool _initAttempted = false;
         private static bool _isAvailable = false;
         private static readonly object _syncLock = new object();
 
@@ -69,7 +69,6 @@ namespace WordAddIn2
             lock (_syncLock)
             {
                 if (_initAttempted) return;
-                _initAttempted = true;
 
                 try
                 {
@@ -113,6 +112,8 @@ namespace WordAddIn2
                 {
                     _isAvailable = false;
                 }
+                // Set only once loading is over, so a thread that sees it also sees _isAvailable.
+                _initAttempted = true;
             }
         }
 

@@ -89,8 +89,10 @@ namespace WordAddIn2
         {
             if (!IsLicenseValid()) { MessageBox.Show("Tính năng này đang bị khóa.\nVui lòng kích hoạt bản quyền!", "Thông báo", MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
             if (!CheckAndPromptPersonalKey()) return; 
-            FormGiaiDePro frm = new FormGiaiDePro(this);
-            frm.ShowDialog();
+            using (FormGiaiDePro frm = new FormGiaiDePro(this))
+            {
+                frm.ShowDialog();
+            }
         }
 
         private void btnChuyenDangPro_Click(object sender, RibbonControlEventArgs e)

@@ -102,8 +102,11 @@ namespace MtWorker32
             MTXFormReset();
             if (!string.IsNullOrEmpty(eqpFilePath) && File.Exists(eqpFilePath))
             {
-                // Read as ASCII because the text is passed on as an ANSI C string.
-                string eqpContent = File.ReadAllText(eqpFilePath, Encoding.ASCII);
+                // Read as ASCII because the text is passed on as an ANSI C string. No session is
+                // returned when the read fails, so the connection made above is closed first.
+                string eqpContent;
+                try { eqpContent = File.ReadAllText(eqpFilePath, Encoding.ASCII); }
+                catch { Dispose(); throw; }
                 MTXFormSetPrefs(mtxfmPREF_USER, eqpContent);
             }
             else
