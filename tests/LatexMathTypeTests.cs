@@ -122,6 +122,14 @@ public class LatexMathTypeTests
     }
 
     [Fact]
+    public void StandardModeConvertsFormulasWrittenOnlyWithBackslashDelimiters()
+    {
+        var (r, app) = Start(@"Tính \(x^2\) và \[y+1\] nhé");
+        With("Standard", true, () => Assert.True(r.ExecuteLatexToMathTypeConversion(app, app.ActiveDocument.Content, false, false, false, null)));
+        Assert.Equal(2, MathTypeObjects(app.ActiveDocument).Count);
+    }
+
+    [Fact]
     public void FastModeLeavesDisplayDollarPairsAndTheProseBetweenThemAsText()
     {
         var (r, app) = Start("Ta có\r$$\rx^2+1\r$$\rvà $a+b$ nhé");

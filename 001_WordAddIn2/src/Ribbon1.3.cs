@@ -42,7 +42,8 @@ namespace WordAddIn2
             string selText = "";
             try { selText = targetRange.Text ?? ""; } catch { }
 
-            if (!selText.Contains("$"))
+            // The clean-up below turns \(...\) and \[...\] into $...$, so they count here too.
+            if (!selText.Contains("$") && !selText.Contains("\\(") && !selText.Contains("\\["))
             {
                 if (progressForm != null)
                 {
