@@ -141,4 +141,13 @@ public class LatexEquationTests
         Assert.Equal("5 $cm^2$, 6 $dm^3$, $7 m^2$, 8 $km^2$; 9 $mm^2$ và $x = 3 cm^2$, em^2\r",
             host.Application.ActiveDocument.Content.Text);
     }
+
+    [Fact]
+    public void OcrTextKeepsMathTokenizedInsideABareSpanAndPadsOnlyRowsThatLackCells()
+    {
+        Assert.Equal(@"Tính $\frac{a}{2}$ trên $(-\infty; b)$", LatexNormalizer.NormalizeDocumentText(@"Tính \frac{$a$}{2} trên (-\infty; $b$)"));
+        // The second row's first column is the first row's rowspan cell.
+        string table = "<table><tr><td rowspan=\"2\">A</td><td>B</td></tr><tr><td>C</td></tr></table>";
+        Assert.Equal("\n" + table + "\n", LatexNormalizer.NormalizeDocumentText(table));
+    }
 }

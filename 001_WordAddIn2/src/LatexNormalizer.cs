@@ -100,21 +100,26 @@ namespace WordAddIn2
                 // Starting at 1 means rows with no cells at all still get one padding cell.
                 int maxCells = 1;
                 var rowData = new System.Collections.Generic.List<Tuple<string, int>>(rowMatches.Count);
+                // Columns that a rowspan cell of an earlier row takes up in the row with this index.
+                var spannedCells = new Dictionary<int, int>();
                 foreach (System.Text.RegularExpressions.Match rowMatch in rowMatches)
                 {
                     string rowContent = rowMatch.Value;
                     var cellMatches = System.Text.RegularExpressions.Regex.Matches(rowContent, @"(?is)<(?:td|th)\b[^>]*>");
-                    int currentCells = 0;
+                    spannedCells.TryGetValue(rowData.Count, out int currentCells);
                     foreach (System.Text.RegularExpressions.Match cellMatch in cellMatches)
                     {
                         var colspanMatch = System.Text.RegularExpressions.Regex.Match(cellMatch.Value, @"(?i)colspan\s*=\s*[""']?(\d+)[""']?");
                         // A colspan counts as that many columns. A value of 0, or one too large
                         // for int, counts as one. For example, a colspan="2" cell plus one plain
                         // cell gives 3.
-                        if (colspanMatch.Success && int.TryParse(colspanMatch.Groups[1].Value, out int cs))
-                            currentCells += Math.Max(1, cs);
-                        else
-                            currentCells++;
+                        int width = colspanMatch.Success && int.TryParse(colspanMatch.Groups[1].Value, out int cs) ? Math.Max(1, cs) : 1;
+                        currentCells += width;
+                        // A rowspan cell also fills its columns in the rows below it, up to the last row.
+                        var rowspanMatch = System.Text.RegularExpressions.Regex.Match(cellMatch.Value, @"(?i)rowspan\s*=\s*[""']?(\d+)[""']?");
+                        if (rowspanMatch.Success && int.TryParse(rowspanMatch.Groups[1].Value, out int rs))
+                            for (int r = rowData.Count + 1; r < rowMatches.Count && r - rowData.Count < rs; r++)
+                                spannedCells[r] = (spannedCells.TryGetValue(r, out int w) ? w : 0) + width;
                     }
                     if (currentCells > maxCells) maxCells = currentCells;
                     rowData.Add(Tuple.Create(rowContent, currentCells));
@@ -157,7 +162,8 @@ namespace WordAddIn2
             // Step 1: protect whole <table>...</table> blocks by temporarily replacing with placeholders,
             // normalizing the math inside each cell separately.
             var tableMatches = new List<string>();
-            string protectedTables = Regex.Replace(input, @"(?is)<table\b[^>]*>.*?</table>", m =>
+            // The match runs to the </table> that closes the outer table, past any table nested in its cells.
+            string protectedTables = Regex.Replace(input, @"(?is)<table\b[^>]*>(?:(?!</?table\b).|<table\b[^>]*>(?<d>)|</table>(?<-d>))*(?(d)(?!))</table>", m =>
             {
                 string normalized = NormalizeHtmlTables(m.Value);
                 // Within-table math text fixing (each cell content when it's not another table)
@@ -432,7 +438,7 @@ namespace WordAddIn2
             // Standalone -\infty or +\infty
             s = Regex.Replace(s, @"([-+]?\\infty)", m => ToToken(m.Value));
             // Vector names: AB' etc.
-            s = Regex.Replace(s, @"\b([A-Z]{3,6}\.[A-Z]{3,6}[']+)\b", m => ToToken(m.Value));
+            s = Regex.Replace(s, @"\b([A-Z]{3,6}\.[A-Z]{3,6}[']+)(?!\w)", m => ToToken(m.Value));
 
             // Math inside dollars is already tokenized, so only bare commands are wrapped here.
             s = WrapNestedCommands(s, expr => ToToken(expr));
@@ -457,6 +463,14 @@ namespace WordAddIn2
             s = Regex.Replace(s, @"___MATH_TOKEN_(\d+)___", m => {
                 int idx = int.Parse(m.Groups[1].Value);
                 string t = tokens[idx];
+                // A span tokenized around earlier math (a bare \frac{$a$}{2}, say) holds their
+                // placeholders, which have lower numbers; each comes back as its math without dollars.
+                string Unnest(string text, int below) => Regex.Replace(text, @"___MATH_TOKEN_(\d+)___", inner =>
+                {
+                    int j = int.Parse(inner.Groups[1].Value);
+                    return j < below ? Unnest(tokens[j].Trim('$'), j) : inner.Value;
+                });
+                t = Unnest(t, idx);
                 t = Regex.Replace(t, @"\\text\{\\textbf\{([^{}]+)\}\}", @"\mathbf{$1}");
                 t = Regex.Replace(t, @"\\textbf\{([^{}]+)\}", @"\mathbf{$1}");
                 // Split Vietnamese \text{...} chunks out as plain text, keeping the rest as math
