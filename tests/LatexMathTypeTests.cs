@@ -83,6 +83,21 @@ public class LatexMathTypeTests
     }
 
     [Fact]
+    public void StandardModeOnASelectionLeavesTheFormulasAfterItAsTyped()
+    {
+        const string after = @"Sau: $CD$ và $x>0 \text{ với mọi } y$.";
+        var (r, app) = Start(@"Tính $AB$ và $x>0 \text{ với mọi } y$." + "\r" + after);
+        var doc = app.ActiveDocument;
+        doc.Paragraphs[1].Range.Select();
+        With("Standard", true, () =>
+        {
+            using (new DialogWatcher()) Call(r, "ChuyenLatexSangMathType");
+        });
+        Assert.Equal(3, MathTypeObjects(doc).Count);
+        Assert.EndsWith("\r" + after + "\r", doc.Content.Text);
+    }
+
+    [Fact]
     public void FastModeSavesMathTypeOleObjectsWhoseCompoundFileHoldsEachFormulasMtef()
     {
         var (r, app) = Start(@"Tính $x^2$ và $\frac{a}{b}$.");

@@ -118,6 +118,11 @@ namespace WordAddIn2
                         if (findLimit++ >= 200)
                             break;
 
+                        // Once collapsed, the range searches on to the end of the document, so a
+                        // hit past the target range ends the loop.
+                        if (workingRange.End > targetRange.End)
+                            break;
+
                         // A replacement or conversion can leave the range where Find lands on the
                         // same or an earlier start again. Stopping here keeps the loop from
                         // running over the same text forever.
@@ -163,6 +168,9 @@ namespace WordAddIn2
                             if (keywordFindLimit++ >= 200)
                                 break;
 
+                            if (workingRange.End > targetRange.End)
+                                break;
+
                             Microsoft.Office.Interop.Word.Paragraph wordParagraph;
                             try
                             {
@@ -198,6 +206,11 @@ namespace WordAddIn2
                             while (longFind.Execute(Replace: System.Type.Missing))
                             {
                                 if (longFindLimit++ >= 100)
+                                    break;
+
+                                // The collapsed range searches on past this paragraph; later
+                                // paragraphs come through the keyword search.
+                                if (paragraphWorkingRange.End > wordParagraph.Range.End)
                                     break;
 
                                 if (paragraphWorkingRange.Start <= lastHandledStart)
@@ -885,7 +898,8 @@ namespace WordAddIn2
                                     anchorFind.MatchWildcards = false;
                                     anchorFind.Forward = true;
                                     anchorFind.Wrap = Microsoft.Office.Interop.Word.WdFindWrap.wdFindStop;
-                                    anchorFind.Text = anchorSnippet;
+                                    // A literal caret is doubled, as Find reads "^" as a special code.
+                                    anchorFind.Text = anchorSnippet.Replace("^", "^^");
                                     if (anchorFind.Execute())
                                     {
                                         anchorSearch.InsertAfter(insertText);
@@ -980,6 +994,11 @@ namespace WordAddIn2
                 {
                     // Caps the number of Find iterations on large ranges.
                     if (guard++ >= 5000)
+                        break;
+
+                    // Once collapsed, the range searches on to the end of the document, so a hit
+                    // past the target range ends the loop.
+                    if (workingRange.End > targetRange.End)
                         break;
 
                     if (workingRange.Start <= lastHandledStart)
