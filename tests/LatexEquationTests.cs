@@ -115,6 +115,20 @@ public class LatexEquationTests
     }
 
     [Fact]
+    public void MathTypeToEquationOnASelectionLeavesTheFormulasAfterIt()
+    {
+        var host = AddInStartTests.StartOn("Đầu $a^2$ giữa\rSau $b^2$ và \\[c_1\\] cuối");
+        Word.Document doc = host.Application.ActiveDocument;
+        doc.Paragraphs[1].Range.Select();
+        using (var dialogs = new DialogWatcher())
+        {
+            Call((Ribbon1)host.Ribbons[0], "ChuyenMathTypeSangEquation");
+            Assert.Contains(dialogs.Messages, m => m.Contains("Đã xử lý 1 công thức"));
+        }
+        Assert.Equal("Đầu a2 giữa\rSau $b^2$ và \\[c_1\\] cuối\r", doc.Content.Text);
+    }
+
+    [Fact]
     public void CleaningRulesMakeLatexThatWordCanBuildUp()
     {
         var r = (Ribbon1)AddInStartTests.StartOn("x").Ribbons[0];

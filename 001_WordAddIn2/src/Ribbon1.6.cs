@@ -307,6 +307,9 @@ namespace WordAddIn2
             // Vòng lặp tìm và xử lý
             while (f.Execute())
             {
+                // After the first hit the collapsed range searches on to the end of the document,
+                // so a hit past the input range ends the loop.
+                if (tempRange.End > rngInput.End) break;
                 if (XuLyTungCongThuc(tempRange, "$"))
                 {
                     count++;
@@ -325,6 +328,7 @@ namespace WordAddIn2
 
             while (f.Execute())
             {
+                if (tempRange.End > rngInput.End) break;
                 if (XuLyTungCongThuc(tempRange, "\\["))
                 {
                     count++;
@@ -337,6 +341,8 @@ namespace WordAddIn2
         // Hàm phụ: Xử lý chuyển đổi 1 công thức từ Range sang Equation
         private bool XuLyTungCongThuc(Range rng, string type)
         {
+            // Chữ gốc (kèm dấu bao) của công thức, giữ lại để trả về khi dựng phương trình lỗi
+            string original = null;
             try
             {
                 // Only this string is trimmed. Assigning rng.Text below still replaces the whole
@@ -347,12 +353,12 @@ namespace WordAddIn2
                 // Gỡ bỏ ký tự ngoặc để lấy code LaTeX
                 if (type == "$")
                 {
-                    // Removes every leading and trailing $. Then one pair of outer braces is
-                    // dropped, so "{a+b}" becomes "a+b".
+                    // Removes every leading and trailing $. Then one pair of braces around the
+                    // whole body is dropped, so "{a+b}" becomes "a+b" and "{a}+{b}" stays.
                     content = txt.Trim('$');
                     // Xử lý trường hợp $ ... $
                     content = content.Trim();
-                    if (content.StartsWith("{") && content.EndsWith("}"))
+                    if (content.StartsWith("{") && FindMatchingCloseBrace(content, 0, content.Length) == content.Length - 1)
                     {
                         // Nếu có {} bao ngoài thì bỏ đi
                         content = content.Substring(1, content.Length - 2);
@@ -376,6 +382,7 @@ namespace WordAddIn2
                 content = CleanLatexForWord(content);
                 // 2. Thay thế text trong Find bằng LaTeX đã sửa
                 // Lúc này Range rng đang chứa "$...$", ta ghi đè luôn lên đó
+                original = rng.Text;
                 rng.Text = content;
 
                 // 1. Thực hiện chuyển đổi trực tiếp trên Range hiện tại
@@ -398,7 +405,8 @@ namespace WordAddIn2
             }
             catch
             {
-                // Nếu lỗi (do công thức LaTeX quá lỗi), vẫn thu gọn để bỏ qua, tránh kẹt vòng lặp
+                // Nếu lỗi (do công thức LaTeX quá lỗi), trả lại chữ gốc nếu đã bị ghi đè, vẫn thu gọn để bỏ qua, tránh kẹt vòng lặp
+                if (original != null && rng.Text != original) rng.Text = original;
                 Object endAndMove = WdCollapseDirection.wdCollapseEnd;
                 // A formula that fails to convert is still skipped the same way. Without this, the
                 // while loop would keep finding it.
