@@ -59,8 +59,9 @@ public class LatexEquationTests
     [Fact]
     public void ChatGptCleanUpMakesFormulasUnitsAndMarkdownAndNoToTheOfferEndsTheJob()
     {
-        var host = AddInStartTests.StartOn("**Câu 1.** Hình vuông cạnh \\(a = 2\\) cm có diện tích\r\\[\rS = a^2\r\\]\rĐáp số: 4 cm^2 hay 4 cm$^2$.");
+        var host = AddInStartTests.StartOn("**Câu 1.** Hình vuông cạnh \\(a = 2\\) cm có diện tích (S>0)\r\\[\rS = a^2\r\\]\rĐáp số: 4 cm^2 hay 4 cm$^2$.");
         Word.Document doc = host.Application.ActiveDocument;
+        At(doc, "Hình vuông").Font.Italic = 1;
         using (var dialogs = new DialogWatcher(f => f.Text.Contains("Chuyển sang MathType") ? DialogResult.No : (DialogResult?)null))
         {
             Call((Ribbon1)host.Ribbons[0], "ChuanHoaChatGPTGemini");
@@ -69,9 +70,11 @@ public class LatexEquationTests
             Assert.Contains("Đã xử lý 1 khối inline math \\(...\\)", offer);
         }
 
-        Assert.Equal("Câu 1. Hình vuông cạnh ${a = 2}$ cm có diện tích\r$S = a^2$\rĐáp số: 4 $cm^2$ hay 4 $cm^2$.\r", doc.Content.Text);
+        Assert.Equal("Câu 1. Hình vuông cạnh ${a = 2}$ cm có diện tích $S>0$\r$S = a^2$\rĐáp số: 4 $cm^2$ hay 4 $cm^2$.\r", doc.Content.Text);
         Assert.Equal(-1, At(doc, "Câu 1.").Font.Bold);
         Assert.Equal(0, At(doc, "Hình vuông").Font.Bold);
+        // A small formula made from brackets leaves the rest of its paragraph's formatting alone.
+        Assert.Equal(-1, At(doc, "Hình vuông").Font.Italic);
         Assert.Equal(0, doc.Content.InlineShapes.Count);
     }
 

@@ -268,7 +268,7 @@ namespace WordAddIn2
                 s = s.Substring(2, s.Length - 4);
             } else if (s.Length >= 4 && s.StartsWith("$$") && s.EndsWith("$$")) {
                 s = s.Substring(2, s.Length - 4);
-            } else if (s.Length >= 2 && s.StartsWith("$") && s.EndsWith("$")) {
+            } else if (s.Length >= 2 && s.StartsWith("$") && s.EndsWith("$") && !(s.Length >= 4 && s.StartsWith("${") && s.EndsWith("}$"))) {
                 s = s.Substring(1, s.Length - 2);
             } else if (s.Length >= 4 && s.StartsWith("${") && s.EndsWith("}$")) {
                 s = s.Substring(2, s.Length - 4);

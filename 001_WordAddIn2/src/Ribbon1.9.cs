@@ -31,6 +31,8 @@ namespace WordAddIn2
                     // Tìm cặp ** từ trái sang phải
                     // ==========================================
                     var boldMatches = System.Text.RegularExpressions.Regex.Matches(origText, @"\*\*(.+?)\*\*");
+                    // Characters the replacements so far removed before the next match.
+                    int removed = 0;
                     foreach (System.Text.RegularExpressions.Match m in boldMatches)
                     {
                         // Matches longer than 200 characters are left as typed, which also keeps
@@ -43,9 +45,9 @@ namespace WordAddIn2
 
                         // CHỈ TÌM KIẾM VÀ THAY THẾ BÊN TRONG ĐOẠN HIỆN TẠI (myParagraph)
                         Range myRange = myParagraph.Range;
-                        // Find searches the paragraph as it is now, so after earlier replacements
-                        // the first hit is the next unconverted copy. The Index from origText is
-                        // used only for the $ parity check.
+                        // Find searches the paragraph as it is now from this match on, so a copy of
+                        // the same text skipped earlier inside a formula is not hit first.
+                        myRange.Start += m.Index - removed;
                         myRange.Find.Execute(
                             FindText: m.Value,
                             MatchWildcards: false,
@@ -59,6 +61,7 @@ namespace WordAddIn2
                             // range on the new text, so Bold applies only to it.
                             myRange.Text = m.Groups[1].Value; // Xóa dấu sao, giữ chữ
                             myRange.Font.Bold = 1;
+                            removed += m.Length - m.Groups[1].Length;
                             count++;
                         }
                     }
@@ -72,7 +75,7 @@ namespace WordAddIn2
                     // The lookarounds stop a star next to another star from matching, so a
                     // leftover "**" is not read as italic.
                     var italicMatches = System.Text.RegularExpressions.Regex.Matches(textForItalic, @"(?<!\*)\*([^*]+)\*(?!\*)");
-                    
+                    removed = 0;
                     foreach (System.Text.RegularExpressions.Match m in italicMatches)
                     {
                         if (m.Value.Length > 200) continue;
@@ -82,6 +85,7 @@ namespace WordAddIn2
                         if (m.Value.Contains("$")) continue;
 
                         Range myRange = myParagraph.Range;
+                        myRange.Start += m.Index - removed;
                         myRange.Find.Execute(
                             FindText: m.Value,
                             MatchWildcards: false,
@@ -93,6 +97,7 @@ namespace WordAddIn2
                         {
                             myRange.Text = m.Groups[1].Value; // Xóa dấu sao, giữ chữ
                             myRange.Font.Italic = 1;
+                            removed += m.Length - m.Groups[1].Length;
                             count++;
                         }
                     }
@@ -515,6 +520,7 @@ namespace WordAddIn2
             {
                 // The length includes the trailing \r.
                 string pText = p.Range.Text;
+                string origText = pText;
                 
                 // Bỏ qua đoạn có ít hơn 3 ký tự
                 if (pText.Length < 3) continue;
@@ -582,7 +588,15 @@ namespace WordAddIn2
                     object unit = Microsoft.Office.Interop.Word.WdUnits.wdCharacter;
                     object count_ = -1;
                     pRange.MoveEnd(ref unit, ref count_); // Bỏ qua ký tự xuống dòng của hệ thống Word
-                    pRange.Text = pText;
+                    // Both shapes only turn brackets into dollars, so the text keeps its length.
+                    // Where the paragraph's positions line up with its text, only the changed
+                    // characters are written, and its formatting and inline objects stay.
+                    if (pRange.End - pRange.Start == pText.TrimEnd('\r', '\a').Length)
+                    {
+                        for (int i = 0; i < pText.Length; i++)
+                            if (pText[i] != origText[i]) doc.Range(pRange.Start + i, pRange.Start + i + 1).Text = pText[i].ToString();
+                    }
+                    else pRange.Text = pText;
                 }
             }
 
