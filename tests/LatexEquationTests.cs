@@ -59,8 +59,9 @@ public class LatexEquationTests
     [Fact]
     public void ChatGptCleanUpMakesFormulasUnitsAndMarkdownAndNoToTheOfferEndsTheJob()
     {
-        var host = AddInStartTests.StartOn("**Câu 1.** Hình vuông cạnh \\(a = 2\\) cm có diện tích\r\\[\rS = a^2\r\\]\rĐáp số: 4 cm^2 hay 4 cm$^2$.");
+        var host = AddInStartTests.StartOn("**Câu 1.** Hình vuông cạnh \\(a = 2\\) cm có diện tích (S>0)\r\\[\rS = a^2\r\\]\rĐáp số: 4 cm^2 hay 4 cm$^2$.");
         Word.Document doc = host.Application.ActiveDocument;
+        At(doc, "Hình vuông").Font.Italic = 1;
         using (var dialogs = new DialogWatcher(f => f.Text.Contains("Chuyển sang MathType") ? DialogResult.No : (DialogResult?)null))
         {
             Call((Ribbon1)host.Ribbons[0], "ChuanHoaChatGPTGemini");
@@ -69,9 +70,11 @@ public class LatexEquationTests
             Assert.Contains("Đã xử lý 1 khối inline math \\(...\\)", offer);
         }
 
-        Assert.Equal("Câu 1. Hình vuông cạnh ${a = 2}$ cm có diện tích\r$S = a^2$\rĐáp số: 4 $cm^2$ hay 4 $cm^2$.\r", doc.Content.Text);
+        Assert.Equal("Câu 1. Hình vuông cạnh ${a = 2}$ cm có diện tích $S>0$\r$S = a^2$\rĐáp số: 4 $cm^2$ hay 4 $cm^2$.\r", doc.Content.Text);
         Assert.Equal(-1, At(doc, "Câu 1.").Font.Bold);
         Assert.Equal(0, At(doc, "Hình vuông").Font.Bold);
+        // A small formula made from brackets leaves the rest of its paragraph's formatting alone.
+        Assert.Equal(-1, At(doc, "Hình vuông").Font.Italic);
         Assert.Equal(0, doc.Content.InlineShapes.Count);
     }
 
@@ -115,6 +118,20 @@ public class LatexEquationTests
     }
 
     [Fact]
+    public void MathTypeToEquationOnASelectionLeavesTheFormulasAfterIt()
+    {
+        var host = AddInStartTests.StartOn("Đầu $a^2$ giữa\rSau $b^2$ và \\[c_1\\] cuối");
+        Word.Document doc = host.Application.ActiveDocument;
+        doc.Paragraphs[1].Range.Select();
+        using (var dialogs = new DialogWatcher())
+        {
+            Call((Ribbon1)host.Ribbons[0], "ChuyenMathTypeSangEquation");
+            Assert.Contains(dialogs.Messages, m => m.Contains("Đã xử lý 1 công thức"));
+        }
+        Assert.Equal("Đầu a2 giữa\rSau $b^2$ và \\[c_1\\] cuối\r", doc.Content.Text);
+    }
+
+    [Fact]
     public void CleaningRulesMakeLatexThatWordCanBuildUp()
     {
         var r = (Ribbon1)AddInStartTests.StartOn("x").Ribbons[0];
@@ -140,5 +157,14 @@ public class LatexEquationTests
         Call((Ribbon1)host.Ribbons[0], "ChuanHoaDonViDoLuong", host.Application.ActiveDocument.Content);
         Assert.Equal("5 $cm^2$, 6 $dm^3$, $7 m^2$, 8 $km^2$; 9 $mm^2$ và $x = 3 cm^2$, em^2\r",
             host.Application.ActiveDocument.Content.Text);
+    }
+
+    [Fact]
+    public void OcrTextKeepsMathTokenizedInsideABareSpanAndPadsOnlyRowsThatLackCells()
+    {
+        Assert.Equal(@"Tính $\frac{a}{2}$ trên $(-\infty; b)$", LatexNormalizer.NormalizeDocumentText(@"Tính \frac{$a$}{2} trên (-\infty; $b$)"));
+        // The second row's first column is the first row's rowspan cell.
+        string table = "<table><tr><td rowspan=\"2\">A</td><td>B</td></tr><tr><td>C</td></tr></table>";
+        Assert.Equal("\n" + table + "\n", LatexNormalizer.NormalizeDocumentText(table));
     }
 }
