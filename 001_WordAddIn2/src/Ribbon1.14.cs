@@ -207,7 +207,7 @@ namespace WordAddIn2
                         // Không chạm vào các công thức toán học bình thường (ví dụ: x^2, a+b), chỉ gỡ nếu thấy dấu "\" hoặc "{...}"
                         if (latexText.Contains("\\") || (latexText.StartsWith("{") && latexText.EndsWith("}")))
                         {
-                            if (latexText.StartsWith("{") && latexText.EndsWith("}"))
+                            if (latexText.StartsWith("{") && FindMatchingCloseBrace(latexText, 0, latexText.Length) == latexText.Length - 1)
                                 latexText = latexText.Substring(1, latexText.Length - 2).Trim();
                             
                             latexText = CleanAILatexForWord(latexText);
@@ -293,10 +293,11 @@ namespace WordAddIn2
                         string mathText = rToFix.Text.Trim();
                         if (mathText.Length > 2)
                         {
-                            // Strip the "$" delimiters, then one outer pair of braces. For
-                            // example, "${x^2}$" becomes "x^2".
+                            // Strip the "$" delimiters, then one pair of braces around the
+                            // whole body. For example, "${x^2}$" becomes "x^2", while "${a}+{b}$"
+                            // keeps its braces.
                             mathText = mathText.Substring(1, mathText.Length - 2).Trim();
-                            if (mathText.StartsWith("{") && mathText.EndsWith("}"))
+                            if (mathText.StartsWith("{") && FindMatchingCloseBrace(mathText, 0, mathText.Length) == mathText.Length - 1)
                                 mathText = mathText.Substring(1, mathText.Length - 2).Trim();
 
                             mathText = CleanAILatexForWord(mathText);

@@ -237,7 +237,7 @@ namespace WordAddIn2
             try
             {
                 string content = (string.IsNullOrEmpty(latex) ? range.Text ?? "" : latex).Trim().Trim('$').Trim();
-                if (content.StartsWith("{") && content.EndsWith("}")) content = content.Substring(1, content.Length - 2);
+                if (content.StartsWith("{") && FindMatchingCloseBrace(content, 0, content.Length) == content.Length - 1) content = content.Substring(1, content.Length - 2);
                 if (content.Trim().Length == 0) return false;
                 range.Text = CleanLatexForWord(content);
                 range.OMaths.Add(range);
