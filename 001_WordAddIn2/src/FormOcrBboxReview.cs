@@ -382,9 +382,12 @@ namespace WordAddIn2
 
             flowFigures.SuspendLayout();
             // Controls.Clear removes the cards without disposing them, so the editor bitmaps are
-            // released first.
+            // released first. The old cards are disposed once the click that asked for this rebuild
+            // (its button sits on one of them) has returned; the empty-state label is kept.
             DisposeExistingCardEditors();
+            var oldCards = flowFigures.Controls.Cast<Control>().Where(c => c != lblEmptyState).ToList();
             flowFigures.Controls.Clear();
+            if (oldCards.Count > 0) BeginInvoke((Action)(() => oldCards.ForEach(c => c.Dispose())));
 
             // When no figures remain, the empty-state label takes the place of the cards.
             if (orderedFigures.Count == 0)
