@@ -138,40 +138,39 @@ namespace MtWorker32
             
             int hMtefSize = 262144; // 256KB buffer allocated (MTEF is usually very small)
             IntPtr hMtef = Marshal.AllocHGlobal(hMtefSize);
-            MTAPI_DIMS dims1 = new MTAPI_DIMS();
+            MTAPI_DIMS mtefDims = new MTAPI_DIMS();
 
             try
             {
-                int r1 = MTXFormEqn(
+                int mtefLength = MTXFormEqn(
                     mtxfmLOCAL, mtxfmTEXT,
                     srcData, srcData.Length,
                     mtxfmLOCAL, mtxfmMTEF,
                     hMtef, hMtefSize,
-                    null, ref dims1);
+                    null, ref mtefDims);
 
                 // Diagnostics go to stderr because stdout carries the binary reply stream.
-                Console.Error.WriteLine($"[DEBUG] r1 = {r1}, dims.Baseline = {dims1.Baseline}, Bounds = ({dims1.Bounds.Left},{dims1.Bounds.Top},{dims1.Bounds.Right},{dims1.Bounds.Bottom})");
+                Console.Error.WriteLine($"[DEBUG] r1 = {mtefLength}, dims.Baseline = {mtefDims.Baseline}, Bounds = ({mtefDims.Bounds.Left},{mtefDims.Bounds.Top},{mtefDims.Bounds.Right},{mtefDims.Bounds.Bottom})");
 
-                // Negative results are error codes, and the buffer content is then discarded.
-                if (r1 < mtOK) return res;
+                // MTXFormEqn returns the MTEF length in bytes. Negative results are error codes,
+                // and the buffer content is then discarded.
+                if (mtefLength < mtOK) return res;
 
-                int mtefLength = r1; // MTXFormEqn returns length in bytes
                 byte[] mtefBuffer = new byte[mtefLength];
                 Marshal.Copy(hMtef, mtefBuffer, 0, mtefLength);
 
-                // 2. Convert to WMF file
-                MTAPI_DIMS dims2 = new MTAPI_DIMS();
+                MTAPI_DIMS wmfDims = new MTAPI_DIMS();
                 // Converts the same source text a second time, this time to a metafile on disk.
-                int r2 = MTXFormEqn(
+                int wmfResult = MTXFormEqn(
                     mtxfmLOCAL, mtxfmTEXT,
                     srcData, srcData.Length,
                     mtxfmFILE, mtxfmPICT,
                     IntPtr.Zero, 0,
-                    _tempWmfPath, ref dims2);
+                    _tempWmfPath, ref wmfDims);
 
-                Console.Error.WriteLine($"[DEBUG] r2 = {r2}, wmfDims.Baseline = {dims2.Baseline}, fileExists = {File.Exists(_tempWmfPath)}");
+                Console.Error.WriteLine($"[DEBUG] r2 = {wmfResult}, wmfDims.Baseline = {wmfDims.Baseline}, fileExists = {File.Exists(_tempWmfPath)}");
 
-                if (r2 < mtOK || !File.Exists(_tempWmfPath)) return res;
+                if (wmfResult < mtOK || !File.Exists(_tempWmfPath)) return res;
 
                 byte[] wmfBytes = File.ReadAllBytes(_tempWmfPath);
                 ParseWmfDimensionsPt(wmfBytes, out double widthPt, out double heightPt);
@@ -181,7 +180,7 @@ namespace MtWorker32
                 res.WmfBytes = wmfBytes;
                 // Uses the metafile baseline, falling back to the MTEF conversion's baseline when
                 // that one is zero.
-                res.Baseline = dims2.Baseline != 0 ? dims2.Baseline : dims1.Baseline;
+                res.Baseline = wmfDims.Baseline != 0 ? wmfDims.Baseline : mtefDims.Baseline;
                 res.WidthPt = widthPt;
                 res.HeightPt = heightPt;
                 return res;

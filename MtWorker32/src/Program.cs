@@ -49,57 +49,57 @@ namespace MtWorker32
                     {
                         Console.WriteLine("=== TESTING MTXFormEqn WITH EXACT CONSTANTS ===");
                         string mathMl = @"<math xmlns=""http://www.w3.org/1998/Math/MathML""><mfrac><mi>x</mi><mn>2</mn></mfrac></math>";
-                        string path1 = @"D:\test_mml.wmf";
-                        string path2 = @"D:\WordAddIn2\test_mml.wmf";
-                        string actualPath1 = path1;
+                        string mmlPath = @"D:\test_mml.wmf";
+                        string mmlFallbackPath = @"D:\WordAddIn2\test_mml.wmf";
+                        string mmlOutputPath = mmlPath;
                         // Probes write access by creating and deleting an empty file. If that
                         // throws, output goes to the second folder instead.
                         try
                         {
-                            File.WriteAllBytes(path1, new byte[0]);
-                            File.Delete(path1);
+                            File.WriteAllBytes(mmlPath, new byte[0]);
+                            File.Delete(mmlPath);
                         }
                         catch
                         {
-                            actualPath1 = path2;
-                            Console.WriteLine("[NOTE] D:\\ root bị giới hạn quyền ghi Windows. Xuất ra " + actualPath1);
+                            mmlOutputPath = mmlFallbackPath;
+                            Console.WriteLine("[NOTE] D:\\ root bị giới hạn quyền ghi Windows. Xuất ra " + mmlOutputPath);
                         }
 
-                        bool res1 = session.ExportTextToWmf(mathMl, actualPath1, out MTAPI_DIMS dims1);
-                        Console.WriteLine($"[1. MathML Test] Path: {actualPath1}");
-                        Console.WriteLine($"   Success: {res1}, Baseline: {dims1.Baseline}, Bounds: ({dims1.Bounds.Left},{dims1.Bounds.Top},{dims1.Bounds.Right},{dims1.Bounds.Bottom})");
-                        if (File.Exists(actualPath1))
+                        bool mmlSuccess = session.ExportTextToWmf(mathMl, mmlOutputPath, out MTAPI_DIMS mmlDims);
+                        Console.WriteLine($"[1. MathML Test] Path: {mmlOutputPath}");
+                        Console.WriteLine($"   Success: {mmlSuccess}, Baseline: {mmlDims.Baseline}, Bounds: ({mmlDims.Bounds.Left},{mmlDims.Bounds.Top},{mmlDims.Bounds.Right},{mmlDims.Bounds.Bottom})");
+                        if (File.Exists(mmlOutputPath))
                         {
-                            var fi = new FileInfo(actualPath1);
+                            var fi = new FileInfo(mmlOutputPath);
                             Console.WriteLine($"   File size: {fi.Length} bytes");
                             // Tries to copy the fallback output back to the first path. A failure
                             // is ignored, so the file may exist only in the fallback folder.
-                            try { if (actualPath1 != path1) File.Copy(actualPath1, path1, true); } catch { }
+                            try { if (mmlOutputPath != mmlPath) File.Copy(mmlOutputPath, mmlPath, true); } catch { }
                         }
 
                         string latex = @"$\frac{x}{2}$";
-                        string path3 = @"D:\test_tex.wmf";
-                        string path4 = @"D:\WordAddIn2\test_tex.wmf";
-                        string actualPath2 = path3;
+                        string texPath = @"D:\test_tex.wmf";
+                        string texFallbackPath = @"D:\WordAddIn2\test_tex.wmf";
+                        string texOutputPath = texPath;
                         try
                         {
-                            File.WriteAllBytes(path3, new byte[0]);
-                            File.Delete(path3);
+                            File.WriteAllBytes(texPath, new byte[0]);
+                            File.Delete(texPath);
                         }
                         catch
                         {
-                            actualPath2 = path4;
-                            Console.WriteLine("[NOTE] D:\\ root bị giới hạn quyền ghi Windows. Xuất ra " + actualPath2);
+                            texOutputPath = texFallbackPath;
+                            Console.WriteLine("[NOTE] D:\\ root bị giới hạn quyền ghi Windows. Xuất ra " + texOutputPath);
                         }
 
-                        bool res2 = session.ExportTextToWmf(latex, actualPath2, out MTAPI_DIMS dims2);
-                        Console.WriteLine($"[2. LaTeX Test] Path: {actualPath2}");
-                        Console.WriteLine($"   Success: {res2}, Baseline: {dims2.Baseline}, Bounds: ({dims2.Bounds.Left},{dims2.Bounds.Top},{dims2.Bounds.Right},{dims2.Bounds.Bottom})");
-                        if (File.Exists(actualPath2))
+                        bool texSuccess = session.ExportTextToWmf(latex, texOutputPath, out MTAPI_DIMS texDims);
+                        Console.WriteLine($"[2. LaTeX Test] Path: {texOutputPath}");
+                        Console.WriteLine($"   Success: {texSuccess}, Baseline: {texDims.Baseline}, Bounds: ({texDims.Bounds.Left},{texDims.Bounds.Top},{texDims.Bounds.Right},{texDims.Bounds.Bottom})");
+                        if (File.Exists(texOutputPath))
                         {
-                            var fi = new FileInfo(actualPath2);
+                            var fi = new FileInfo(texOutputPath);
                             Console.WriteLine($"   File size: {fi.Length} bytes");
-                            try { if (actualPath2 != path3) File.Copy(actualPath2, path3, true); } catch { }
+                            try { if (texOutputPath != texPath) File.Copy(texOutputPath, texPath, true); } catch { }
                         }
                     }
                     return 0;
