@@ -86,7 +86,7 @@ public class EditingJobsTests
         var (r, doc) = Start("Câu 1: x\rA. 1\tmột\rB. 2\r\rC. 3\rD. 4\rCâu 2: y\rA. một\rB. hai\rC. ba\rD. bốn\rHết");
         At(doc, "A. một\rB. hai\rC. ba\rD. bốn\r").ConvertToTable(Word.WdTableFieldSeparator.wdSeparateByParagraphs, 2, 2);
 
-        Assert.Equal(2, Call(r, "ProcessSplitColumns_V6", doc.Content, 4));
+        Assert.Equal(2, Call(r, "ProcessSplitColumns", doc.Content, 4));
 
         Assert.Equal(2, doc.Tables.Count);
         foreach (Word.Table t in doc.Tables)
@@ -104,7 +104,7 @@ public class EditingJobsTests
         string longText = new string('x', 36);
         var (r, doc) = Start("A. 1\rB. 2\rC. 3\rD. 4\rA. mười một ký\rB. 2\rC. 3\rD. 4\rA. " + longText + "\rB. 2\rC. 3\rD. 4");
 
-        Assert.Equal(3, Call(r, "ProcessSplitColumns_V6", doc.Content, -1));
+        Assert.Equal(3, Call(r, "ProcessSplitColumns", doc.Content, -1));
 
         var tables = doc.Tables.Cast<Word.Table>().ToList();
         Assert.Equal(new[] { (1, 4), (2, 2) }, tables.Select(t => (t.Rows.Count, t.Columns.Count)));

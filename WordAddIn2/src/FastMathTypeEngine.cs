@@ -187,7 +187,7 @@ namespace WordAddIn2
             }
 
             int successCount = 0;
-            int oldMtCount = 0;
+            int leftoverCount = 0;
 
             // BƯỚC 3: DÒN QUÉT KIỂM SOÁT CÁC CÔNG THỨC
             try
@@ -204,7 +204,7 @@ namespace WordAddIn2
                     // (display "$$...$$" aside, as in step 1).
                     if (progressForm != null && progressForm.IsCancelled)
                     {
-                        oldMtCount += Regex.Matches(doc.Range(searchStart, searchEnd).Text ?? "", @"\$\$[^\$]+\$\$|\$[^\$]+\$")
+                        leftoverCount += Regex.Matches(doc.Range(searchStart, searchEnd).Text ?? "", @"\$\$[^\$]+\$\$|\$[^\$]+\$")
                             .Cast<Match>().Count(m => !m.Value.StartsWith("$$"));
                         break;
                     }
@@ -229,7 +229,7 @@ namespace WordAddIn2
                     string ft = (searchRange.Text != null) ? searchRange.Text.Trim() : "";
                     if (ft.StartsWith("$") || ft.StartsWith("${"))
                     {
-                        oldMtCount++;
+                        leftoverCount++;
                         bool processed = false;
 
                         // THỬ CHUYỂN ĐỔI BẰNG MATHTYPE SDK TRÊN TỪNG VÙNG CHÍNH XÁC
@@ -275,7 +275,7 @@ namespace WordAddIn2
             FixBoldBleed(targetRange);
 
             // If nothing was left for the rescan, the toggle converted every counted formula.
-            if (successCount == 0 && oldMtCount == 0) 
+            if (successCount == 0 && leftoverCount == 0) 
             {
                 successCount = totalFormulas; // Đã chuyển thành OLE native từ quét đầu tiên
             }
@@ -285,7 +285,7 @@ namespace WordAddIn2
                 // one. For 10 formulas, with 3 left after the toggle and 2 rescued, that is 10 - 3
                 // + 2 = 9. Math.Max keeps it at least the rescued count when the rescan finds more
                 // leftovers than step 1 counted.
-                successCount = Math.Max(successCount, totalFormulas - oldMtCount + successCount);
+                successCount = Math.Max(successCount, totalFormulas - leftoverCount + successCount);
             }
 
             doc.TrackRevisions = oldTrackRevisions;

@@ -5,7 +5,7 @@ using System.Windows.Forms;
 namespace WordAddIn2
 {
     // =============================================================================
-    // FORM LỰA CHỌN CHẾ ĐỘ CHUYỂN ĐỔI (Nâng cấp Premium UI/UX)
+    // FORM LỰA CHỌN CHẾ ĐỘ CHUYỂN ĐỔI
     // =============================================================================
     public class FormChonCheDoChuyenLatex : System.Windows.Forms.Form
     {
@@ -86,9 +86,9 @@ namespace WordAddIn2
             };
             headerPanel.Paint += (s, e) =>
             {
-                using (var bb = new System.Drawing.Pen(System.Drawing.Color.FromArgb(219, 234, 254), 1))
+                using (var borderPen = new System.Drawing.Pen(System.Drawing.Color.FromArgb(219, 234, 254), 1))
                 {
-                    e.Graphics.DrawLine(bb, 0, 74, 540, 74);
+                    e.Graphics.DrawLine(borderPen, 0, 74, 540, 74);
                 }
             };
 

@@ -35,7 +35,7 @@ namespace WordAddIn2
             }
         }
         // ==============================================================
-        // CHỨC NĂNG MỚI 5: Chuyển về dạng dọc trộn sát lề
+        // CHỨC NĂNG: Chuyển về dạng dọc trộn sát lề
         // ==============================================================
         private void btnXuongDong_Click(object sender, RibbonControlEventArgs e)
         {
@@ -110,10 +110,10 @@ namespace WordAddIn2
         {
             // 1. DỌN DẸP TRIỆT ĐỂ SỐ THỨ TỰ (Danh sách đa cấp, Outline)
             Microsoft.Office.Interop.Word.ListFormat listFmt = rng.ListFormat;
-            object noType = Microsoft.Office.Interop.Word.WdNumberType.wdNumberParagraph;
+            object numberType = Microsoft.Office.Interop.Word.WdNumberType.wdNumberParagraph;
             // Runs after the split steps, so the numbering is also removed from paragraphs they
             // created.
-            listFmt.RemoveNumbers(ref noType);
+            listFmt.RemoveNumbers(ref numberType);
 
             // 2. Ép canh lề và hiển thị thụt đầu dòng = 0
             rng.ParagraphFormat.LeftIndent = 0f;
@@ -214,8 +214,8 @@ namespace WordAddIn2
             // whole range after every paragraph is done.
             fAll.Text = "^p^p";
             fAll.Replacement.Text = "^p";
-            object _m2 = Type.Missing, ra2 = Microsoft.Office.Interop.Word.WdReplace.wdReplaceAll;
-            fAll.Execute(ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref _m2, ref ra2, ref _m2, ref _m2, ref _m2, ref _m2);
+            object missing = Type.Missing, replaceAll = Microsoft.Office.Interop.Word.WdReplace.wdReplaceAll;
+            fAll.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref replaceAll, ref missing, ref missing, ref missing, ref missing);
         }
         private void btnMathTypeToEq_Click(object sender, RibbonControlEventArgs e)
         {
@@ -236,7 +236,7 @@ namespace WordAddIn2
             {
                 Document doc = wordApp.ActiveDocument;
 
-                // --- PHẦN 1: GIỮ LẠI TÍNH NĂNG MATHTYPE CŨ ---
+                // --- PHẦN 1: TÍNH NĂNG MATHTYPE ---
                 Range rng;
                 if (wordApp.Selection.Type == WdSelectionType.wdSelectionIP) rng = doc.Content;
                 else rng = wordApp.Selection.Range;
@@ -248,7 +248,7 @@ namespace WordAddIn2
                     rng.Select(); // Bắt buộc phải chọn đối tượng
                     try
                     {
-                        // Sử dụng hàm RunMathTypeSafe mới
+                        // Sử dụng hàm RunMathTypeSafe
                         RunMathTypeSafe(wordApp);
                         // Lets pending window messages run before the selection is read again.
                         System.Windows.Forms.Application.DoEvents();
@@ -279,7 +279,7 @@ namespace WordAddIn2
             }
         }
         // ==============================================================
-        // HÀM MỚI: Chuyển đổi LaTeX (\[...\] và $...$) thành Microsoft Equation
+        // Chuyển đổi LaTeX (\[...\] và $...$) thành Microsoft Equation
         // ==============================================================
         private int ChuyenDoiLatexSangEquation(Range rngInput)
         {
@@ -396,10 +396,10 @@ namespace WordAddIn2
 
                 // 2. LỆNH QUAN TRỌNG: Thu gọn Range về cuối công thức mới vừa tạo
                 // Nếu không có dòng này, vòng lặp Find.Execute() sẽ bị đúng tại đó và tìm lại chính nó -> Lỗi "Không có thay đổi"
-                Object endAndMove = WdCollapseDirection.wdCollapseEnd;
+                Object collapseEnd = WdCollapseDirection.wdCollapseEnd;
                 // The next Find.Execute resumes from the end of this range. Collapsing it past the
                 // new equation keeps the loop from matching the same text again.
-                rng.Collapse(ref endAndMove);
+                rng.Collapse(ref collapseEnd);
 
                 return true;
             }
@@ -407,10 +407,10 @@ namespace WordAddIn2
             {
                 // Nếu lỗi (do công thức LaTeX quá lỗi), trả lại chữ gốc nếu đã bị ghi đè, vẫn thu gọn để bỏ qua, tránh kẹt vòng lặp
                 if (original != null && rng.Text != original) rng.Text = original;
-                Object endAndMove = WdCollapseDirection.wdCollapseEnd;
+                Object collapseEnd = WdCollapseDirection.wdCollapseEnd;
                 // A formula that fails to convert is still skipped the same way. Without this, the
                 // while loop would keep finding it.
-                rng.Collapse(ref endAndMove);
+                rng.Collapse(ref collapseEnd);
                 return false;
             }
         }

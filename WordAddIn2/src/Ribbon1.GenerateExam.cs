@@ -186,7 +186,7 @@ namespace WordAddIn2
                             try
                             {
                                 Word.Range qToFormat = doc.Range(qCleanedRange.Start, doc.Content.End - 1);
-                                ProcessSplitColumns_V6(qToFormat, layout);
+                                ProcessSplitColumns(qToFormat, layout);
                             }
                             catch { }
                         }

@@ -43,27 +43,27 @@ namespace WordAddIn2
                 if (!fullText.Contains("\\text") && !fullText.Contains("\\mbox"))
                     return;
 
-                var ranges = new System.Collections.Generic.List<System.Tuple<string, string, bool>>();
-                var processedRanges = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
+                var pendingFormulas = new System.Collections.Generic.List<System.Tuple<string, string, bool>>();
+                var seenFormulas = new System.Collections.Generic.HashSet<string>(System.StringComparer.Ordinal);
                 bool overlengthFormula = false;
 
                 foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(
                     fullText,
                     @"(?<!\\)\$([^\$\r\n\a]+?)(?<!\\)\$"))
                 {
-                    string matchedRange = match.Value;
-                    if (!matchedRange.Contains("\\text") && !matchedRange.Contains("\\mbox"))
+                    string matchedFormula = match.Value;
+                    if (!matchedFormula.Contains("\\text") && !matchedFormula.Contains("\\mbox"))
                         continue;
                     // Duplicate formula texts are queued once, because the Find loop below already
                     // handles every occurrence of the same text in the range.
-                    if (!processedRanges.Add(matchedRange))
+                    if (!seenFormulas.Add(matchedFormula))
                         continue;
 
                     // Strips "${...}$" or "$...$" down to the body. For example "${\text{a}+1}$"
                     // gives "\text{a}+1", and "$\text{a}$" gives "\text{a}".
-                    string body = matchedRange.Length >= 4 && matchedRange.StartsWith("${") && matchedRange.EndsWith("}$")
-                        ? matchedRange.Substring(2, matchedRange.Length - 4).Trim()
-                        : matchedRange.Substring(1, matchedRange.Length - 2).Trim();
+                    string body = matchedFormula.Length >= 4 && matchedFormula.StartsWith("${") && matchedFormula.EndsWith("}$")
+                        ? matchedFormula.Substring(2, matchedFormula.Length - 4).Trim()
+                        : matchedFormula.Substring(1, matchedFormula.Length - 2).Trim();
 
                     string replacementString;
                     bool needsMathType;
@@ -78,28 +78,28 @@ namespace WordAddIn2
                     // Word's Find text is limited to 255 characters, and the doubled-caret form is
                     // what Find receives. Formulas longer than 240 characters after doubling are
                     // left to the paragraph wildcard search below.
-                    if (matchedRange.Replace("^", "^^").Length > 240)
+                    if (matchedFormula.Replace("^", "^^").Length > 240)
                     {
                         overlengthFormula = true;
                         continue;
                     }
 
                     // A null replacement marks a formula meant only for equation conversion.
-                    ranges.Add(System.Tuple.Create(matchedRange, analyzed ? replacementString : null, needsMathType));
+                    pendingFormulas.Add(System.Tuple.Create(matchedFormula, analyzed ? replacementString : null, needsMathType));
                 }
 
-                if (ranges.Count == 0 && !overlengthFormula)
+                if (pendingFormulas.Count == 0 && !overlengthFormula)
                     return;
 
-                foreach (var item in ranges)
+                foreach (var item in pendingFormulas)
                 {
-                    string matchedRange = item.Item1;
+                    string matchedFormula = item.Item1;
                     string replacementString = item.Item2;
                     bool needsMathType = item.Item3;
 
                     // Word Find treats "^" as the start of a special code, so each literal caret
                     // is doubled. For example "$x^2\text{m}$" is searched as "$x^^2\text{m}$".
-                    string findText = matchedRange.Replace("^", "^^");
+                    string findText = matchedFormula.Replace("^", "^^");
                     Microsoft.Office.Interop.Word.Range workingRange = targetRange.Duplicate;
                     Microsoft.Office.Interop.Word.Find find = workingRange.Find;
 
@@ -136,7 +136,7 @@ namespace WordAddIn2
                         }
                         else if (needsMathType && isMathTypeAvailable)
                         {
-                            ConvertToWordEquation(workingRange, matchedRange);
+                            ConvertToWordEquation(workingRange, matchedFormula);
                         }
 
                         // Collapsing to the end of the edited text lets the next Execute continue
@@ -217,18 +217,18 @@ namespace WordAddIn2
                                     break;
                                 lastHandledStart = paragraphWorkingRange.Start;
 
-                                string matchedRange = paragraphWorkingRange.Text;
+                                string matchedFormula = paragraphWorkingRange.Text;
                                 // Word's wildcard match can still span cell markers or line feeds,
                                 // so those matches are rejected here on the C# side before any
                                 // edit.
-                                if (!string.IsNullOrEmpty(matchedRange) && matchedRange.Length >= 2
-                                    && (matchedRange.Contains("\\text") || matchedRange.Contains("\\mbox"))
-                                    && !matchedRange.Contains("\r") && !matchedRange.Contains("\n")
-                                    && !matchedRange.Contains('\a') && !matchedRange.Contains('\v'))
+                                if (!string.IsNullOrEmpty(matchedFormula) && matchedFormula.Length >= 2
+                                    && (matchedFormula.Contains("\\text") || matchedFormula.Contains("\\mbox"))
+                                    && !matchedFormula.Contains("\r") && !matchedFormula.Contains("\n")
+                                    && !matchedFormula.Contains('\a') && !matchedFormula.Contains('\v'))
                                 {
-                                    string body = matchedRange.StartsWith("${") && matchedRange.EndsWith("}$") && matchedRange.Length >= 4
-                                        ? matchedRange.Substring(2, matchedRange.Length - 4).Trim()
-                                        : matchedRange.Substring(1, matchedRange.Length - 2).Trim();
+                                    string body = matchedFormula.StartsWith("${") && matchedFormula.EndsWith("}$") && matchedFormula.Length >= 4
+                                        ? matchedFormula.Substring(2, matchedFormula.Length - 4).Trim()
+                                        : matchedFormula.Substring(1, matchedFormula.Length - 2).Trim();
 
                                     string replacementString;
                                     bool needsMathType;
@@ -238,7 +238,7 @@ namespace WordAddIn2
                                     }
                                     else if (needsMathType && isMathTypeAvailable)
                                     {
-                                        ConvertToWordEquation(paragraphWorkingRange, matchedRange);
+                                        ConvertToWordEquation(paragraphWorkingRange, matchedFormula);
                                     }
                                 }
 

@@ -181,7 +181,7 @@ namespace WordAddIn2
                 {
                     // Chuyển đổi hàng loạt: chèn anchor + xử lý từ cuối tài liệu lên đầu.
                     // Giảm mạnh độ treo của MathType khi trong tài liệu có nhiều công thức dính liền nhau.
-                    bool formulaBounded = InjectSoloFormulaAnchors(doc, ref targetRange, !isSelectionOnly);
+                    bool anchorsInserted = InjectSoloFormulaAnchors(doc, ref targetRange, !isSelectionOnly);
 
                     int currentWordPid = System.Diagnostics.Process.GetCurrentProcess().Id;
                     bool mathTypeBusyDialogSeen = false;
@@ -357,7 +357,7 @@ namespace WordAddIn2
                     }
                     finally
                     {
-                        if (formulaBounded)
+                        if (anchorsInserted)
                         {
                             // Anchors are removed in this finally, so they do not stay in the
                             // document after a break or an exception. Removing them changes the

@@ -25,7 +25,7 @@ namespace WordAddIn2
 
             Dictionary<int, Word.Table> tableByStart = new Dictionary<int, Word.Table>();
             List<Tuple<int, int>> shapeRanges = new List<Tuple<int, int>>();
-            List<Tuple<int, int>> tableNonMathRanges = new List<Tuple<int, int>>();
+            List<Tuple<int, int>> excludedRanges = new List<Tuple<int, int>>();
 
             int shapeCountInRegion = 0;
             try { shapeCountInRegion = targetRange.InlineShapes.Count; } catch { }
@@ -58,12 +58,12 @@ namespace WordAddIn2
                         if (!tableByStart.ContainsKey(regTableStart))
                         {
                             tableByStart[regTableStart] = t;
-                            tableNonMathRanges.Add(Tuple.Create(regTableStart, regTableEnd));
+                            excludedRanges.Add(Tuple.Create(regTableStart, regTableEnd));
                         }
                     }
                     else
                     {
-                        tableNonMathRanges.Add(Tuple.Create(sStart, sEnd));
+                        excludedRanges.Add(Tuple.Create(sStart, sEnd));
                     }
                 }
                 catch { }
@@ -83,7 +83,7 @@ namespace WordAddIn2
                         int regTableEnd = Math.Min(regionEnd, t.Range.End);
                         if (tableByStart.ContainsKey(regTableStart)) continue;
                         tableByStart[regTableStart] = t;
-                        tableNonMathRanges.Add(Tuple.Create(regTableStart, regTableEnd));
+                        excludedRanges.Add(Tuple.Create(regTableStart, regTableEnd));
                     }
                     catch { }
                 }
@@ -152,19 +152,19 @@ namespace WordAddIn2
                             string ptText = pp.Range.Text ?? "";
                             if (HasOddOrBrokenDollarLine(ptText.TrimEnd(new char[] { '\r', '\n', (char)7 })))
                             {
-                                bool inTable2 = false;
-                                try { inTable2 = (bool)pp.Range.Information[Word.WdInformation.wdWithInTable]; } catch { }
-                                if (inTable2)
+                                bool paraInTable = false;
+                                try { paraInTable = (bool)pp.Range.Information[Word.WdInformation.wdWithInTable]; } catch { }
+                                if (paraInTable)
                                 {
                                     // Đẩy xuống per-cell như một bảng đầy đủ để tách đúng
                                     // ô nào thực sự có ký tự bất đối xứng.
                                     Word.Table pTable = pp.Range.Tables[1];
-                                    int ts2 = Math.Max(regionStart, pTable.Range.Start);
-                                    int te2 = Math.Min(regionEnd, pTable.Range.End);
-                                    if (!tableByStart.ContainsKey(ts2))
+                                    int regTableStart = Math.Max(regionStart, pTable.Range.Start);
+                                    int regTableEnd = Math.Min(regionEnd, pTable.Range.End);
+                                    if (!tableByStart.ContainsKey(regTableStart))
                                     {
-                                        tableByStart[ts2] = pTable;
-                                        tableNonMathRanges.Add(Tuple.Create(ts2, te2));
+                                        tableByStart[regTableStart] = pTable;
+                                        excludedRanges.Add(Tuple.Create(regTableStart, regTableEnd));
                                     }
                                 }
                                 else
@@ -172,18 +172,18 @@ namespace WordAddIn2
                                     // Outside a table, the flagged paragraph is removed from the
                                     // sliced segments and converted on its own, formula by
                                     // formula.
-                                    int ts2 = Math.Max(regionStart, pp.Range.Start);
-                                    int te2 = Math.Min(regionEnd, pp.Range.End);
-                                    tableNonMathRanges.Add(Tuple.Create(ts2, te2));
+                                    int regParaStart = Math.Max(regionStart, pp.Range.Start);
+                                    int regParaEnd = Math.Min(regionEnd, pp.Range.End);
+                                    excludedRanges.Add(Tuple.Create(regParaStart, regParaEnd));
                                     // The unit stops before the paragraph mark so the mark is not
                                     // handed to the per-formula conversion. Example: a paragraph
                                     // at 100–121 whose text ends in "\r" gives a unit of 100–120.
-                                    int effEnd = te2 - (ptText.EndsWith("\r") ? 1 : 0);
-                                    if (effEnd > ts2)
+                                    int effEnd = regParaEnd - (ptText.EndsWith("\r") ? 1 : 0);
+                                    if (effEnd > regParaStart)
                                     {
                                         units.Add(new ConversionUnit
                                         {
-                                            Start = ts2,
+                                            Start = regParaStart,
                                             End = effEnd,
                                             UsePerFormulaFallback = true
                                         });
@@ -215,9 +215,8 @@ namespace WordAddIn2
                             try
                             {
                                 int cs = Math.Max(regionStart, cell.Range.Start);
-                                int ceRaw = Math.Min(regionEnd, cell.Range.End - 1);
-                                if (ceRaw <= cs) continue;
-                                int ce = ceRaw;
+                                int ce = Math.Min(regionEnd, cell.Range.End - 1);
+                                if (ce <= cs) continue;
                                 // Trailing paragraph and cell marks are trimmed so a unit ends on
                                 // cell text.
                                 while (ce > cs)
@@ -253,10 +252,10 @@ namespace WordAddIn2
             // Excluded ranges are sorted so the gaps between them become inline segments.
             // segCursor only moves forward, so overlapping ranges merge. Example: region 0–100
             // with excluded (10,30) and (25,40) gives segments (0,10) and (40,100).
-            tableNonMathRanges.Sort(delegate (Tuple<int, int> a, Tuple<int, int> b) { return a.Item1.CompareTo(b.Item1); });
+            excludedRanges.Sort(delegate (Tuple<int, int> a, Tuple<int, int> b) { return a.Item1.CompareTo(b.Item1); });
             List<Tuple<int, int>> inlineSegments = new List<Tuple<int, int>>();
             int segCursor = regionStart;
-            foreach (Tuple<int, int> seg in tableNonMathRanges)
+            foreach (Tuple<int, int> seg in excludedRanges)
             {
                 if (seg.Item1 > segCursor) inlineSegments.Add(Tuple.Create(segCursor, seg.Item1));
                 if (seg.Item2 > segCursor) segCursor = seg.Item2;
@@ -443,8 +442,7 @@ namespace WordAddIn2
                     break;
                 }
 
-                Word.Document dMatch = doc;
-                Word.Range searchRange = dMatch.Range(currentPos, selectionEndLimit);
+                Word.Range searchRange = doc.Range(currentPos, selectionEndLimit);
                 Word.Find find = searchRange.Find;
                 find.ClearFormatting();
                 // This is a Word wildcard pattern: a literal $, then one or more characters that
