@@ -215,7 +215,7 @@ public class ShuffleExamTests
     {
         var host = AddInStartTests.StartOn("Câu 1. Tính");
         Word.Document doc = host.Application.ActiveDocument;
-        Invoke(host, "CreateAnswerKeyLikeImage", doc, 101, new List<string> { "A" }, new List<string>(), new List<string>());
+        Invoke(host, "CreateAnswerKeyPage", doc, 101, new List<string> { "A" }, new List<string>(), new List<string>());
         Assert.Contains("\fMã đề 101\rHƯỚNG DẪN CHẤM VÀ BIỂU ĐIỂM\r", doc.Content.Text);
     }
 

@@ -294,28 +294,28 @@ namespace WordAddIn2
                 int endCloseIdx = searchClose.Start;
                 int endCloseFinalIdx = searchClose.End;
                 
-                string preRange = doc.Range(endIdx, endCloseIdx).Text;
+                string innerText = doc.Range(endIdx, endCloseIdx).Text;
                 
                 // --- GẶP DẤU MỞ KHÁC TRƯỚC DẤU ĐÓNG: BẮT ĐẦU LẠI TỪ ĐÓ ---
-                if (preRange != null)
+                if (innerText != null)
                 {
                     // Another opener before the close means this one is unpaired. The scan
                     // restarts at the later opener, so for opener A and closer B, "A x A y B"
                     // wraps only "A y B".
-                    int dollarInPre = preRange.IndexOf(openDelim);
-                    if (dollarInPre != -1)
+                    int nextOpenIdx = innerText.IndexOf(openDelim);
+                    if (nextOpenIdx != -1)
                     {
-                        searchRange.Start = endIdx + dollarInPre;
+                        searchRange.Start = endIdx + nextOpenIdx;
                         searchRange.End = doc.Content.End;
                         continue;
                     }
                 }
                 
-                if (preRange != null)
+                if (innerText != null)
                 {
                     // Spans over 2000 characters or 20 paragraph marks are treated as unpaired,
                     // and the scan resumes right after the opener.
-                    if (preRange.Length > 2000 || CountOccurrences(preRange, "\r") > 20)
+                    if (innerText.Length > 2000 || CountOccurrences(innerText, "\r") > 20)
                     {
                         searchRange.Start = endIdx;
                         searchRange.End = doc.Content.End;
@@ -326,9 +326,9 @@ namespace WordAddIn2
                 // The range covers both delimiters, so they are replaced along with the content.
                 Microsoft.Office.Interop.Word.Range mathRange = doc.Range(startIdx, endCloseFinalIdx);
                 
-                if (preRange != null)
+                if (innerText != null)
                 {
-                    string cleanText = CleanFormulaText(preRange);
+                    string cleanText = CleanFormulaText(innerText);
                     mathRange.Text = "${" + cleanText + "}$";
                     count++;
                 }

@@ -139,14 +139,14 @@ namespace WordAddIn2
                 found = fEnd.Execute();
                 while (found && rSearchEnd.Start < rngScope.End && !OpensParagraph(rSearchEnd)) found = fEnd.Execute();
                 int idxEnd = (found && rSearchEnd.Start < rngScope.End) ? rSearchEnd.Start : rngScope.End;
-                Word.Range rangeA = rngScope.Document.Range(idxStart, idxEnd);
+                Word.Range zoneRange = rngScope.Document.Range(idxStart, idxEnd);
 
-                Word.Range rH = rangeA.Duplicate;
+                Word.Range rH = zoneRange.Duplicate;
                 Word.Find fH = rH.Find;
                 fH.ClearFormatting(); fH.Highlight = 1;
                 if (fH.Execute()) return true;
 
-                Word.Range rR = rangeA.Duplicate;
+                Word.Range rR = zoneRange.Duplicate;
                 Word.Find fR = rR.Find;
                 fR.ClearFormatting(); fR.Font.Color = Word.WdColor.wdColorRed;
                 if (fR.Execute()) return true;

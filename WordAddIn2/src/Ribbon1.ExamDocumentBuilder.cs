@@ -256,28 +256,28 @@ namespace WordAddIn2
             c1.InsertParagraphAfter();
             // The two lines already in the cell are paragraphs 1 and 2, so the appended one is
             // paragraph 3.
-            Microsoft.Office.Interop.Word.Range t = c1.Paragraphs[3].Range;
-            t.Text = "ĐỀ CHÍNH THỨC";
-            t.Font.Bold = 1;
+            Microsoft.Office.Interop.Word.Range officialLine = c1.Paragraphs[3].Range;
+            officialLine.Text = "ĐỀ CHÍNH THỨC";
+            officialLine.Font.Bold = 1;
             // The new paragraph would otherwise carry over the underline from the line above.
-            t.Font.Underline = Microsoft.Office.Interop.Word.WdUnderline.wdUnderlineNone;
+            officialLine.Font.Underline = Microsoft.Office.Interop.Word.WdUnderline.wdUnderlineNone;
             // Boxes "ĐỀ CHÍNH THỨC". The 1.5 cm indents on both sides narrow the box to the middle
             // of the cell.
-            t.Borders.OutsideLineStyle = Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleSingle;
-            t.Borders.OutsideLineWidth = Microsoft.Office.Interop.Word.WdLineWidth.wdLineWidth100pt;
-            t.ParagraphFormat.LeftIndent = doc.Application.CentimetersToPoints(1.5f);
-            t.ParagraphFormat.RightIndent = doc.Application.CentimetersToPoints(1.5f);
+            officialLine.Borders.OutsideLineStyle = Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleSingle;
+            officialLine.Borders.OutsideLineWidth = Microsoft.Office.Interop.Word.WdLineWidth.wdLineWidth100pt;
+            officialLine.ParagraphFormat.LeftIndent = doc.Application.CentimetersToPoints(1.5f);
+            officialLine.ParagraphFormat.RightIndent = doc.Application.CentimetersToPoints(1.5f);
 
             c1.InsertParagraphAfter();
-            Microsoft.Office.Interop.Word.Range n = c1.Paragraphs[4].Range;
-            n.Text = "(Đề thi gồm 04 trang, 22 câu)";
-            n.Font.Bold = 0;
-            n.Font.Italic = 1;
-            n.Font.Size = 11;
+            Microsoft.Office.Interop.Word.Range pageNote = c1.Paragraphs[4].Range;
+            pageNote.Text = "(Đề thi gồm 04 trang, 22 câu)";
+            pageNote.Font.Bold = 0;
+            pageNote.Font.Italic = 1;
+            pageNote.Font.Size = 11;
             // A new paragraph takes on the previous one's box and indents, so both are reset here.
-            n.Borders.OutsideLineStyle = Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleNone;
-            n.ParagraphFormat.LeftIndent = 0f;
-            n.ParagraphFormat.RightIndent = 0f;
+            pageNote.Borders.OutsideLineStyle = Microsoft.Office.Interop.Word.WdLineStyle.wdLineStyleNone;
+            pageNote.ParagraphFormat.LeftIndent = 0f;
+            pageNote.ParagraphFormat.RightIndent = 0f;
 
             // CELL 2 (Tên kỳ thi)
             Microsoft.Office.Interop.Word.Range c2 = tbl.Cell(1, 2).Range;
@@ -286,15 +286,15 @@ namespace WordAddIn2
             c2.Font.Bold = 1;
             
             c2.InsertParagraphAfter();
-            Microsoft.Office.Interop.Word.Range m = c2.Paragraphs[3].Range;
-            m.Text = "ĐỀ THI MÔN: " + monThi.ToUpper();
-            m.Font.Bold = 1;
+            Microsoft.Office.Interop.Word.Range subjectLine = c2.Paragraphs[3].Range;
+            subjectLine.Text = "ĐỀ THI MÔN: " + monThi.ToUpper();
+            subjectLine.Font.Bold = 1;
             
             c2.InsertParagraphAfter();
-            Microsoft.Office.Interop.Word.Range o = c2.Paragraphs[4].Range;
-            o.Text = "Thời gian làm bài: " + thoiGian + " phút.";
-            o.Font.Bold = 0;
-            o.Font.Italic = 1;
+            Microsoft.Office.Interop.Word.Range timeLine = c2.Paragraphs[4].Range;
+            timeLine.Text = "Thời gian làm bài: " + thoiGian + " phút.";
+            timeLine.Font.Bold = 0;
+            timeLine.Font.Italic = 1;
 
             // Input fields table
             Microsoft.Office.Interop.Word.Range afterTbl = doc.Range(tbl.Range.End, tbl.Range.End);
@@ -358,7 +358,7 @@ namespace WordAddIn2
             catch { }
         }
 
-        private void CreateAnswerKeyLikeImage(Microsoft.Office.Interop.Word.Document doc, int maDe, List<string> k1, List<string> k2, List<string> k3)
+        private void CreateAnswerKeyPage(Microsoft.Office.Interop.Word.Document doc, int maDe, List<string> k1, List<string> k2, List<string> k3)
         {
             Microsoft.Office.Interop.Word.Range rng = doc.Content;
             rng.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
@@ -517,12 +517,12 @@ namespace WordAddIn2
                 pTitle.Range.ParagraphFormat.Alignment = Word.WdParagraphAlignment.wdAlignParagraphCenter;
                 pTitle.Range.InsertParagraphAfter();
 
-                var pMade = doc.Content.Paragraphs.Add();
-                pMade.Range.Text = $"MÃ {k.MaDe}";
-                pMade.Range.Font.Bold = 1;
-                pMade.Range.Font.ColorIndex = Word.WdColorIndex.wdRed;
-                pMade.Range.ParagraphFormat.Alignment = Word.WdParagraphAlignment.wdAlignParagraphCenter;
-                pMade.Range.InsertParagraphAfter();
+                var pMaDe = doc.Content.Paragraphs.Add();
+                pMaDe.Range.Text = $"MÃ {k.MaDe}";
+                pMaDe.Range.Font.Bold = 1;
+                pMaDe.Range.Font.ColorIndex = Word.WdColorIndex.wdRed;
+                pMaDe.Range.ParagraphFormat.Alignment = Word.WdParagraphAlignment.wdAlignParagraphCenter;
+                pMaDe.Range.InsertParagraphAfter();
 
                 if (k.KeyP1.Count > 0) DrawMasterTable(doc, "Phần I", k.KeyP1, 1);
                 if (k.KeyP2.Count > 0) DrawMasterTable(doc, "Phần II", k.KeyP2, 1);

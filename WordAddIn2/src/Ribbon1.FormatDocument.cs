@@ -293,9 +293,7 @@ namespace WordAddIn2
 
             // --- BỌC LẠI CÔNG THỨC ---
             // Bọc toàn bộ công thức trong ${ ... }$
-            string wrapped = "${" + s + "}$";
-
-            rng.Text = wrapped;
+            rng.Text = "${" + s + "}$";
         }
 
         // --- Hàm kiểm tra khối ngoặc trong chuỗi có chuẩn chỉnh hay không ---
@@ -367,7 +365,7 @@ namespace WordAddIn2
                 fnd.Execute(Replace: Microsoft.Office.Interop.Word.WdReplace.wdReplaceAll);
 
                 // 3. Chạy các bộ biến đổi LaTeX toàn tập
-                int count1 = 0;
+                int countMarkdown = 0;
                 // The counts are reported in the message below, in this same order.
                 int countDisp = ConvertDelimiters(doc, @"\[", @"\]");
                 int countBD = ConvertDelimiters(doc, "$$", "$$");
@@ -378,7 +376,7 @@ namespace WordAddIn2
                 ChuanHoaDonViDoLuong(doc.Content);
                 int countSmall = XuLyCongThucNho(doc);
 
-                count1 = FormatMarkdown(doc);
+                countMarkdown = FormatMarkdown(doc);
                 FormatLaiVanBan(doc);
 
                 // Screen updating is turned back on before the dialog so the user sees the result.
@@ -387,7 +385,7 @@ namespace WordAddIn2
 
                 DialogResult result = MessageBox.Show(
                     "Hoàn tất chuẩn hóa tài liệu từ ChatGPT/Gemini!\n\n" +
-                    $"• Đã xử lý {count1} thẻ Markdown (In đậm/Nghiêng)\n" +
+                    $"• Đã xử lý {countMarkdown} thẻ Markdown (In đậm/Nghiêng)\n" +
                     $"• Đã xử lý {countDisp} khối display math \\[...\\]\n" +
                     $"• Đã xử lý {countBD} khối display math $$...$$\n" +
                     $"• Đã xử lý {countInline} khối inline math \\(...\\)\n" +

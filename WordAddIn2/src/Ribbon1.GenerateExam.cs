@@ -153,16 +153,16 @@ namespace WordAddIn2
                             ansRange.HighlightColorIndex = Word.WdColorIndex.wdAuto;
                             ansRange.Font.ColorIndex = Word.WdColorIndex.wdAuto;
 
-                            Word.Range p1 = ansRange.Paragraphs[1].Range;
+                            Word.Range firstPara = ansRange.Paragraphs[1].Range;
                             // Only the first A–D letter within the first 10 characters is
                             // relabelled. For example, original "C." placed in the second slot
                             // becomes "B.".
-                            for (int c = 1; c <= Math.Min(10, p1.Characters.Count); c++)
+                            for (int c = 1; c <= Math.Min(10, firstPara.Characters.Count); c++)
                             {
-                                string charStr = p1.Characters[c].Text.ToUpper();
+                                string charStr = firstPara.Characters[c].Text.ToUpper();
                                 if (charStr == "A" || charStr == "B" || charStr == "C" || charStr == "D")
                                 {
-                                    p1.Characters[c].Text = newLabels[ai];
+                                    firstPara.Characters[c].Text = newLabels[ai];
                                     break;
                                 }
                             }
@@ -260,13 +260,13 @@ namespace WordAddIn2
                             ansRange.HighlightColorIndex = Word.WdColorIndex.wdAuto;
                             ansRange.Font.ColorIndex = Word.WdColorIndex.wdAuto;
 
-                            Word.Range p1 = ansRange.Paragraphs[1].Range;
-                            for (int c = 1; c <= Math.Min(10, p1.Characters.Count); c++)
+                            Word.Range firstPara = ansRange.Paragraphs[1].Range;
+                            for (int c = 1; c <= Math.Min(10, firstPara.Characters.Count); c++)
                             {
-                                string charStr = p1.Characters[c].Text.ToLower();
+                                string charStr = firstPara.Characters[c].Text.ToLower();
                                 if (charStr == "a" || charStr == "b" || charStr == "c" || charStr == "d")
                                 {
-                                    p1.Characters[c].Text = newLabels[ai];
+                                    firstPara.Characters[c].Text = newLabels[ai];
                                     break;
                                 }
                             }
@@ -370,7 +370,7 @@ namespace WordAddIn2
             }
 
             CreateEndOfExamSignature(doc);
-            CreateAnswerKeyLikeImage(doc, maDe, keyP1, keyP2, keyP3);
+            CreateAnswerKeyPage(doc, maDe, keyP1, keyP2, keyP3);
 
             // Characters not allowed in file names become "_", so "Kiểm tra 1/2" is saved as "Kiểm
             // tra 1_2".

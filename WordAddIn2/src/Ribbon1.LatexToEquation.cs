@@ -233,34 +233,34 @@ namespace WordAddIn2
                         else om.BuildUp(); // Công thức bình thường được dựng lại như cũ
                         // Step 1 fills the first half of the bar. With 4 equations, the first pass
                         // (i = 4) gives 12 and the last (i = 1) gives 50.
-                        int p1 = (int)(((double)(oMathsCount - i + 1) / oMathsCount) * 50);
-                        progressBar.Value = p1 > 50 ? 50 : p1;
+                        int percent = (int)(((double)(oMathsCount - i + 1) / oMathsCount) * 50);
+                        progressBar.Value = percent > 50 ? 50 : percent;
                         lblStatus.Text = $"Đang sửa công thức lỗi: {oMathsCount - i + 1} / {oMathsCount}";
                         System.Windows.Forms.Application.DoEvents();
                     }
                 }
 
                 // --- BƯỚC 2: DỌN DẸP DẤU NHẮC LƯU LẠI (ĐỔI $... THÀNH $) ---
-                Microsoft.Office.Interop.Word.Find findPro1 = rToFix.Find;
-                findPro1.ClearFormatting(); findPro1.Replacement.ClearFormatting();
-                findPro1.MatchWildcards = false;
+                Microsoft.Office.Interop.Word.Find findDelimiters = rToFix.Find;
+                findDelimiters.ClearFormatting(); findDelimiters.Replacement.ClearFormatting();
+                findDelimiters.MatchWildcards = false;
                 // "$$" must become "$" before the wildcard search runs. The pattern excludes "$"
                 // inside a match, so display-math delimiters would otherwise never match.
-                findPro1.Replacement.Text = "$"; findPro1.Text = "$$";
+                findDelimiters.Replacement.Text = "$"; findDelimiters.Text = "$$";
                 object missing = System.Type.Missing;
-                findPro1.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
+                findDelimiters.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
 
-                findPro1.Text = @"\["; findPro1.Replacement.Text = "$";
-                findPro1.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
+                findDelimiters.Text = @"\["; findDelimiters.Replacement.Text = "$";
+                findDelimiters.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
 
-                findPro1.Text = @"\]"; findPro1.Replacement.Text = "$";
-                findPro1.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
+                findDelimiters.Text = @"\]"; findDelimiters.Replacement.Text = "$";
+                findDelimiters.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
 
-                findPro1.Text = @"\("; findPro1.Replacement.Text = "$";
-                findPro1.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
+                findDelimiters.Text = @"\("; findDelimiters.Replacement.Text = "$";
+                findDelimiters.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
 
-                findPro1.Text = @"\)"; findPro1.Replacement.Text = "$";
-                findPro1.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
+                findDelimiters.Text = @"\)"; findDelimiters.Replacement.Text = "$";
+                findDelimiters.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, WdReplace.wdReplaceAll, ref missing, ref missing, ref missing, ref missing);
 
                 // --- BƯỚC 3: ĐẾM TỔNG SỐ CÔNG THỨC LATEX THÔ CÒN LẠI ---
                 int totalLatex = 0;
@@ -280,11 +280,11 @@ namespace WordAddIn2
                 // --- BƯỚC 4: THỰC HIỆN CHUYỂN ĐỔI ---
                 if (totalLatex > 0)
                 {
-                    Microsoft.Office.Interop.Word.Find findPro2 = rToFix.Find;
-                    findPro2.ClearFormatting(); findPro2.Text = @"\$[!$]{1,}\$"; findPro2.MatchWildcards = true; findPro2.Wrap = WdFindWrap.wdFindStop;
+                    Microsoft.Office.Interop.Word.Find findLatex = rToFix.Find;
+                    findLatex.ClearFormatting(); findLatex.Text = @"\$[!$]{1,}\$"; findLatex.MatchWildcards = true; findLatex.Wrap = WdFindWrap.wdFindStop;
 
                     int processedLatex = 0;
-                    while (findPro2.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing))
+                    while (findLatex.Execute(ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing, ref missing))
                     {
                         // A found range is redefined to the match. Stop once a match begins at or
                         // past the end of the original range, so text outside the selection is
@@ -388,15 +388,15 @@ namespace WordAddIn2
                         // Background false makes PrintOut wait until the job is done, so the
                         // success message and the printer restore come after the file is written.
                         object background = false;
-                        object appendF = false;
+                        object append = false;
                         object outputFileName = savePath;
                         // PrintToFile together with OutputFileName sends the printer output to
                         // savePath.
                         object printToFile = true;
                         
-                        ((Microsoft.Office.Interop.Word._Document)doc).PrintOut(
+                        doc.PrintOut(
                             ref background,     // 1 Background
-                            ref appendF,        // 2 Append
+                            ref append,         // 2 Append
                             ref missing,        // 3 Range
                             ref outputFileName, // 4 OutputFileName
                             ref missing,        // 5 From

@@ -364,7 +364,7 @@ namespace WordAddIn2
                 }, IntPtr.Zero);
                 if (busy)
                 {
-                    if (button != IntPtr.Zero) PostMessage(button, (uint)BM_CLICK, IntPtr.Zero, IntPtr.Zero);
+                    if (button != IntPtr.Zero) PostMessage(button, BM_CLICK, IntPtr.Zero, IntPtr.Zero);
                     else PostMessage(hWnd, WM_CLOSE, IntPtr.Zero, IntPtr.Zero);
                     dismissed = true;
                 }

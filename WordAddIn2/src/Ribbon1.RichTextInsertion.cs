@@ -498,8 +498,7 @@ namespace WordAddIn2
             }
             catch { }
 
-            Word.Range rng = doc.Range(safeStart, Math.Min(rangeEnd, safeEnd));
-            return rng;
+            return doc.Range(safeStart, Math.Min(rangeEnd, safeEnd));
         }
 
         /// <summary>
@@ -551,18 +550,18 @@ namespace WordAddIn2
 
             // Khi tailChars <= 1 và phần trước startPos chỉ toàn khoảng trắng (hoặc startPos = 0),
             // chuyển đổi trên toàn bộ doc.Content thay vì chỉ rng.
-            bool preloadStaleTotal = tailChars <= 1;
-            if (preloadStaleTotal && startPos > 0)
+            bool convertWholeDocument = tailChars <= 1;
+            if (convertWholeDocument && startPos > 0)
             {
                 try
                 {
                     Word.Range fallback = doc.Range(0, Math.Min(startPos, doc.Content.End));
-                    preloadStaleTotal = string.IsNullOrWhiteSpace(fallback.Text ?? "");
+                    convertWholeDocument = string.IsNullOrWhiteSpace(fallback.Text ?? "");
                 }
-                catch { preloadStaleTotal = false; }
+                catch { convertWholeDocument = false; }
             }
 
-            if (preloadStaleTotal)
+            if (convertWholeDocument)
                 return ExecuteLatexToMathTypeConversion(wordApp, doc.Content, false,
                     showProgressForm, showSuccessMessage, onProgress);
 

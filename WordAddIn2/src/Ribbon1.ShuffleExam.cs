@@ -26,14 +26,13 @@ namespace WordAddIn2
             try
             {
                 // 1. Get raw file bytes
-                var pathInfo = doc.Path;
                 byte[] currentDocumentBytes = null;
                 // The Guid keeps concurrent runs from sharing a temp file; this path is used only
                 // when the document has no file on disk.
                 string currentDocumentPath = Path.Combine(Path.GetTempPath(), $"Exam_Source_{Guid.NewGuid()}.docx");
 
                 // Read from the saved file directly if the document has a path on disk
-                if (!string.IsNullOrEmpty(pathInfo) && File.Exists(doc.FullName))
+                if (!string.IsNullOrEmpty(doc.Path) && File.Exists(doc.FullName))
                 {
                     if (!doc.Saved)
                     {
