@@ -1007,16 +1007,15 @@ namespace WordAddIn2
                 {
                     int dY = mappedPt.Y - _dragStartRel.Y;
                     int dX = mappedPt.X - _dragStartRel.X;
-                    int bw = _dragOrigBox[2] - _dragOrigBox[0];
-                    int bh = _dragOrigBox[3] - _dragOrigBox[1];
+                    int boxHeight = _dragOrigBox[2] - _dragOrigBox[0];
+                    int boxWidth = _dragOrigBox[3] - _dragOrigBox[1];
 
-                    // bw holds the vertical span and bh the horizontal span. Each clamp keeps the
-                    // whole box inside the context window, and the size never changes during a
-                    // move. For example, with ctx y 10..390 and span 250, ymin cannot go above
-                    // 140.
-                    int newYMin = Math.Max(_ctxYmin, Math.Min(_ctxYmax - bw, _dragOrigBox[0] + dY));
-                    int newXMin = Math.Max(_ctxXmin, Math.Min(_ctxXmax - bh, _dragOrigBox[1] + dX));
-                    _box = new[] { newYMin, newXMin, newYMin + bw, newXMin + bh };
+                    // Each clamp keeps the whole box inside the context window, and the size never
+                    // changes during a move. For example, with ctx y 10..390 and span 250, ymin
+                    // cannot go above 140.
+                    int newYMin = Math.Max(_ctxYmin, Math.Min(_ctxYmax - boxHeight, _dragOrigBox[0] + dY));
+                    int newXMin = Math.Max(_ctxXmin, Math.Min(_ctxXmax - boxWidth, _dragOrigBox[1] + dX));
+                    _box = new[] { newYMin, newXMin, newYMin + boxHeight, newXMin + boxWidth };
                     Invalidate();
                 }
                 else if (_dragMode == DragMode.DrawNew)

@@ -7,7 +7,7 @@ namespace WordAddIn2
     {
         /// <summary>
         /// Dựng trang quét từ kết quả của OcrEngine.RecognizeGeminiAsync (JSON câu hỏi), có thể mở đầu bằng một dòng
-        /// nhãn trang (ThemePdfPageLabel). Trang không có câu nào chỉ được giữ lại khi cần xem trước, như đường ảnh dán.
+        /// nhãn trang (AddPdfPageLabel). Trang không có câu nào chỉ được giữ lại khi cần xem trước, như đường ảnh dán.
         /// Ảnh trang (PageImage) do nơi gọi gắn vào.
         /// </summary>
         public static OcrScannedPage ParseScannedPage(string text, bool keepForPreview)

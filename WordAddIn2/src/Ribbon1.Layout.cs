@@ -7,7 +7,7 @@ using System.IO.Compression;
 using System.Windows.Forms;
 using Microsoft.Office.Core;
 using Microsoft.Office.Tools.Ribbon;
-using WordMath = Microsoft.Office.Interop.Word; // Khai báo để code biết đây là Word
+using Word = Microsoft.Office.Interop.Word; // Khai báo để code biết đây là Word
 
 namespace WordAddIn2
 {

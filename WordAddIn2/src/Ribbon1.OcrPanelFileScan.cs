@@ -195,7 +195,7 @@ namespace WordAddIn2
                 // bar shows 100.
                 _dashboardDonePages++;
                 int pctRaw = _dashboardTotalPages > 0
-                    ? (int)((float)_dashboardDonePages / (float)_dashboardTotalPages * 100f)
+                    ? (int)((float)_dashboardDonePages / _dashboardTotalPages * 100f)
                     : 100;
                 SetProgress(pctRaw);
 
@@ -220,7 +220,7 @@ namespace WordAddIn2
                 }
             }
 
-            // 3. Bắt sự kiện Tạm dừng / Tiếp tục
+            // Bắt sự kiện Tạm dừng / Tiếp tục
             private void BtnPauseResume_Click(object sender, EventArgs e)
             {
                 // Pause is only honoured between batches. The scan loop polls _isPaused before
@@ -239,7 +239,7 @@ namespace WordAddIn2
                 }
             }
 
-            // 4. Bắt sự kiện Hủy Scan
+            // Bắt sự kiện Hủy Scan
             private void BtnCancel_Click(object sender, EventArgs e)
             {
                 // Cancel fires only once per scan. Both buttons are disabled, so a cancelled scan
@@ -253,7 +253,7 @@ namespace WordAddIn2
                 }
             }
 
-            // 2. Sự kiện click Button chọn file (Chia luồng chọn Ảnh đơn hoặc PDF)
+            // Sự kiện click Button chọn file (Chia luồng chọn Ảnh đơn hoặc PDF)
             private async void BtnSelectFile_Click(object sender, EventArgs e)
             {
                 OpenFileDialog openFileDialog = new OpenFileDialog();
@@ -262,7 +262,7 @@ namespace WordAddIn2
 
                 if (openFileDialog.ShowDialog() == DialogResult.OK)
                 {
-                    // Hiện bảng điều khiển V2.8 ngay lập tức
+                    // Hiện bảng điều khiển ngay lập tức
                     pnlScan.Visible = false;
                     pnlControl.Visible = true;
                     btnCancel.Enabled = true;
@@ -310,7 +310,7 @@ namespace WordAddIn2
                                 if (File.Exists(pdfiumDllPath)) LoadLibrary(pdfiumDllPath);
                                 else
                                 {
-                                    // -----> THÊM DÒNG NÀY ĐỂ HIỆN HỘP THOẠI BÁO LỖI ĐƯỜNG DẪN ---
+                                    // Hiện hộp thoại báo lỗi đường dẫn
                                     MessageBox.Show(
                                         $"Visual Studio chưa chịu copy file lõi vào thư mục Tool!\n\n" +
                                         $"Thầy cần copy tay file pdfium.dll và dán vào thư mục:\n{Path.Combine(baseDir, arch)}",
@@ -433,10 +433,10 @@ namespace WordAddIn2
                             OcrScannedPage[] orderedResults = new OcrScannedPage[totalFiles];
                             System.Threading.CancellationToken token = _cts != null ? _cts.Token : System.Threading.CancellationToken.None;
 
-                            // Khởi tạo dashboard OCR nhiều trang V1.12
+                            // Khởi tạo dashboard OCR nhiều trang
                             InitDashboard(totalFiles, isPdf ? "T" : "Ả");
 
-                            // Chạy tuần tự từng lô 3 bài (batch) theo đúng yêu cầu "chạy 3 bài xong tiếp tục"
+                            // Chạy tuần tự từng lô 3 bài (batch)
                             int batchStart = 0;
                             while (batchStart < totalFiles)
                             {
@@ -532,7 +532,7 @@ namespace WordAddIn2
                                             // quota.
                                             if (_cts != null && _cts.IsCancellationRequested) return;
 
-                                            string processed = isPdf ? ThemePdfPageLabel(recognizedText, pageIdx) : recognizedText;
+                                            string processed = isPdf ? AddPdfPageLabel(recognizedText, pageIdx) : recognizedText;
                                             var parsedOne = OcrTextParser.ParseScannedPage(processed, shouldPreview);
                                             if (parsedOne != null)
                                                 using (FileStream fs = new FileStream(currentFile, FileMode.Open, FileAccess.Read))
@@ -623,7 +623,7 @@ namespace WordAddIn2
             private string GetNextGeminiEndpoint() => null;
 
             // Gắn nhãn trang (dòng đầu) vào kết quả nhận diện, OcrTextParser lấy làm tiêu đề trang.
-            private string ThemePdfPageLabel(string recognizedText, int pageIndex) => $"Trang thứ {pageIndex + 1}\n{recognizedText}";
+            private string AddPdfPageLabel(string recognizedText, int pageIndex) => $"Trang thứ {pageIndex + 1}\n{recognizedText}";
 
             protected override void OnFormClosed(FormClosedEventArgs e)
             {
@@ -673,8 +673,7 @@ namespace WordAddIn2
                                     // Image.FromStream needs its stream for the image's lifetime.
                                     // Copying into a new Bitmap lets the stream and file close.
                                     // Files that fail to decode are skipped.
-                                    Bitmap copyImg = new Bitmap(img);
-                                    AddPastedImage(copyImg);
+                                    AddPastedImage(new Bitmap(img));
                                     count++;
                                 }
                             }
@@ -757,12 +756,10 @@ namespace WordAddIn2
             private void AddPastedImage(Image img)
             {
                 // Tạo thumbnail ảnh (cho thẻ khay chọn ảnh tĩnh)
-                Image thumb = CreateThumbnail(img, 120, 140);
-
                 PastedImageItem item = new PastedImageItem
                 {
                     OriginalImage = img,
-                    Thumbnail = thumb
+                    Thumbnail = CreateThumbnail(img, 120, 140)
                 };
 
                 // Tạo giao diện thẻ tập trung

@@ -80,7 +80,7 @@ namespace WordAddIn2
                     {
                         item.ChkOrder.Text = string.Format("Thứ {0}", selIdx + 1);
                         item.ChkOrder.ForeColor = Color.Blue;
-                        item.CardPanel.BackColor = Color.FromArgb(235, BM_CLICK, 255); // Highlighted soft blue
+                        item.CardPanel.BackColor = Color.FromArgb(235, 245, 255); // Highlighted soft blue
                     }
                     else
                     {

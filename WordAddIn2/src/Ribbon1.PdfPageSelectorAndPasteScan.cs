@@ -108,8 +108,7 @@ namespace WordAddIn2
                     {
                         // A page that fails to render keeps an empty thumbnail but stays
                         // selectable.
-                        Image thumb = _pdfDoc.Render(i, 150, 200, 96f, 96f, true);
-                        pb.Image = thumb;
+                        pb.Image = _pdfDoc.Render(i, 150, 200, 96f, 96f, true);
                     }
                     catch { }
 

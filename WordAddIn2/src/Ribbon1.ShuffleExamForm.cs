@@ -16,7 +16,7 @@ namespace WordAddIn2
     public partial class Ribbon1
     {
 
-        #region FormCanChinh - Giữ nguyên
+        #region FormCanChinh
         public partial class FormCanChinh : System.Windows.Forms.Form
         {
             /// <summary>
@@ -109,7 +109,7 @@ namespace WordAddIn2
         }
         #endregion
 
-        #region ========== TÍNH NĂNG 2: TRỘN ĐỀ THI TRẮC NGHIỆM ==========
+        #region ========== TRỘN ĐỀ THI TRẮC NGHIỆM ==========
 
         /// <summary>
         /// A question located by StartPos and EndPos. CorrectAnswer starts as an empty string,
@@ -156,7 +156,7 @@ namespace WordAddIn2
             private const string REG_TRONDE = @"Software\ToolBrabeVikV1\TronDe";
 
             private TextBox txtSoGD;
-            private TextBox txtTruong;         // Moved to the left column under "Sở..."
+            private TextBox txtTruong;
             private TextBox txtTieuDe;
             private TextBox txtMonThi;
             private TextBox txtNamHoc;
@@ -180,7 +180,7 @@ namespace WordAddIn2
 
             public FormTronDe()
             {
-                // Formatting the window - Responsive properties with styling fixes (cursors and colors active)
+                // Formatting the window
                 {
                     this.Text = "Cấu hình Trộn Đề Thi";
                     this.Size = new Size(560, 545);
@@ -279,7 +279,7 @@ namespace WordAddIn2
                     this.chkGhiNho.ForeColor = System.Drawing.Color.Black;
                     grpHeader.Controls.Add(this.chkGhiNho);
 
-                    // KHUNG CẤU HÌNH TRỘN ĐỀ (RESPONSIVE SHIFTED UP)
+                    // KHUNG CẤU HÌNH TRỘN ĐỀ
                     GroupBox grpMixer = new GroupBox();
                     grpMixer.Text = "CẤU HÌNH TRộN ĐỀ";
                     grpMixer.Location = new Point(20, 312);
@@ -330,7 +330,7 @@ namespace WordAddIn2
                     grpMixer.Controls.Add(txtThuMuc);
                     grpMixer.Controls.Add(btnBrowse);
 
-                    // NÚT BẮ T ĐẦU TRỘN (SHIFTED UP - always visible)
+                    // NÚT BẮT ĐẦU TRỘN
                     Button btnOK = new Button()
                     {
                         Text = "BẮ T ĐẦU TRộN ĐỀ THI",
@@ -520,7 +520,7 @@ namespace WordAddIn2
                 }
             }
         }
-        // ========== FORM OCR V2 — KIẾN TRÚC MỚI (AUTO PASTE + 2-PASS TÔ VÀNG) ==========
+        // ========== FORM OCR (AUTO PASTE + 2-PASS TÔ VÀNG) ==========
         public partial class FormOcrPanel : System.Windows.Forms.Form
         {
             private Ribbon1 _ribbon;
@@ -550,7 +550,7 @@ namespace WordAddIn2
             private System.Windows.Forms.Label lblCurrentAction;
             private System.Windows.Forms.Label lblOverallStats;
 
-            // NEW DASHBOARD UI ELEMENTS
+            // DASHBOARD UI ELEMENTS
             private DoubleBufferedPanel pnlOverallCard;
             private Label lblBadge;
             private Label lblBatchHeader;
