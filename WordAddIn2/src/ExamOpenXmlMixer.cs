@@ -166,8 +166,8 @@ namespace WordAddIn2
                     )
                 ),
                 new XElement(w + "tblGrid",
-                    new XElement(w + "gridCol", new XAttribute(w + "w", "4535")), // Đã chỉnh tăng độ rộng cực nhỏ lên 4535
-                    new XElement(w + "gridCol", new XAttribute(w + "w", "5953"))  // Đã chỉnh giảm độ rộng cực nhỏ xuống 5953
+                    new XElement(w + "gridCol", new XAttribute(w + "w", "4535")),
+                    new XElement(w + "gridCol", new XAttribute(w + "w", "5953"))
                 ),
                 new XElement(w + "tr",
                     // Khối cột trái
@@ -378,8 +378,7 @@ namespace WordAddIn2
                 if (m.Success)
                 {
                     int startIdx = m.Index;
-                    int matchLen = m.Length;
-                    int endIdx = startIdx + matchLen;
+                    int endIdx = startIdx + m.Length;
 
                     int curPos = 0;
                     bool replaced = false;

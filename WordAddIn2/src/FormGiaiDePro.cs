@@ -263,7 +263,7 @@ namespace WordAddIn2
                 
                 range.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
                 int startPos = range.Start;
-                int originalPreceedingLen = Math.Max(0, doc.Content.End - startPos);
+                int tailChars = Math.Max(0, doc.Content.End - startPos);
                 Ribbon1 currentRibbon = _ribbon ?? Globals.Ribbons.Ribbon1;
 
                 bool screenUpdating = true;
@@ -278,8 +278,7 @@ namespace WordAddIn2
                 {
                     foreach (var q in results)
                     {
-                        Microsoft.Office.Interop.Word.Range currentRange = range;
-                        currentRange.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
+                        range.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
 
                         string finalContent = (q.Text ?? "").Replace("[KHAC]", "\\ne");
                         finalContent = Regex.Replace(finalContent, @"(\r?\n){2,}", "\r\n");
@@ -290,14 +289,12 @@ namespace WordAddIn2
                         else
                         {
                             range.InsertAfter(finalContent + "\r\n");
-                            currentRange = range;
-                            currentRange.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
+                            range.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
                         }
 
                         range.InsertAfter("Lời giải chi tiết:\r\n");
                         range.Font.Bold = 1;
-                        currentRange = range;
-                        currentRange.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
+                        range.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
                         range.Font.Bold = 0;
 
                         if (!string.IsNullOrEmpty(q.Explanation))
@@ -319,8 +316,7 @@ namespace WordAddIn2
                             range.InsertAfter("(Không có lời giải)\r\n\r\n");
                         }
                         
-                        currentRange = range;
-                        currentRange.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
+                        range.Collapse(Microsoft.Office.Interop.Word.WdCollapseDirection.wdCollapseEnd);
                     }
                 }
                 finally
@@ -341,7 +337,7 @@ namespace WordAddIn2
                         app,
                         doc,
                         startPos,
-                        originalPreceedingLen,
+                        tailChars,
                         range.End,
                         true,
                         false);

@@ -612,10 +612,7 @@ namespace WordAddIn2
 
         private async Task TestSingleKeyAsync(ApiKeyEntry entry)
         {
-            var res = await PingTestKeyAsync(entry.Key);
-            bool isSuccess = res.Item1;
-            bool hitQuota = res.Item2;
-            string detail = res.Item3;
+            var (isSuccess, hitQuota, detail) = await PingTestKeyAsync(entry.Key);
 
             entry.LastChecked = DateTime.Now.ToString("HH:mm:ss");
 

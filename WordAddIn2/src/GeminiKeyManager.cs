@@ -482,13 +482,11 @@ namespace WordAddIn2
                         JsonElement root = doc.RootElement;
                         if (root.TryGetProperty("candidates", out JsonElement c) && c.GetArrayLength() > 0)
                         {
-                            JsonElement c0 = c[0];
-                            if (c0.TryGetProperty("content", out JsonElement currentContent) && currentContent.TryGetProperty("parts", out JsonElement p) && p.GetArrayLength() > 0)
+                            if (c[0].TryGetProperty("content", out JsonElement currentContent) && currentContent.TryGetProperty("parts", out JsonElement p) && p.GetArrayLength() > 0)
                             {
                                 // GetProperty throws when the first part has no "text". The catch
                                 // below turns that into a transient outcome.
-                                JsonElement txt = p[0].GetProperty("text");
-                                return new GeminiCallOutcome { Success = true, Text = txt.GetString() };
+                                return new GeminiCallOutcome { Success = true, Text = p[0].GetProperty("text").GetString() };
                             }
                         }
                     }

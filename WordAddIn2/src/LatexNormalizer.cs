@@ -187,14 +187,12 @@ namespace WordAddIn2
             string processed = NormalizeLatexString(protectedTables);
 
             // Step 3: restore normalized tables from placeholders
-            string restored = Regex.Replace(processed, @"\[\[OCR_TABLE_PLACEHOLDER_(\d+)\]\]", m => {
+            return Regex.Replace(processed, @"\[\[OCR_TABLE_PLACEHOLDER_(\d+)\]\]", m => {
                 // A placeholder number that was not produced here stays as written.
                 if (int.TryParse(m.Groups[1].Value, out int idx) && idx >= 0 && idx < tableMatches.Count)
                     return tableMatches[idx];
                 return m.Value;
             });
-
-            return restored;
         }
 
         public static string NormalizeLatexString(string input)
@@ -287,8 +285,8 @@ namespace WordAddIn2
                 var outNarr = new StringBuilder();
                 foreach (var part in narrativeParts)
                 {
-                    var parenMath = Regex.Match(part, @"^\\text\{([^{}]*)\}$");
-                    if (parenMath.Success) outNarr.Append(parenMath.Groups[1].Value);
+                    var textMatch = Regex.Match(part, @"^\\text\{([^{}]*)\}$");
+                    if (textMatch.Success) outNarr.Append(textMatch.Groups[1].Value);
                     else if (!string.IsNullOrWhiteSpace(part))
                     {
                         // Pieces that already hold a dollar are kept as written so they are not
@@ -337,8 +335,7 @@ namespace WordAddIn2
                 string body = m.Groups[1].Value;
                 if (body.Contains(@"\\") && !body.Contains(@"\begin{"))
                 {
-                    string cCases = NormalizeCasesLines(body);
-                    return @"\begin{cases}" + cCases + @"\end{cases}";
+                    return @"\begin{cases}" + NormalizeCasesLines(body) + @"\end{cases}";
                 }
                 return m.Value;
             });
@@ -484,18 +481,18 @@ namespace WordAddIn2
                     var pending = new StringBuilder();
                     foreach (var part in splitMath)
                     {
-                        var m2 = Regex.Match(part, @"^\\text\{([^{}]*)\}$");
+                        var textMatch = Regex.Match(part, @"^\\text\{([^{}]*)\}$");
                         // Only \text{} chunks that hold a Vietnamese letter leave the math; other
                         // chunks stay with the pending math. Example: "$x>0 \text{ với mọi } y$"
                         // becomes "$x>0$ với mọi $y$".
-                        if (m2.Success && VietnameseCharRegex.IsMatch(m2.Groups[1].Value))
+                        if (textMatch.Success && VietnameseCharRegex.IsMatch(textMatch.Groups[1].Value))
                         {
                             if (pending.Length > 0 && !string.IsNullOrWhiteSpace(pending.ToString()))
                             {
                                 outBuilder.Append(wrapper).Append(pending.ToString().Trim()).Append(wrapper);
                                 pending.Clear();
                             }
-                            outBuilder.Append(m2.Groups[1].Value);
+                            outBuilder.Append(textMatch.Groups[1].Value);
                         }
                         else pending.Append(part);
                     }

@@ -15,11 +15,11 @@ namespace WordAddIn2
     public class OcrEngine
     {
         private string _apiKey; // Chứa danh sách API Keys ngắn cách bằng phẩy
-        // Constructor nhận chuỗi API Keys (Vẫn giữ có tham số mặc định rỗng để không bị lỗi code gọi cũ trong ThisAddIn.cs hiện tại)
+        // Constructor nhận chuỗi API Keys
         public OcrEngine(string apiKey = null) { _apiKey = apiKey; }
         public Action<string> OnLog { get; set; } = null; // ĐỔ LỖI VÀO CONSOLE DEBUG LISTENER
 
-        // Format 2: OCR Prompt chuẩn tiếng Việt, chuẩn JSON và không có dấu huyền (backtick)
+        // OCR Prompt chuẩn tiếng Việt, chuẩn JSON và không có dấu huyền (backtick)
         private string GetPrompt()
         {
             // This prompt is the contract that SendToGemini and CropImageByBox depend on. It
@@ -314,7 +314,7 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
                         {
                             parts = new object[]
                             {
-                                new { text = GetPrompt() }, // Prompt chung với Format 2
+                                new { text = GetPrompt() },
                                 new
                                 {
                                     inline_data = new
@@ -767,29 +767,29 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
                         // pixels, are skipped. Twelve inked rows that do not match end the scan.
                         int maxTopScan = (int)(h * 0.09);
                         int lastRunStartY = -1;
-                        int lastRunRows = 0;
-                        int grayRows = 0;
+                        int topOverlapInk = 0;
+                        int topMismatchRows = 0;
                         for (int y = 0; y <= maxTopScan; y++)
                         {
                             MeasureRowInkOverlap(buf0, buf1, stride, y, w, out int inkA, out int inkB, out int ov);
                             int ink = Math.Max(inkA, inkB);
                             if (ink < 4) continue;
-                            double ratio = (double)ov / (double)ink;
+                            double ratio = (double)ov / ink;
                             if (ratio >= 0.65)
                             {
                                 lastRunStartY = y;
-                                // This sums overlapping ink pixels, not rows. The band is accepted
-                                // only once at least 40 such pixels have matched.
-                                lastRunRows += ov;
-                                grayRows = 0;
+                                // The band is accepted only once at least 40 overlapping ink
+                                // pixels have matched.
+                                topOverlapInk += ov;
+                                topMismatchRows = 0;
                             }
                             else
                             {
-                                grayRows++;
-                                if (grayRows >= 12) break;
+                                topMismatchRows++;
+                                if (topMismatchRows >= 12) break;
                             }
                         }
-                        if (lastRunStartY >= 0 && lastRunRows >= 40)
+                        if (lastRunStartY >= 0 && topOverlapInk >= 40)
                             topCutY = Math.Min(maxTopScan + 4, lastRunStartY + 6);
 
                         // The bottom scan is the mirror image, from the last row up to 91% of the
@@ -797,27 +797,27 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
                         // 3100 gives a cut at 3094, never above 2999.
                         int minBottomScan = (int)(h * 0.91);
                         int bottomRunTop = h;
-                        int bottomRows = 0;
-                        int grayBot = 0;
+                        int bottomOverlapInk = 0;
+                        int bottomMismatchRows = 0;
                         for (int y = h - 1; y >= minBottomScan; y--)
                         {
                             MeasureRowInkOverlap(buf0, buf1, stride, y, w, out int inkA, out int inkB, out int ov);
                             int ink = Math.Max(inkA, inkB);
                             if (ink < 4) continue;
-                            double ratio = (double)ov / (double)ink;
+                            double ratio = (double)ov / ink;
                             if (ratio >= 0.65)
                             {
                                 bottomRunTop = y;
-                                bottomRows += ov;
-                                grayBot = 0;
+                                bottomOverlapInk += ov;
+                                bottomMismatchRows = 0;
                             }
                             else
                             {
-                                grayBot++;
-                                if (grayBot >= 12) break;
+                                bottomMismatchRows++;
+                                if (bottomMismatchRows >= 12) break;
                             }
                         }
-                        if (bottomRunTop < h && bottomRows >= 40)
+                        if (bottomRunTop < h && bottomOverlapInk >= 40)
                             bottomCutY = Math.Max(minBottomScan - 4, bottomRunTop - 6);
                     }
                     finally
@@ -833,7 +833,7 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
                 foreach (string path in imageFilePaths)
                 {
                     if (string.IsNullOrEmpty(path) || !System.IO.File.Exists(path)) continue;
-                    System.Drawing.Bitmap b2 = null;
+                    System.Drawing.Bitmap pageBitmap = null;
                     try
                     {
                         using (var s = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
@@ -842,27 +842,27 @@ CHỈ TRẢ VỀ DUY NHẤT CHUỖI JSON HỢP LỆ THEO ĐÚNG CẤU TRÚC SAU.
                             // Image.FromStream keeps the file open for the image's lifetime. The
                             // page is therefore copied into a fresh bitmap, and the streams are
                             // closed before Save overwrites the same path.
-                            b2 = new System.Drawing.Bitmap(img.Width, img.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
-                            b2.SetResolution(img.HorizontalResolution, img.VerticalResolution);
-                            using (var g = System.Drawing.Graphics.FromImage(b2))
+                            pageBitmap = new System.Drawing.Bitmap(img.Width, img.Height, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+                            pageBitmap.SetResolution(img.HorizontalResolution, img.VerticalResolution);
+                            using (var g = System.Drawing.Graphics.FromImage(pageBitmap))
                             {
                                 g.DrawImage(img, 0, 0, img.Width, img.Height);
                                 // The same pixel offsets are applied to every page. Each band is
                                 // painted only if it stays within the outer quarter of that page's
                                 // height.
-                                if (topCutY > 0 && topCutY < b2.Height / 4)
-                                    g.FillRectangle(System.Drawing.Brushes.White, 0, 0, b2.Width, topCutY);
-                                if (bottomCutY < b2.Height && bottomCutY > (b2.Height * 3) / 4)
-                                    g.FillRectangle(System.Drawing.Brushes.White, 0, bottomCutY, b2.Width, b2.Height - bottomCutY);
+                                if (topCutY > 0 && topCutY < pageBitmap.Height / 4)
+                                    g.FillRectangle(System.Drawing.Brushes.White, 0, 0, pageBitmap.Width, topCutY);
+                                if (bottomCutY < pageBitmap.Height && bottomCutY > (pageBitmap.Height * 3) / 4)
+                                    g.FillRectangle(System.Drawing.Brushes.White, 0, bottomCutY, pageBitmap.Width, pageBitmap.Height - bottomCutY);
                             }
                         }
                         // Every processed page is rewritten as 24-bit PNG at its original path,
                         // whatever its extension, and any alpha is dropped.
-                        b2.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+                        pageBitmap.Save(path, System.Drawing.Imaging.ImageFormat.Png);
                     }
                     finally
                     {
-                        b2?.Dispose();
+                        pageBitmap?.Dispose();
                     }
                 }
             }
