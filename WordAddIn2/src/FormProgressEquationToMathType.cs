@@ -5,8 +5,8 @@ using System.Windows.Forms;
 namespace WordAddIn2
 {
     // Cửa sổ tiến trình chuyển công thức, chạy vòng lặp thông điệp riêng trên luồng STA.
-    // Luồng của Word chỉ ghi trạng thái (UpdateProgress, MarkFinished); một Timer trên luồng của
-    // form đọc lại và vẽ, nên gọi trước khi form có handle cũng không mất gì.
+    // Luồng của Word ghi trạng thái (UpdateProgress); một Timer trên luồng của form đọc lại và vẽ,
+    // nên gọi trước khi form có handle cũng không mất gì. MarkFinished đóng form ngay trên luồng đó.
     public class FormProgressEquationToMathType : Form
     {
         private readonly object _sync = new object();
@@ -60,8 +60,13 @@ namespace WordAddIn2
             }
         }
 
-        /// <summary>Kết thúc: form tự đóng, Application.Run trên luồng của nó trả về.</summary>
-        public void MarkFinished() => _finished = true;
+        /// <summary>Kết thúc: form đã đóng khi hàm trả về, trước hộp thông báo của người gọi (chưa có handle thì
+        /// Load đóng nó); Application.Run trên luồng của nó trả về.</summary>
+        public void MarkFinished()
+        {
+            _finished = true;
+            try { if (IsHandleCreated && !IsDisposed) Invoke((MethodInvoker)Close); } catch { }
+        }
 
         private void Apply()
         {
